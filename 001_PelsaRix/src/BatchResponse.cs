@@ -1,0 +1,8 @@
+namespace PelsaRix
+{
+    public class BatchResponse
+    {
+        public bool WasSuccessful { get; set; }
+        public int PercentComplete { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PelsaRix {
+    /// <summary>
+    /// Success is the default value of an unset status.
+    /// </summary>
+    public enum BootloaderStatus {
+        Success,
+        Error
+    }
+}

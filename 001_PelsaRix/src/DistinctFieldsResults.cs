@@ -1,0 +1,13 @@
+using SQLite;
+using Newtonsoft.Json;
+
+namespace PelsaRix
+{
+    /// <summary>
+    /// Row shape for a query that returns one distinct column value per row.
+    /// </summary>
+    public struct DistinctFieldsResults
+    {
+        public string Field { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace PelsaRix {
+    /// <summary>
+    /// The default value is SYNCED.
+    /// </summary>
+    public enum EquipmentListState {
+        SYNCED,
+        SYNCING,
+        FOUND
+    }
+
+}

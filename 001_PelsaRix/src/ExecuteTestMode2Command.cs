@@ -1,0 +1,10 @@
+namespace PelsaRix
+{
+    public class ExecuteTestMode2Command : TestManagementCommand
+    {
+        /// <summary>
+        /// Command byte 8.
+        /// </summary>
+        protected override byte CommandId { get; set; } = 0x8;
+    }
+}

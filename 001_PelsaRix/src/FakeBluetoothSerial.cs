@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace PelsaRix
+{
+    /// <summary>
+    /// ListDevices always returns an empty list.
+    /// </summary>
+    public class FakeBluetoothSerial : IBluetoothSerial
+    {
+        Task IBluetoothSerial.Connect(string device)
+        {
+            return new Task(() => { });
+        }
+
+        Task IBluetoothSerial.ConnectInsecure(string device)
+        {
+            return new Task(() => { });
+        }
+
+        Task IBluetoothSerial.Disconnect()
+        {
+            return new Task(() => { });
+        }
+
+        Task<IEnumerable<BluetoothDeviceDesc>> IBluetoothSerial.ListDevices()
+        {
+            return Task.FromResult(new BluetoothDeviceDesc[0] as IEnumerable<BluetoothDeviceDesc>);
+        }
+
+        /// <summary>
+        /// Callers get null, not an observable, so any subscription must check for null.
+        /// </summary>
+        IObservable<string> IBluetoothSerial.OnDeviceData()
+        {
+            return null;
+        }
+    }
+}

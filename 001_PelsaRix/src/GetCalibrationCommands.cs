@@ -1,0 +1,32 @@
+namespace PelsaRix
+{
+    /// <summary>
+    /// The DataLength of each get class must match its set counterpart, or the length check fails.
+    /// </summary>
+    public class GetFluidTempCalibrationCommand : GetCalibrationCommand
+    {
+        public override int DataLength { get; } = 1;
+        protected override byte CommandId { get; set; } = 0x1;
+    }
+
+    public class GetAmbientTempCalibrationCommand : GetCalibrationCommand
+    {
+        public override int DataLength { get; } = 1;
+        protected override byte CommandId { get; set; } = 0x3;
+    }
+    
+    /// <summary>
+    /// Two-byte value.
+    /// </summary>
+    public class GetBatteryVoltageCalibrationCommand : GetCalibrationCommand
+    {
+        public override int DataLength { get; } = 2;
+        protected override byte CommandId { get; set; } = 0x5;
+    }
+    
+    public class GetHalfBatteryVoltageCalibrationCommand : GetCalibrationCommand
+    {
+        public override int DataLength { get; } = 2;
+        protected override byte CommandId { get; set; } = 0x7;
+    }
+}

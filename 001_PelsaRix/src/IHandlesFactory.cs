@@ -1,0 +1,5 @@
+namespace PelsaRix {
+    public interface IHandlesFactory {
+        IHandles Create(string id);
+    }
+}

@@ -1,0 +1,9 @@
+namespace PelsaRix {
+    /// <summary>
+    /// Height is returned in whole units as an int.
+    /// </summary>
+    public interface IScreenMetrics
+    {
+        int StatusBarHeight();
+    }
+}

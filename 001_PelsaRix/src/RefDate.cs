@@ -1,0 +1,9 @@
+namespace PelsaRix {
+    /// <summary>
+    /// Today is the default value.
+    /// </summary>
+    public enum RefDate {
+        Today,
+        Tomorrow
+    }
+}
