@@ -7,7 +7,8 @@ namespace Inflector
     public static class Inflector
     {
         /// <summary>
-        /// The first rule whose pattern matches the end of the word applies.
+        /// The first rule whose pattern matches the end of the word applies; a word no rule
+        /// matches gets an "s".
         /// </summary>
         private static readonly (Regex Pattern, string Replacement)[] pluralRules =
         {
@@ -17,8 +18,6 @@ namespace Inflector
             (new Regex("(s|x|ch|sh)$", RegexOptions.IgnoreCase), "$1es"),
             // consonant + y: battery -> batteries
             (new Regex("([^aeiouy])y$", RegexOptions.IgnoreCase), "$1ies"),
-            // any other word: add "s"
-            (new Regex("$"), "s"),
         };
 
         public static string Pluralize(this string word)
@@ -30,7 +29,7 @@ namespace Inflector
                     return rule.Pattern.Replace(word, rule.Replacement, 1);
                 }
             }
-            return word;
+            return word + "s";
         }
     }
 }
