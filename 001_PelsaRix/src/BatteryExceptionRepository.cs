@@ -10,8 +10,8 @@ namespace PelsaRix {
     /// </summary>
     [HasWebCallbacks]
     public class BatteryExceptionRepository : ModelRepository<BatteryException>, IBatteryExceptionRepository {
-        OrgBatteryRepository batteryRepo => OrganizationHandlesRepository.FindCurrent().ModelRepositories.BatteryRepository;
-        OrgLocalExceptionRepository localExceptionRepo => OrganizationHandlesRepository.FindCurrent().ModelRepositories.LocalExceptionRepository;
+        OrgBatteryRepository batteryRepo => ((OrgModelRepositories)OrganizationHandlesRepository.FindCurrent().ModelRepositories).BatteryRepository;
+        OrgLocalExceptionRepository localExceptionRepo => ((OrgModelRepositories)OrganizationHandlesRepository.FindCurrent().ModelRepositories).LocalExceptionRepository;
 
         public BatteryExceptionRepository(ILogPrinter logger, AppStateHolder appStateHolder, SimpleInjector.Container container, OrganizationHandlesRepository orgHandles) : base(logger, appStateHolder, orgHandles, container) { }
 

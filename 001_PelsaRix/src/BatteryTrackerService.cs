@@ -66,7 +66,7 @@ namespace PelsaRix
         {
             // Resolved on every access from the current organization handle; null when there is no
             // current organization.
-            get { return this.OrganizationHandlesRepository.FindCurrent()?.ModelRepositories.BatteryRepository;  }
+            get { return ((OrgModelRepositories)this.OrganizationHandlesRepository.FindCurrent()?.ModelRepositories)?.BatteryRepository;  }
         }
         private IAdapter adapter { get; }
 

@@ -32,7 +32,7 @@ namespace PelsaRix
         {
             // Counts are read one after another, not as one snapshot, so they can disagree if data
             // changes in between.
-            var taskRepo = orgHandlesRepo.FindCurrent().ModelRepositories.MaintenanceTaskRepository;
+            var taskRepo = ((OrgModelRepositories)orgHandlesRepo.FindCurrent().ModelRepositories).MaintenanceTaskRepository;
             var battSize = await AsyncDb.CountTable<Battery>();
             var chargerSize = await AsyncDb.CountTable<Charger>();
             // Fleet size is batteries plus chargers, e.g. 40 and 12 give 52.

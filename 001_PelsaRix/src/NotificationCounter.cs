@@ -92,7 +92,7 @@ namespace PelsaRix
             var taskCounts = (await Task.WhenAll(
                     (await NotificationOrganizations())
                     .Select(org => {
-                        return this.OrganizationHandlesRepository.FindById(org.Id).ModelRepositories.MaintenanceTaskRepository.GetOverdueTaskCount(GetDate(refDate));
+                        return ((OrgModelRepositories)this.OrganizationHandlesRepository.FindById(org.Id).ModelRepositories).MaintenanceTaskRepository.GetOverdueTaskCount(GetDate(refDate));
                     })))
                 .Where((t)=>t!=0);
 
@@ -109,7 +109,7 @@ namespace PelsaRix
             var taskCounts = (await Task.WhenAll(
                     (await NotificationOrganizations())
                     .Select(org => {
-                        return this.OrganizationHandlesRepository.FindById(org.Id).ModelRepositories.MaintenanceTaskRepository.GetDueTaskCount(GetDate(refDate));
+                        return ((OrgModelRepositories)this.OrganizationHandlesRepository.FindById(org.Id).ModelRepositories).MaintenanceTaskRepository.GetDueTaskCount(GetDate(refDate));
                     })))
                 .Where((t)=>t!=0);
 

@@ -133,7 +133,7 @@ namespace PelsaRix {
             }
 
             await SyncCurrentUser();
-            var orgs = await userHandlesRepo.FindCurrent().ModelRepositories.OrganizationRepository.FindAll();
+            var orgs = await ((UserModelRepositories)userHandlesRepo.FindCurrent().ModelRepositories).OrganizationRepository.FindAll();
 
             return await SyncOrganizations(orgs.Select(o => o.Id));
         }
@@ -155,7 +155,7 @@ namespace PelsaRix {
             var handles = userHandlesRepo.FindCurrent();
             if(handles != null) {
                 try {
-                    return await handles.SyncEngine.Sync();
+                    return await ((UserSyncEngine)handles.SyncEngine).Sync();
                 } catch(AppOutOfDateException) {
                     await appStateHolder.UpdateState((state) => {
                         state.OutOfDate = true;
@@ -270,11 +270,11 @@ namespace PelsaRix {
         }
 
         async public Task<bool> Sync(string organization) {
-            return await this.orgHandlesRepo.FindById(organization).SyncEngine.Sync(this.FirmwareVersionsPerOrg);
+            return await ((OrgSyncEngine)this.orgHandlesRepo.FindById(organization).SyncEngine).Sync(this.FirmwareVersionsPerOrg);
         }
 
         async public Task<string> GetFirmware(string organization) {
-            return await this.orgHandlesRepo.FindById(organization).SyncEngine.GetFirmware();
+            return await ((OrgSyncEngine)this.orgHandlesRepo.FindById(organization).SyncEngine).GetFirmware();
         }
 
 
