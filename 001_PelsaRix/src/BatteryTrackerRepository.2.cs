@@ -58,10 +58,11 @@ namespace PelsaRix
         /// returns the FIRST tracker found. Ideally, this would not be
         /// used for anything but tracker installations
         /// </summary>
-        public async virtual Task<BatteryTracker> FindBySerial(string serial, bool allowNullBatteryId = false)
+        public async virtual Task<BatteryTracker> FindBySerial(string serial, bool allowNullBatteryId = false, bool overrideDeletes = false)
         {
-            // Uninstalled trackers are skipped unless allowNullBatteryId is true.
-            string nullClause = allowNullBatteryId ? "" : "AND BatteryId IS NOT NULL";
+            // Uninstalled trackers are skipped unless allowNullBatteryId or overrideDeletes is true:
+            // an uninstalled tracker is the only deleted one kept locally (server deletions are removed).
+            string nullClause = allowNullBatteryId || overrideDeletes ? "" : "AND BatteryId IS NOT NULL";
             var q = "SELECT * FROM (" + this.ModelRepository.FindAllQuery + ") WHERE Serial = {0} " + nullClause;
             return (await AsyncDb.Query<BatteryTracker>(q, serial)).FirstOrDefault();
         }

@@ -67,7 +67,7 @@ namespace PelsaRix
 			ManufacturerId = new byte[2] { 1, 2 },
 			SerialNumber = "TEST",
 			FluidLevel = FluidLevel.FromInt(9),
-			AmbientTemperature = Temperature.FromCelsius(32.0),
+			AmbientTemperature = Temperature.FromCelsius(32),
 			Voltage = Voltage.FromMillivolts(12000u),
 			BatteryAngle = Angle.FromDegrees(90),
 			CurrentEventIndex = 0,

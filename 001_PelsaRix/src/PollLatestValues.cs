@@ -62,7 +62,7 @@ namespace PelsaRix
                 tracker.FirmwareVersion = trackerBle.CurrentFirmwareVersionString;
 
                 await orgModelRepos.BatteryTrackerRepository.InsertOrReplace(tracker);
-                await orgSyncRepo.QueueSaveModels(tracker);
+                await orgSyncRepo.QueueSaveModels(new[] { tracker });
             }
 
             while (true)

@@ -199,7 +199,7 @@ namespace PelsaRix
 							await readingsProcessor.InputBuffer.SendAsync (reading);
 						}
 						nextReadIdx = (ushort)(response.LastIndex + 1);
-						numEventsToRead -= response.Readings.Count ();
+						numEventsToRead -= (ushort)response.Readings.Count ();
 						state.CompletedUnits += response.Readings.Count ();
 					}
 					else if (response.WasSuccessful)

@@ -156,7 +156,7 @@ namespace PelsaRix {
                 // becomes {b,c}, with duplicates dropped by Union and Except.
                 var newEquipmentIds = newSchedule.EquipmentIds.Except(oldSchedule.EquipmentIds);
                 var removedEquipmentIds = oldSchedule.EquipmentIds.Except(newSchedule.EquipmentIds);
-                var incompleteTasksForRemovedEquipment = await MaintenanceTaskRepository.FindIncompleteTasks(removedEquipmentIds, new List<string> { newSchedule.Id });
+                var incompleteTasksForRemovedEquipment = await MaintenanceTaskRepository.FindIncompleteTasks(removedEquipmentIds, newSchedule.Id);
                 var tasksToRemove = incompleteTasksForRemovedEquipment.ToList();
                 var tasksToUpdate = new List<MaintenanceTask>();
                 // Only this schedule's incomplete tasks take the new maintenance type. Completed
@@ -200,7 +200,7 @@ namespace PelsaRix {
             
             var tasksToRemove = new List<MaintenanceTask>();
             foreach(var schedule in conflictingSchedules) {
-                tasksToRemove.AddRange(await MaintenanceTaskRepository.FindIncompleteTasks(newSchedule.EquipmentIds, new List<string> { schedule.Id }));
+                tasksToRemove.AddRange(await MaintenanceTaskRepository.FindIncompleteTasks(newSchedule.EquipmentIds, schedule.Id));
                 var newEquipmentMap = new Dictionary<string, IEnumerable<string>> { { schedule.Id, schedule.EquipmentIds.Except(newSchedule.EquipmentIds) } };
                 await ScheduleRepository.UpdateHasManyAttributes(newEquipmentMap);
             }
@@ -212,7 +212,7 @@ namespace PelsaRix {
         /// Tasks are changed in memory only. The caller stores them and queues them for sync.
         /// </summary>
         public async Task<IEnumerable<MaintenanceTask>> UpdateTaskMaintenanceTypesForSchedule(ScheduledMaintenanceTask schedule) {
-            var relevantIncompleteTasks = await MaintenanceTaskRepository.FindIncompleteTasks(new List<string> { schedule.Id });
+            var relevantIncompleteTasks = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.Id);
             var updatedTasks = new List<MaintenanceTask>();
             foreach(var task in relevantIncompleteTasks) {
                 task.MaintenanceType = schedule.MaintenanceType;
@@ -420,7 +420,7 @@ namespace PelsaRix {
         /// block deletion.
         /// </summary>
         public async Task<bool> DeleteScheduleIfEmpty(ScheduledMaintenanceTask schedule) {
-            var relevantIncompleteTasks = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.EquipmentIds, new List<string> { schedule.Id });
+            var relevantIncompleteTasks = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.EquipmentIds, schedule.Id);
 
             if(!relevantIncompleteTasks.Any()) {
                 var deletedScheduleId = schedule.Id;
@@ -435,7 +435,7 @@ namespace PelsaRix {
         /// Returns the count reported by DeleteAllById.
         /// </summary>
         async Task<int> DestroyIncompleteTasks(ScheduledMaintenanceTask schedule) {
-            var taskIdsToRemove = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.EquipmentIds, new List<string> { schedule.Id });
+            var taskIdsToRemove = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.EquipmentIds, schedule.Id);
             var tasksIdsToRemove = taskIdsToRemove.Select(t => t.Id);
             var result = await MaintenanceTaskRepository.DeleteAllById(tasksIdsToRemove);
             await SyncRepository.QueueDeleteModels<MaintenanceTask>(tasksIdsToRemove);

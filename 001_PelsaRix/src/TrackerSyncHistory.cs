@@ -45,7 +45,7 @@ namespace PelsaRix
                     var oldestRecordToKeep = DateTime.Now.AddHours(-24);
                     foreach (var record in syncCompletedEvents.Where(e => e.Value.CompareTo(oldestRecordToKeep) < 0))
                     {
-                        syncCompletedEvents.TryRemove(record.Key, out _);
+                        syncCompletedEvents.TryRemove(record.Key, out DateTime _);
                     }
                 })
                 .Select(_ => syncCompletedEvents.Keys.ToList());

@@ -104,7 +104,7 @@ namespace PelsaRix
 			OrganizationHandlesRepository.TryFindForId(orgToCreate.Id, out handles);
 
 			await InsertOrReplace(orgToCreate);
-			await SyncRepository.QueueNewModels(orgToCreate);
+			await SyncRepository.QueueNewModels(new[] { orgToCreate });
 
 			return orgToCreate;
 		}

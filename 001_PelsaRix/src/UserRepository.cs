@@ -626,7 +626,7 @@ namespace PelsaRix
       // The invite is created locally before it is queued for sync. If queueing fails, the local
       // row remains.
       var invite = await this.OrgModelRepositories.InviteRepository.Create(email);
-      await this.OrgSyncRepository.QueueNewModels<Invite>(invite);
+      await this.OrgSyncRepository.QueueNewModels<Invite>(new[] { invite });
       return invite;
     }
   }
