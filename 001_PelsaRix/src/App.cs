@@ -20,10 +20,15 @@ namespace PelsaRix
         public ILogPrinter LogPrinter { get; set; }
         public IFileAccessHelper FileHelper { get; set; }
         AppStatePersister appStatePersister { get; set; }
+        public static App instance { get; private set; }
+        readonly System.Reactive.Subjects.Subject<string> pageSwitchSignal = new System.Reactive.Subjects.Subject<string>();
+        // The type name of each page the navigation page pops, e.g. "ZXingScannerPage".
+        public IObservable<string> PageSwitchSignal => pageSwitchSignal;
 
         public App(SimpleInjector.Container container)
         {
             Container = container;
+            instance = this;
         }
 
         public static void ConfigureContainer(SimpleInjector.Container container, string dbPath)
@@ -186,6 +191,7 @@ namespace PelsaRix
                 BarTextColor = Color.White,
             };
             MainPage = navigation_page_;
+            navigation_page_.Popped += (sender, e) => pageSwitchSignal.OnNext(e.Page.GetType().Name);
 
             NavigationPage.SetHasNavigationBar(navigation_page_, false);
             NavigationPage.SetHasBackButton(navigation_page_, false);

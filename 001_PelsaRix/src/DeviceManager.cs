@@ -73,13 +73,13 @@ namespace PelsaRix
                 .Select((EventPattern<object> args) => {
                     IDevice device = (args.EventArgs as DeviceEventArgs).Device;
                     
-                    // Devices whose data yields status NONE are filtered out below and never enter
+                    // Devices whose data yields status Invalid are filtered out below and never enter
                     // the registry.
                     AdvertisingDataStatus status = BatteryTrackerBLE.ExtractAdvertisingData(device, out BatteryTrackerAdvertisement advertisement);
 
                     return new AdvertisementWithStatus() { Advertisement = advertisement, Status = status, Device = device };
                 })
-                .Where((adWithStatus) => { return adWithStatus.Status != AdvertisingDataStatus.NONE; })
+                .Where((adWithStatus) => { return adWithStatus.Status != AdvertisingDataStatus.Invalid; })
                 .Do((adWithStatus) => {
                     IDevice device = adWithStatus.Device;
                     // Only the first advertisement creates an entry; later ones update it through

@@ -75,7 +75,7 @@ namespace PelsaRix
       // scan, so subscribers see a growing collection.
       var seenQRCodes = new HashSet<QRCodeScan>();
 
-      return scanner.RequestBarcodeAll()
+      return scanner.ScanForQRCodes()
         .Do(scan =>
         {
           if (shouldReject(scan.Barcode))
@@ -88,7 +88,7 @@ namespace PelsaRix
         .Where(scans => scans.Any())
         .Do(scans => Console.WriteLine("Got the one"))
 
-        .TakeUntil(backgroundManager.WhenBackgrounded
+        .TakeUntil(backgroundManager.AppDidEnterBackground
           .Do(_ => Console.WriteLine("App backgrounded"))
           .Select(_ => new Unit()))
         .TakeUntil(
