@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using Plugin.BLE.Abstractions.Contracts;
-using ApplicationState;
+using static PelsaRix.ApplicationState;
 
 namespace PelsaRix
 {

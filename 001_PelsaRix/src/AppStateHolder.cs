@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using Plugin.BLE.Abstractions.Contracts;
-using ApplicationState;
+using static PelsaRix.ApplicationState;
 
 namespace PelsaRix
 {

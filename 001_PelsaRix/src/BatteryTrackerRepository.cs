@@ -5,7 +5,6 @@ using Simple.RESTModels;
 using Simple.RESTModels.Droid;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using System.ComponentModel;
 using AppInitializer;
 
 namespace PelsaRix

@@ -95,7 +95,7 @@ namespace PelsaRix
                 container.Register<IScreenMetrics, ScreenMetrics>(SimpleInjector.Lifestyle.Singleton);
                 container.Register<IBackgroundable, DroidBackgroundable>(SimpleInjector.Lifestyle.Singleton);
                 container.Register<IFileAccessHelper, DroidFileAccessHelper>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IPersistentStorage, PerpetualEngine.SimpleStorage.SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
+                container.Register<IPersistentStorage, SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
                 container.Register<IOrganizationApi, OrganizationApi>(SimpleInjector.Lifestyle.Transient);
                 container.Register<IUserApi, UserApi>(SimpleInjector.Lifestyle.Transient);
                 container.Register<ILogPrinter, LogPrinter>(SimpleInjector.Lifestyle.Singleton);
