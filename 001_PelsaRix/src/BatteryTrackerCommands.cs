@@ -720,12 +720,12 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// Reports the failure as a WriteParameterResponse, not a ReadParameterResponse.
+        /// Reports the failure as an unsuccessful ReadParameterResponse for the same parameter.
         /// </summary>
         protected override void HandleFailure()
         {
             Console.WriteLine("Setting result for ReadParameterCommand");
-            SetResult(new WriteParameterResponse()
+            SetResult(new ReadParameterResponse()
             {
                 Parameter = this._currentParam,
                 WasSuccessful = false

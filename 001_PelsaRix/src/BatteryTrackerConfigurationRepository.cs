@@ -87,7 +87,7 @@ namespace PelsaRix
       },
       {ConfigurationParameterId.AMBIENT_AVG_WINDOW,
         new BatteryConfiguration.ConfigurationData<ConfigurationParameterId> {
-          ParameterName = "AngleAveragingWindow",
+          ParameterName = "AmbientAveragingWindow",
           ParameterId = ConfigurationParameterId.AMBIENT_AVG_WINDOW,            
           DataLength = 2,
           DataType = typeof(ushort),

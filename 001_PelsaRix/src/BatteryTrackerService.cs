@@ -396,11 +396,11 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// This entry point passes the same command list as TESTMODE_2_ExitTestMode.
+        /// Runs the UART commands that put the tracker into test mode 2.
         /// </summary>
         public async Task<bool> TESTMODE_2_EnterTestMode(string serial)
         {
-            return await runDiagCommands(serial, uartService.ExitTestMode2);
+            return await runDiagCommands(serial, uartService.EnterTestMode2);
         }
 
         public async Task<bool> TESTMODE_2_ExitTestMode(string serial)

@@ -7,7 +7,7 @@ using Xamarin.Forms.Platform.Android;
 
 using Xamarin.Forms;
 
-[assembly: ResolutionGroupName("XamarinDocs")]
+[assembly: ResolutionGroupName("PelsaRix")]
 [assembly: ExportEffect(typeof(ThickBorderEffect), "ThickBorderEffect")]
 
 namespace PelsaRix
