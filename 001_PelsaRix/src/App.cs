@@ -7,7 +7,6 @@ using XLabs.Serialization;
 using XLabs.Serialization.JsonNET;
 using XLabs.Ioc;
 using XLabs.Ioc.SimpleInjectorContainer;
-using XLabs.Forms.Mvvm;
 using Plugin.BLE;
 
 namespace PelsaRix

@@ -1,10 +1,8 @@
-using PelsaRix.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using PelsaRix.Configurations;
 using Newtonsoft.Json;
 using Plugin.BLE;
 using Plugin.Connectivity;

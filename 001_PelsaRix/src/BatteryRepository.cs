@@ -8,7 +8,6 @@ namespace PelsaRix
 {
     using System.Linq;
     using SimpleInjector;
-    using XLabs.Forms.Services;
 
     [HasWebCallbacks]
     public class BatteryRepository : EquipmentRepository<Battery>

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Plugin.Connectivity.Abstractions;
 using PerpetualEngine.Storage;
-using PerpetualEngine.Storage.Exc;
 using SimpleInjector;
 using SQLite;
 

@@ -5,7 +5,6 @@ using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Plugin.BLE.Abstractions.Exceptions;
 using Plugin.BLE.Abstractions;
 
 namespace PelsaRix

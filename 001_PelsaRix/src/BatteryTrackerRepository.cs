@@ -1,11 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using SimpleInjector;
-using Simple.RESTModels;
-using Simple.RESTModels.Droid;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using AppInitializer;
 
 namespace PelsaRix
 {

@@ -6,10 +6,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
-using PelsaRix.SyncQueue;
 using PelsaRix.Work;
 using Plugin.BLE.Abstractions.Contracts;
-using ShellHttpBridge;
 
 namespace PelsaRix
 {

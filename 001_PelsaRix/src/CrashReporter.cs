@@ -1,6 +1,5 @@
 using System;
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using System.Collections.Generic;
 
 namespace PelsaRix

@@ -1,6 +1,5 @@
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using PelsaRix.Configurations;
 using Newtonsoft.Json;
 using Plugin.BLE;
 using Plugin.Connectivity;

@@ -3,7 +3,6 @@ using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.EventArgs;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
 using System.Reactive.Linq;
 using System.Reactive;
 using System.Reactive.Subjects;

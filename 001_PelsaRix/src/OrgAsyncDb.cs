@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using SQLite;
-using XLabs.Caching;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Reflection;

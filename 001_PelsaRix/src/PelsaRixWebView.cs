@@ -1,4 +1,3 @@
-using Android.Webkit;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.Threading;
-using Plugin.BLE.Abstractions.Exceptions;
 
 namespace PelsaRix
 {

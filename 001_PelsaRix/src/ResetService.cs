@@ -2,11 +2,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System;
 using SimpleInjector;
-using XLabs.Caching;
 using System.Reactive.Subjects;
-using XLabs.Data;
 using System.Reactive.Linq;
-using XLabs;
 using System.Security.Cryptography;
 using XLabs.Serialization;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PerpetualEngine.Storage;
 using System.Collections.Concurrent;
-using PerpetualEngine.Storage.Exc;
 
 namespace PelsaRix
 {

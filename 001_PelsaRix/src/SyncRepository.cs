@@ -1,4 +1,3 @@
-using PelsaRix.Engine;
 using Newtonsoft.Json.Linq;
 using SimpleInjector;
 using System;

@@ -4,18 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using NUnit.Framework;
-using PelsaRix.Models;
 using System.Reactive.Linq;
 using Robotics.Mobile.Fake.Bluetooth.LE;
 using Xamarin.Forms;
 using System.Reactive.Subjects;
 using SQLite;
 using Plugin.BLE.Abstractions.Contracts;
-using PelsaRix.Engine;
 using SimpleInjector;
 using Newtonsoft.Json.Linq;
 using XLabs.Ioc;
-using XLabs.Platform.Services;
 using XLabs.Serialization;
 
 namespace PelsaRix

@@ -1,5 +1,4 @@
 using PelsaRix;
-using PelsaRix.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

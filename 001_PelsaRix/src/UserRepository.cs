@@ -1,4 +1,3 @@
-using BS.Raptor;
 using Newtonsoft.Json;
 using SQLite;
 using System;
