@@ -6,10 +6,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
-using PelsaRix.SyncQueue;
 using PelsaRix.Work;
 using Plugin.BLE.Abstractions.Contracts;
-using ShellHttpBridge;
 
 namespace PelsaRix
 {
@@ -66,7 +64,7 @@ namespace PelsaRix
         {
             // Resolved on every access from the current organization handle; null when there is no
             // current organization.
-            get { return this.OrganizationHandlesRepository.FindCurrent()?.ModelRepositories.BatteryRepository;  }
+            get { return ((OrgModelRepositories)this.OrganizationHandlesRepository.FindCurrent()?.ModelRepositories)?.BatteryRepository;  }
         }
         private IAdapter adapter { get; }
 
@@ -396,11 +394,11 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// This entry point passes the same command list as TESTMODE_2_ExitTestMode.
+        /// Runs the UART commands that put the tracker into test mode 2.
         /// </summary>
         public async Task<bool> TESTMODE_2_EnterTestMode(string serial)
         {
-            return await runDiagCommands(serial, uartService.ExitTestMode2);
+            return await runDiagCommands(serial, uartService.EnterTestMode2);
         }
 
         public async Task<bool> TESTMODE_2_ExitTestMode(string serial)

@@ -2,7 +2,6 @@ using System;
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Android.Runtime;
 using Android.Util;
 
 namespace PelsaRix
@@ -95,7 +94,7 @@ namespace PelsaRix
                 container.Register<IScreenMetrics, ScreenMetrics>(SimpleInjector.Lifestyle.Singleton);
                 container.Register<IBackgroundable, DroidBackgroundable>(SimpleInjector.Lifestyle.Singleton);
                 container.Register<IFileAccessHelper, DroidFileAccessHelper>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IPersistentStorage, PerpetualEngine.SimpleStorage.SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
+                container.Register<IPersistentStorage, SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
                 container.Register<IOrganizationApi, OrganizationApi>(SimpleInjector.Lifestyle.Transient);
                 container.Register<IUserApi, UserApi>(SimpleInjector.Lifestyle.Transient);
                 container.Register<ILogPrinter, LogPrinter>(SimpleInjector.Lifestyle.Singleton);

@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.Threading;
-using Plugin.BLE.Abstractions.Exceptions;
 
 namespace PelsaRix
 {
@@ -199,7 +198,7 @@ namespace PelsaRix
 							await readingsProcessor.InputBuffer.SendAsync (reading);
 						}
 						nextReadIdx = (ushort)(response.LastIndex + 1);
-						numEventsToRead -= response.Readings.Count ();
+						numEventsToRead -= (ushort)response.Readings.Count ();
 						state.CompletedUnits += response.Readings.Count ();
 					}
 					else if (response.WasSuccessful)

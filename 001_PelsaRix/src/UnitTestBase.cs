@@ -4,18 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using NUnit.Framework;
-using PelsaRix.Models;
 using System.Reactive.Linq;
 using Robotics.Mobile.Fake.Bluetooth.LE;
 using Xamarin.Forms;
 using System.Reactive.Subjects;
 using SQLite;
 using Plugin.BLE.Abstractions.Contracts;
-using PelsaRix.Engine;
 using SimpleInjector;
 using Newtonsoft.Json.Linq;
 using XLabs.Ioc;
-using XLabs.Platform.Services;
 using XLabs.Serialization;
 
 namespace PelsaRix
@@ -423,24 +420,24 @@ namespace PelsaRix
             return Fake(new BatteryTrackerConfigurationRecord
             {
                 Id = Guid.NewGuid().ToString(),
-                FluidSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.FluidSampleRateSeconds].DefaultValue,
-                FluidDutyCycle = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.FluidDutyCycle].DefaultValue,
-                AmbientOverTemperatureThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AmbientOverTemperatureThreshold].DefaultValue,
-                AmbientTemperatureChangeThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AmbientTemperatureChangeThreshold].DefaultValue,
-                BatteryPositiveOvervoltageThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BatteryPositiveOvervoltageThreshold].DefaultValue,
-                BatteryPositiveVoltageChangeThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BatteryPositiveVoltageChangeThreshold].DefaultValue,
-                MaximumAngleThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.MaximumAngleThreshold].DefaultValue,
-                ImpactThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.ImpactThreshold].DefaultValue,
-                AngleChangeThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AngleChangeThreshold].DefaultValue,
-                AmbientSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AmbientSampleRateSeconds].DefaultValue,
-                AmbientAveragingWindow = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AmbientAveragingWindow].DefaultValue,
-                BatterySampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BatterySampleRateSeconds].DefaultValue,
-                BatteryAveragingWindow = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BatteryAveragingWindow].DefaultValue,
-                AngleSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AngleSampleRateSeconds].DefaultValue,
-                AngleAveragingWindow = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AngleAveragingWindow].DefaultValue,
-                ImpactSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.ImpactSampleRate].DefaultValue,
-                BluetoothMaximumTransmitPower = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BluetoothMaximumTransmitPower].DefaultValue,
-                BluetoothAdvertisingInterval = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BluetoothAdvertisingInterval].DefaultValue,
+                FluidSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.FLUID_SAMPLE_RATE].DefaultValue,
+                FluidDutyCycle = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.FLUID_DUTY_CYCLE].DefaultValue,
+                AmbientOverTemperatureThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AMBIENT_OVER_TEMP_THRSHD].DefaultValue,
+                AmbientTemperatureChangeThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AMBIENT_TEMP_CHANGE_THRSHD].DefaultValue,
+                BatteryPositiveOvervoltageThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BATT_PLUS_OVER_V_THRSHD].DefaultValue,
+                BatteryPositiveVoltageChangeThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BATT_PLUS_CHANGE_THRSHD].DefaultValue,
+                MaximumAngleThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.MAX_ANGLE_THRSHD].DefaultValue,
+                ImpactThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.IMPACT_THRSHD].DefaultValue,
+                AngleChangeThreshold = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.ANGLE_CHANGE_THRSHD].DefaultValue,
+                AmbientSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AMBIENT_SAMPLE_RATE].DefaultValue,
+                AmbientAveragingWindow = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AMBIENT_AVG_WINDOW].DefaultValue,
+                BatterySampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BATT_SAMPLE_RATE].DefaultValue,
+                BatteryAveragingWindow = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BATT_AVG_WINDOW].DefaultValue,
+                AngleSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.ANGLE_SAMPLE_RATE].DefaultValue,
+                AngleAveragingWindow = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.ANGLE_AVG_WINDOW].DefaultValue,
+                ImpactSampleRate = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.IMPACT_SAMPLE_RATE_CONFIG].DefaultValue,
+                BluetoothMaximumTransmitPower = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BTLE_MAX_TX_PWR_LVL_CONFIG].DefaultValue,
+                BluetoothAdvertisingInterval = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.BTLE_ADV_INTERVAL_CONFIG].DefaultValue,
                 SetAt = DateTime.UtcNow.Subtract(TimeSpan.FromDays(100 - i))
             }, act);
         }
