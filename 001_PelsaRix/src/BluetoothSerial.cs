@@ -33,15 +33,16 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// Drops the current connection first; throws if the address is not a paired device or the
-        /// connection fails.
+        /// Replaces the current connection. Throws if the address is not a paired device (the
+        /// current connection then stays) or if connecting fails.
         /// </summary>
         async Task ConnectWith(string address, Func<BluetoothDevice, BluetoothSocket> createSocket)
         {
-            await Disconnect();
-
             var device = PairedDevices().FirstOrDefault(d => d.Address == address)
                 ?? throw new ArgumentException($"No paired Bluetooth device has the address {address}.");
+
+            await Disconnect();
+
             var newSocket = createSocket(device);
             await newSocket.ConnectAsync();
 

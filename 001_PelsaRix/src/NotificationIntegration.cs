@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
+using Android.Util;
 
 namespace PelsaRix
 {
@@ -21,12 +22,14 @@ namespace PelsaRix
         readonly Context context;
         readonly NotificationBase notificationBase;
         readonly AppStateHolder appStateHolder;
+        readonly ICrashReporter crashReporter;
 
-        public NotificationIntegration(Context context, NotificationBase notificationBase, AppStateHolder appStateHolder)
+        public NotificationIntegration(Context context, NotificationBase notificationBase, AppStateHolder appStateHolder, ICrashReporter crashReporter)
         {
             this.context = context;
             this.notificationBase = notificationBase;
             this.appStateHolder = appStateHolder;
+            this.crashReporter = crashReporter;
         }
 
         AlarmManager Alarms => (AlarmManager)context.GetSystemService(Context.AlarmService);
@@ -83,17 +86,26 @@ namespace PelsaRix
 
         /// <summary>
         /// One notification for the overdue tasks and one for the tasks due today, each with the
-        /// text NotificationBase builds; a count of zero takes its notification away.
+        /// text NotificationBase builds; a count of zero takes its notification away. A failure is
+        /// reported and logged, not thrown.
         /// </summary>
         public async Task ShowNotifications()
         {
-            var overdue = await notificationBase.OverdueTaskCount(RefDate.Today);
-            var dueToday = await notificationBase.DueTaskCount(RefDate.Today);
+            try
+            {
+                var overdue = await notificationBase.OverdueTaskCount(RefDate.Today);
+                var dueToday = await notificationBase.DueTaskCount(RefDate.Today);
 
-            var notifications = Notifications;
-            notifications.CreateNotificationChannel(new NotificationChannel(ChannelId, "Maintenance reminders", NotificationImportance.Default));
-            Show(notifications, OverdueNotificationId, DueType.Overdue, overdue);
-            Show(notifications, DueTodayNotificationId, DueType.DueToday, dueToday);
+                var notifications = Notifications;
+                notifications.CreateNotificationChannel(new NotificationChannel(ChannelId, "Maintenance reminders", NotificationImportance.Default));
+                Show(notifications, OverdueNotificationId, DueType.Overdue, overdue);
+                Show(notifications, DueTodayNotificationId, DueType.DueToday, dueToday);
+            }
+            catch (Exception e)
+            {
+                crashReporter.LogHandledException(TrackingEvents.AndroidNotificationIntegrationFailure, e);
+                Log.Error("PelsaRix", $"Failed to show notifications: {e}");
+            }
         }
 
         void Show(NotificationManager notifications, int id, DueType dueType, NotificationInfo info)
