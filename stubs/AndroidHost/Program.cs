@@ -1,7 +1,7 @@
 // The launcher: stands in for the Android OS starting the app. It makes a data folder the app's
-// personal folder (HOME and XDG_DOCUMENTS_DIR point at it), creates the Application, plugs in the simulated radios, runs
-// MainActivity through OnCreate/OnStart/OnResume on the main Looper and prints "ready" once the app
-// has started. Then it plays the user and the web page, one stdin line at a time, until "quit":
+// personal folder (HOME and XDG_DOCUMENTS_DIR point at it), creates the Application, plugs in the
+// simulated radios, runs MainActivity through OnCreate/OnStart/OnResume on the main Looper and
+// prints "ready" once the app has started. Then it plays the user and the web page, one stdin line at a time, until "quit":
 //   Invoke|Subscribe|Unsubscribe <json>   what the web page sends to the app's web view
 //   scan <code>                           the QR scanner shown sees this code
 //   serial <text>                         the paired Bluetooth serial device sends this line
