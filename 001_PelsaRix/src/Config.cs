@@ -33,7 +33,7 @@ namespace PelsaRix
             {
                 state.ApiHost = new Uri(data.ApiHost).ToString();
                 return state;
-            });
+            }).Unwrap();
 
             Environment = data.Environment;
             return true;

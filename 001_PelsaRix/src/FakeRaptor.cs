@@ -94,6 +94,7 @@ namespace PelsaRix
 			trackerExpectedResponses = new Dictionary<string, Dictionary<CommandId, IEnumerable<BLEResponse>>>();
 			globalResponses = new Dictionary<CommandId, IEnumerable<BLEResponse>>();
 			receivedCommandStream = new Subject<CommandLogEntry>();
+			raptorByteStream = ((FakeAdapter)(object)adapter).ReceivedPackets;
 		}
 
 		public void StartLogging()
@@ -415,6 +416,7 @@ namespace PelsaRix
 
 		public void SendBytes(string serial, byte[] bytes)
 		{
+			((FakeAdapter)(object)adapter).FindDevice(serial)?.Notify(bytes);
 		}
 
 		public void SendPayload(BatteryTrackerBLE tracker, byte[] payload)
@@ -427,16 +429,18 @@ namespace PelsaRix
 
 		public void SendBytes(BatteryTrackerBLE tracker, byte[] bytes)
 		{
+			((FakeDevice)tracker.Device).Notify(bytes);
 		}
 
 		public IEnumerable<byte[]> GetPackets(BatteryTrackerBLE tracker, byte[] fullMessage)
 		{
-			return new List<byte[]>();
+			return protocolHandler.PacketDecoder.Split(fullMessage);
 		}
 
 		public async Task<bool> Disconnect(BatteryTrackerBLE tracker)
 		{
-			return false;
+			await adapter.DisconnectDeviceAsync(tracker.Device);
+			return true;
 		}
 
 		/// <summary>

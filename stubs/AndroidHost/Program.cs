@@ -118,8 +118,14 @@ namespace AndroidHost
 
         static void OnAppStarted(List<string> trackers)
         {
-            // FAKERAPTOR (to be wired): make the app's simulated tracker (FakeRaptor, from the
-            // app's container) advertise each serial in `trackers` through the FakeAdapter.
+            // The trackers around the phone: the app's simulated tracker answers for each serial
+            // and advertises it through the FakeAdapter.
+            if (trackers.Any())
+            {
+                var fakeRaptor = ((App)Xamarin.Forms.Application.Current).Container.GetInstance<FakeRaptor>();
+                fakeRaptor.Start(trackers);
+                trackers.ForEach(serial => fakeRaptor.Advertise(serial));
+            }
 
             Console.WriteLine("ready");
             new Thread(ReadCommands) { Name = "stdin", IsBackground = true }.Start();

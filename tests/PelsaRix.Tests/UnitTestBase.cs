@@ -85,7 +85,7 @@ namespace PelsaRix
                     Token = $"testtoken-{DateTime.Now.Ticks}"
                 };
                 return state;
-            }).Wait();
+            }).Unwrap().Wait();
             container.GetInstance<Config>().Load(new Config.Data { ApiHost = api, Environment = environment }).Wait();
             // Wipes any rows left by earlier runs before the fresh fakes go in.
             container.GetInstance<ISQLiteConnectionFactory>().DeleteAll();
