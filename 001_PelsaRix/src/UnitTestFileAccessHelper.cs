@@ -13,7 +13,7 @@ namespace PelsaRix
     public class UnitTestFileAccessHelper : IFileAccessHelper
     {
         private string _externalFilePath = "/tmp/pelsarix";
-        private string _bundleFilePath = "";
+        private string _bundleFilePath = ".";
 
         /// <summary>
         /// Copies only once. An existing local file is kept as is. On a copy failure the error is
