@@ -7,7 +7,7 @@ using System.Linq;
 namespace PelsaRix
 {
     /// <summary>
-    /// Local files live under a fixed temp directory. The bundle path is empty, so bundled lookups
+    /// Local files live under a fixed temp directory. The bundle path is ".", so bundled lookups
     /// resolve relative to the current directory.
     /// </summary>
     public class UnitTestFileAccessHelper : IFileAccessHelper
