@@ -89,7 +89,11 @@ namespace PelsaRix
                         state.UserSession = demoSession;
                         state.CurrentOrganizationId = "00000000-0000-0000-0000-000000000000"; // demo org ID    
                         return state;
-                    });
+                    }).Unwrap();
+
+                // The new session makes the organization handles repository drop every handle,
+                // the demo one included, so it is set again once the session is published.
+                orgHandlesRepo.SetDemoHandle(orgHandles);
             }
 
             return true;

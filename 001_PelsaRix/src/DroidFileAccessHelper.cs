@@ -18,9 +18,9 @@ namespace PelsaRix
             //  Extract to filepath from Android assets if doesn't exist
             if (!File.Exists(filename))
             {
-                // The asset subfolder is chosen from the local path, so a name containing "demo"
+                // The asset subfolder is chosen from the resource name, so a name containing "demo"
                 // is read from the assets root and every other name from "firmware/".
-                var extension = filename.Contains("demo") ? "" : "firmware/";
+                var extension = resourceName.Contains("demo") ? "" : "firmware/";
 
                 using (var br = new BinaryReader(Android.App.Application.Context.Assets.Open(extension + resourceName)))
                 using (var bw = new BinaryWriter(new FileStream(filename, FileMode.Create)))
