@@ -29,6 +29,7 @@ namespace PelsaRix
         public void SetUp()
         {
             previousDocumentsDir = Environment.GetEnvironmentVariable("XDG_DOCUMENTS_DIR");
+            // "demo" in the personal path must not send the firmware lookup to the assets root.
             personalFolder = Path.Combine(Path.GetTempPath(), "demomode-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(personalFolder);
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", personalFolder);
