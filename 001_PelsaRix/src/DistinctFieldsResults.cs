@@ -6,7 +6,7 @@ namespace PelsaRix
     /// <summary>
     /// Row shape for a query that returns one distinct column value per row.
     /// </summary>
-    public struct DistinctFieldsResults
+    public class DistinctFieldsResults
     {
         public string Field { get; set; }
     }

@@ -93,7 +93,7 @@ namespace PelsaRix
                             var proxyKey = filter.FilterName;
                             return has
                                 ? $"{proxyKey} IS NOT NULL AND {proxyKey} != ''"
-                                : $"{proxyKey} IS NULL OR {proxyKey} == ''";
+                                : $"({proxyKey} IS NULL OR {proxyKey} == '')";
                         }
                     }
                 },
