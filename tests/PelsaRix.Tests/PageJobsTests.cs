@@ -1,0 +1,357 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.Bluetooth;
+using Android.OS;
+using Newtonsoft.Json.Linq;
+using NUnit.Framework;
+using SimpleInjector;
+using ZXing.Net.Mobile.Forms;
+
+namespace PelsaRix
+{
+    /// <summary>
+    /// Filters (J13), notifications (J15), the app shell (J18), QR scanning (J3) and the classic
+    /// Bluetooth serial device (J19), through the app's container with the Android stand-ins.
+    /// </summary>
+    public class PageJobsTests : UnitTestBase
+    {
+        static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
+
+        /// <summary>
+        /// Platform registrations a test adds, as MainActivity does, before the container is used.
+        /// </summary>
+        Action<Container> platform;
+
+        public override void RegisterDIAssets()
+        {
+            base.RegisterDIAssets();
+            platform?.Invoke(container);
+        }
+
+        [Test]
+        public async Task TogglingALocationFilterNarrowsTheFilteredLists()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var north = FakeBattery(b => b.Location = "North");
+            var south = FakeBattery(b => b.Location = "South");
+            FakeMaintenanceTask(north);
+            FakeMaintenanceTask(south);
+            await InsertFakes();
+            var filters = container.GetInstance<FilterService>();
+            var batteries = container.GetInstance<BatteryRepository>();
+
+            CollectionAssert.AreEquivalent(new[] { "North", "South" }, (await filters.GetOptionsForFilter("Location")).Options.Select(o => o.Key));
+            CollectionAssert.AreEqual(new[] { "North" }, await filters.ToggleFilter("Location", "North"));
+
+            Assert.AreEqual(1, await filters.GetFilterCountForGroup("todo"));
+            Assert.IsTrue((await filters.GetOptionsForFilter("Location")).Options.Single(o => o.Key == "North").IsActive);
+            CollectionAssert.AreEqual(new[] { north.Id }, (await batteries.FindAllFiltered()).Select(b => b.Id));
+            CollectionAssert.AreEqual(new[] { north.Id }, (await container.GetInstance<ToDoListRepository>().FindAllFiltered()).SelectMany(e => e.EquipmentIds));
+
+            await filters.ClearAllFilters();
+            Assert.AreEqual(2, (await batteries.FindAllFiltered()).Count());
+        }
+
+        [Test]
+        public async Task TheQrCodeFilterIsSingleSelectAndNarrowsWithTheOthers()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var withCode = FakeBattery(b => b.Location = "North");
+            var withoutCode = FakeBattery(b => { b.Location = "South"; b.BarcodeString = null; });
+            await InsertFakes();
+            var filters = container.GetInstance<FilterService>();
+            var batteries = container.GetInstance<BatteryRepository>();
+
+            await filters.ToggleFilter("BarcodeString", "false");
+            CollectionAssert.AreEqual(new[] { withoutCode.Id }, (await batteries.FindAllFiltered()).Select(b => b.Id));
+            await filters.ToggleFilter("Location", "North");
+            CollectionAssert.IsEmpty(await batteries.FindAllFiltered());
+
+            CollectionAssert.AreEqual(new[] { "true" }, await filters.ToggleFilter("BarcodeString", "true"));
+            CollectionAssert.AreEqual(new[] { withCode.Id }, (await batteries.FindAllFiltered()).Select(b => b.Id));
+            Assert.AreEqual(2, await filters.GetFilterCountForGroup("battery"));
+        }
+
+        [Test]
+        public async Task SettingTheNotificationTimeSchedulesTheAlarmAndADueTaskMakesTheReminder()
+        {
+            platform = c =>
+            {
+                c.Register<Android.Content.Context>(() => new Android.Content.ContextWrapper(), Lifestyle.Singleton);
+                c.Register<INotificationIntegration, NotificationIntegration>(Lifestyle.Singleton);
+            };
+            SetUpContainerWithCurrentOrganization();
+            FakeMaintenanceTask(FakeBattery(), act: t => t.DueDate = DateTime.Now);
+            await InsertFakes();
+            var integration = container.GetInstance<INotificationIntegration>();
+            // Made as App.Setup makes it: it schedules the alarm for the time set so far.
+            var notifications = container.GetInstance<NotificationService>();
+            try
+            {
+                using (var console = new CapturedConsole())
+                {
+                    var time = DateTime.Now.AddHours(-1);
+                    await notifications.SetNotificationTime(time);
+
+                    var expected = DateTime.Today + time.TimeOfDay;
+                    expected = expected <= DateTime.Now ? expected.AddDays(1) : expected;
+                    var alarm = JObject.Parse((await console.Line("alarm ")).Substring("alarm ".Length));
+                    Assert.AreEqual("PelsaRix.NotificationReceiver", (string)alarm["receiver"]);
+                    Assert.That((DateTimeOffset)alarm["triggerAt"], Is.EqualTo(new DateTimeOffset(expected)).Within(TimeSpan.FromSeconds(1)));
+
+                    // What BackgroundNotificationService does once the alarm has fired and synced.
+                    await container.GetInstance<NotificationIntegration>().ShowNotifications();
+                    StringAssert.Contains("\"text\":\"1 task due today\"", await console.Line("notification ", "due today"));
+                }
+            }
+            finally
+            {
+                integration.CancelNotifications();
+            }
+        }
+
+        [Test]
+        public async Task AnUpdateIsRecommendedWhenTheServersVersionIsNewerThanTheApps()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var appState = container.GetInstance<AppStateService>();
+            // The test app version (FakeVersion) is 999.99.99; versions compare by number, not text.
+            foreach (var (recommended, update) in new[] { ("999.100.0", true), ("999.99.99", false), ("999.9.100", false) })
+            {
+                await AppStateHolder.UpdateState(state =>
+                {
+                    state.RecommendedAppVersion = recommended;
+                    return state;
+                }).Unwrap();
+                Assert.AreEqual(update, await appState.GetUpdateRecommendation(), recommended);
+            }
+        }
+
+        [Test]
+        public async Task HomeStatsCountTheFleetOverdueTasksAndVisibleExceptions()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var battery = FakeBattery();
+            FakeCharger();
+            FakeMaintenanceTask(battery, act: t => t.DueDate = DateTime.Now.AddDays(-2));
+            FakeMaintenanceTask(battery, act: t => t.DueDate = DateTime.Now.AddDays(-2));
+            FakeBatteryException(battery);
+            FakeLocalException(battery);
+            FakeLocalException(battery, e => e.State = (int)BatteryExceptionState.Resolved);
+            await InsertFakes();
+
+            var stats = await container.GetInstance<HomeService>().CollectStats();
+
+            Assert.AreEqual((2, 2, 1, 2), (stats.FleetSize, stats.OverdueTaskCount, stats.OverdueEquipmentCount, stats.ExceptionCount));
+        }
+
+        [Test]
+        public async Task AKnownBatteryCodeIsAcceptedWhenSelectingAndRejectedWhenRegistering()
+        {
+            AndroidMainThread.Start();
+            var context = new Android.Content.ContextWrapper();
+            Xamarin.Forms.Forms.Init(context, null);
+            platform = c =>
+            {
+                c.Register<Android.Content.Context>(() => context, Lifestyle.Singleton);
+                c.Register<IScreenMetrics, ScreenMetrics>(Lifestyle.Singleton);
+                c.Register<IVibrator, Vibrator>(Lifestyle.Singleton);
+                c.Register<IPermissionRequests, PermissionRequests>(Lifestyle.Singleton);
+            };
+            SetUpContainerWithCurrentOrganization();
+            var battery = FakeBattery();
+            await InsertFakes();
+            // The app reads the session and organization back from its storage when it sets up.
+            var storage = container.GetInstance<IAppStorage>();
+            storage.UserSession = AppStateHolder.LatestUserSession;
+            storage.CurrentOrganizationId = CurrentOrganizationId;
+
+            var previousApp = Xamarin.Forms.Application.Current;
+            try
+            {
+                var app = new App(container);
+                await app.Setup();
+                var service = container.GetInstance<QRCodeScannerService>();
+
+                var (scans, ended) = Collect(await service.ScanBarcodes("battery", true));
+                var page = await ScannerShown(app);
+                page.Scan("unknown");
+                page.Scan(battery.BarcodeString);
+                CollectionAssert.AreEqual(new[] { battery.BarcodeString }, scans.Single());
+                // The back key: the navigation page pops the scanner.
+                await AndroidMainThread.Run(() => app.MainPage.SendBackButtonPressed());
+                await ended.WaitAsync(Patience);
+
+                (scans, ended) = Collect(await service.ScanBarcode("battery", false));
+                page = await ScannerShown(app);
+                page.Scan(battery.BarcodeString);
+                page.Scan("new");
+                CollectionAssert.AreEqual(new[] { "new" }, scans.Single());
+                await AndroidMainThread.Run(() => ((Xamarin.Forms.Button)((Xamarin.Forms.Element)page.Content).FindByName("cancelButton")).SendClicked());
+                await ended.WaitAsync(Patience);
+            }
+            finally
+            {
+                Xamarin.Forms.Application.Current = previousApp;
+            }
+        }
+
+        [Test]
+        public async Task DataFromTheConnectedSerialDeviceArrivesOnOnDeviceData()
+        {
+            const string address = "00:00:00:00:00:19";
+            platform = c => c.Register<IBluetoothSerial, BluetoothSerial>(Lifestyle.Singleton);
+            SetUpContainerWithCurrentOrganization();
+            var adapter = BluetoothAdapter.DefaultAdapter;
+            if (!adapter.BondedDevices.Any(d => d.Address == address))
+            {
+                adapter.AddBondedDevice("Serial Device", address);
+            }
+            var serial = container.GetInstance<BluetoothSerialService>();
+
+            CollectionAssert.Contains((await serial.ListDevices()).Cast<BluetoothDeviceDesc>().Select(d => d.Address), address);
+            var received = (await serial.OnDeviceData()).FirstAsync().ToTask();
+            await serial.Connect(address);
+            try
+            {
+                adapter.SendFromBondedDevices(Encoding.UTF8.GetBytes("hello\n"));
+                Assert.AreEqual("hello", await received.WaitAsync(Patience));
+            }
+            finally
+            {
+                await serial.Disconnect();
+            }
+            Assert.AreEqual(0, adapter.SendFromBondedDevices(Encoding.UTF8.GetBytes("gone\n")));
+        }
+
+        static (List<string[]> scans, Task ended) Collect(IObservable<IEnumerable<QRCodeScan>> scanning)
+        {
+            var scans = new List<string[]>();
+            var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            scanning.Subscribe(s => scans.Add(s.Select(c => c.Barcode).ToArray()), e => ended.TrySetException(e), () => ended.TrySetResult(true));
+            return (scans, ended.Task);
+        }
+
+        static async Task<ZXingScannerPage> ScannerShown(App app)
+        {
+            for (var waited = TimeSpan.Zero; waited < Patience; waited += TimeSpan.FromMilliseconds(20))
+            {
+                if (((Xamarin.Forms.NavigationPage)app.MainPage).CurrentPage is ZXingScannerPage page)
+                {
+                    return page;
+                }
+                await Task.Delay(20);
+            }
+            throw new TimeoutException("The QR scanner page was not shown.");
+        }
+    }
+
+    /// <summary>
+    /// The Android main thread for tests: the main Looper, prepared once and looping on a
+    /// background thread for the rest of the run (a Looper cannot be unprepared).
+    /// </summary>
+    static class AndroidMainThread
+    {
+        static readonly object gate = new object();
+
+        public static void Start()
+        {
+            lock (gate)
+            {
+                if (Looper.MainLooper != null)
+                {
+                    return;
+                }
+                var prepared = new ManualResetEventSlim();
+                new Thread(() =>
+                {
+                    Looper.PrepareMainLooper();
+                    prepared.Set();
+                    while (true)
+                    {
+                        // An exception from a message ends Loop (on a device, the app); here it is
+                        // printed and the loop goes on, so one test cannot end the run.
+                        try
+                        {
+                            Looper.Loop();
+                            return;
+                        }
+                        catch (Exception e)
+                        {
+                            Console.Error.WriteLine(e);
+                        }
+                    }
+                }) { Name = "main", IsBackground = true }.Start();
+                prepared.Wait();
+            }
+        }
+
+        public static Task Run(Action action)
+        {
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            new Handler(Looper.MainLooper).Post(() =>
+            {
+                try
+                {
+                    action();
+                    done.SetResult(true);
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            });
+            return done.Task;
+        }
+    }
+
+    /// <summary>
+    /// Console output captured while it is not disposed: the lines the stand-ins print.
+    /// </summary>
+    sealed class CapturedConsole : IDisposable
+    {
+        readonly StringWriter text = new StringWriter();
+        readonly TextWriter writer;
+        readonly TextWriter previous = Console.Out;
+
+        public CapturedConsole()
+        {
+            writer = TextWriter.Synchronized(text);
+            Console.SetOut(writer);
+        }
+
+        /// <summary>
+        /// The first line that starts with start and contains part, once printed.
+        /// </summary>
+        public async Task<string> Line(string start, string part = "")
+        {
+            for (var waited = 0; waited < 15000; waited += 20)
+            {
+                string printed;
+                lock (writer)
+                {
+                    printed = text.ToString();
+                }
+                var line = printed.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal) && l.Contains(part));
+                if (line != null)
+                {
+                    return line;
+                }
+                await Task.Delay(20);
+            }
+            throw new TimeoutException($"No line \"{start}...{part}\" was printed.");
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(previous);
+        }
+    }
+}
