@@ -52,10 +52,10 @@ namespace PelsaRix
 	public class BatteryException : BatteryExceptionRecord, IBatteryException
 	{
 		/// <summary>
-		/// Ignore keeps SQLite mapping to the int column on the base class. This enum view casts in
-		/// both directions.
+		/// SQLite maps this enum view, not the int on the base class it hides, as the State column
+		/// (stored as its int). It casts in both directions.
 		/// </summary>
-		[Ignore]
+		[Indexed]
 		public new BatteryExceptionState State
 		{
 			get

@@ -44,6 +44,10 @@ namespace PelsaRix {
         /// </summary>
         public int? Value { get; set; }
         public bool Critical { get; set; }
+        /// <summary>
+        /// Set once the user has seen a critical reading; null or false counts as unseen.
+        /// </summary>
+        public bool? Seen { get; set; }
         
 
         /// <summary>
@@ -75,6 +79,10 @@ namespace PelsaRix {
             }
             public bool Critical {
                 get { return Content.Critical; }
+                set {}
+            }
+            public bool? Seen {
+                get { return Content.Seen; }
                 set {}
             }
         }

@@ -20,7 +20,8 @@ namespace PelsaRix {
         [WebCallback]
         public async Task<IEnumerable<BatteryReading>> ForBattery(string batteryId) {
             var query = "SELECT * FROM ("+FindAllQuery+") WHERE BatteryId IN {0}";
-            return await AsyncDb.Query<BatteryReading>(query, batteryId);
+            // The id goes in as a one-element list, so "IN {0}" expands to "IN (?)".
+            return await AsyncDb.Query<BatteryReading>(query, new[] { batteryId });
 
         }
         public override string FindAllQuery {

@@ -24,9 +24,10 @@ namespace PelsaRix
 		public async Task<IEnumerable<BatteryStatus>> ForBattery(string batteryId) {
 			// The inner query already selects from the current organization's table in TakenAt
 			// order, so results come back oldest first. The doubled braces leave a literal {0}
-			// placeholder in the text for the database layer to fill with batteryId.
+			// placeholder in the text for the database layer to fill with batteryId, given as a
+			// one-element list so "in {0}" expands to "in (?)".
 			string query = $"SELECT * FROM ({ FindAllQuery }) WHERE BatteryId in {{0}}";
-			return await AsyncDb.Query<BatteryStatus> (query, batteryId);
+			return await AsyncDb.Query<BatteryStatus> (query, new[] { batteryId });
 		}
 
 		/// <summary>

@@ -109,9 +109,9 @@ namespace PelsaRix {
         }
 
         /// <summary>
-        /// Ignored by SQLite so only the int State column from the base record is mapped.
+        /// SQLite maps this enum view, not the int it hides, as the State column (stored as its int).
         /// </summary>
-        [Ignore]
+        [Indexed]
         public BatteryExceptionState State { get => (BatteryExceptionState)base.State; set => base.State = (int)value; }
     }
 }

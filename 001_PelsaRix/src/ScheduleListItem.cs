@@ -2,10 +2,10 @@ using System;
 namespace PelsaRix
 {
 	/// <summary>
-	/// Value type: copies are independent, so changing a copy's fields leaves the list's item
-	/// unchanged.
+	/// A class, as sqlite-net sets the columns of a query row through setter delegates that a struct
+	/// cannot bind.
 	/// </summary>
-	public struct ScheduleListItem
+	public class ScheduleListItem
   {
     public string Id { get; set; }
     public string MaintenanceType { get; set; }

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace PelsaRix
 {
-    public struct ToDoListEntry
+    public class ToDoListEntry
     {
         public string MaintenanceType {get;set;}
         public string ObjectType {get;set;}

@@ -20,6 +20,7 @@ public class ApiStore
     const string UsersPath = "users";
     const string OrganizationsPath = "organizations";
     const string MembershipsPath = "organization_memberships";
+    const string InvitesPath = "invites";
 
     readonly string dataPath;
     readonly JObject root;
@@ -168,7 +169,8 @@ public class ApiStore
     public JObject Create(string orgId, string path, JObject posted, string callerEmail, out JObject updates)
     {
         updates = new JObject();
-        var id = Str(posted["id"]);
+        // The app sends an invite's id as its "token" (InviteRecord.Id is not serialized).
+        var id = Str(posted["id"]) ?? (path == InvitesPath ? Str(posted["token"]) : null);
         if (id == null)
         {
             return Errors("id", "can't be blank");
