@@ -47,10 +47,10 @@ namespace PelsaRix
         static string BaseUrl(WebApplication app) => app.Urls.First() + "/";
 
         [OneTimeSetUp]
-        public async Task StartServer() => server = await StartServer(new string[0]);
+        public async Task StartApi() => server = await StartServer();
 
         [OneTimeTearDown]
-        public async Task StopServer() => await server.DisposeAsync();
+        public async Task StopApi() => await server.DisposeAsync();
 
         public override void RegisterDIAssets()
         {
