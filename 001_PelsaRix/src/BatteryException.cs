@@ -52,9 +52,10 @@ namespace PelsaRix
 	public class BatteryException : BatteryExceptionRecord, IBatteryException
 	{
 		/// <summary>
-		/// SQLite maps the State column through this enum view (stored as its int), as it hides the
-		/// base class's int property. It casts in both directions.
+		/// SQLite maps this enum view, not the int on the base class it hides, as the State column
+		/// (stored as its int). It casts in both directions.
 		/// </summary>
+		[Indexed]
 		public new BatteryExceptionState State
 		{
 			get

@@ -109,9 +109,9 @@ namespace PelsaRix {
         }
 
         /// <summary>
-        /// SQLite maps the State column through this enum view (stored as its int), as it hides the
-        /// base record's int property.
+        /// SQLite maps this enum view, not the int it hides, as the State column (stored as its int).
         /// </summary>
+        [Indexed]
         public BatteryExceptionState State { get => (BatteryExceptionState)base.State; set => base.State = (int)value; }
     }
 }
