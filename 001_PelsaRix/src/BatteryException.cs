@@ -52,10 +52,9 @@ namespace PelsaRix
 	public class BatteryException : BatteryExceptionRecord, IBatteryException
 	{
 		/// <summary>
-		/// Ignore keeps SQLite mapping to the int column on the base class. This enum view casts in
-		/// both directions.
+		/// SQLite maps the State column through this enum view (stored as its int), as the name is
+		/// taken here before the base class's int property. It casts in both directions.
 		/// </summary>
-		[Ignore]
 		public new BatteryExceptionState State
 		{
 			get

@@ -109,9 +109,9 @@ namespace PelsaRix {
         }
 
         /// <summary>
-        /// Ignored by SQLite so only the int State column from the base record is mapped.
+        /// SQLite maps the State column through this enum view (stored as its int), as the name is
+        /// taken here before the base record's int property.
         /// </summary>
-        [Ignore]
         public BatteryExceptionState State { get => (BatteryExceptionState)base.State; set => base.State = (int)value; }
     }
 }

@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using NUnit.Framework;
+
+namespace PelsaRix
+{
+    /// <summary>
+    /// The mended slips the jobs rest on: schedules (J5), parameter reads (J8, test mode) and
+    /// the tracker configuration (J12).
+    /// </summary>
+    public class SlipTests : UnitTestBase
+    {
+        [Test]
+        public async Task NewMaintenanceTypeRetypesTheScheduleIncompleteTasks()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var battery = FakeBattery();
+            await InsertFakes();
+            var service = container.GetInstance<ScheduledMaintenanceTaskService>();
+            var schedule = new JObject
+            {
+                ["id"] = Guid.NewGuid().ToString(),
+                ["name"] = "Weekly",
+                ["maintenance_type"] = "water",
+                ["start_date"] = DateTime.UtcNow.Date,
+                ["recurring"] = true,
+                ["recurrence_period"] = 1,
+                ["recurrence_units"] = "weeks",
+                ["battery_ids"] = new JArray(battery.Id),
+                ["charger_ids"] = new JArray()
+            };
+            Assert.AreEqual("created", await service.SaveSchedule(schedule));
+
+            schedule["maintenance_type"] = "equalize";
+            Assert.AreEqual("updated", await service.SaveSchedule(schedule));
+
+            var tasks = (await CurrentOrgModelRepositories.MaintenanceTaskRepository.FindAll())
+                .Where(t => t.ScheduledMaintenanceTaskId == (string)schedule["id"]).ToList();
+            Assert.IsNotEmpty(tasks);
+            Assert.That(tasks.Select(t => t.MaintenanceType), Is.All.EqualTo("equalize"));
+        }
+
+        [Test]
+        public async Task AmbientAveragingWindowMapsBetweenRecordAndTracker()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var configRepo = container.GetInstance<BatteryTrackerConfigurationRepository>();
+            var window = BatteryTrackerConfigurationRepository.WritableParameters[ConfigurationParameterId.AMBIENT_AVG_WINDOW];
+
+            // Tracker defaults to record: with nothing stored, the latest is the trackers' defaults.
+            var defaults = await configRepo.FindLatestOrDefaultConfiguration();
+            Assert.AreEqual(window.DefaultValue, defaults.AmbientAveragingWindow);
+
+            // Record to tracker: a newer configuration writes its changed window.
+            var old = FakeBatteryTrackerConfiguration();
+            FakeBatteryTrackerConfiguration(c => c.AmbientAveragingWindow = 120);
+            await InsertFakes();
+            var commands = await BatteryTrackerConfigurationHelper.GetConfigurationCommands(
+                container.GetInstance<BatteryTrackerCommandFactory>(), configRepo, old.Id);
+            var write = commands.Single();
+            CollectionAssert.AreEqual(new byte[] { (byte)CommandId.WriteParameterCommand, (byte)ConfigurationParameterId.AMBIENT_AVG_WINDOW },
+                write.BytesToSend.Take(2));
+            Assert.AreEqual((ushort)120, BitConverter.ToUInt16(write.BytesToSend, write.BytesToSend.Length - 2));
+        }
+
+        [Test]
+        public async Task RefusedParameterReadComesBackAsFailedRead()
+        {
+            SetUpContainerWithCurrentOrganization();
+            FakeBatteryTracker(FakeBattery(), t => t.Serial = "RDP1");
+            await InsertFakes();
+            MainThread.Ensure();
+            var id = ConfigurationParameterId.AMBIENT_AVG_WINDOW;
+            var raptor = container.GetInstance<FakeRaptor>();
+            raptor.Start();
+            raptor.SetupTrackerResponse("RDP1", CommandId.ReadParameterCommand, new ReadParameterBLEResponse
+            {
+                ErrorCode = ReadWriteParameterErrorCode.NotSupported,
+                ParameterId = (byte)id,
+                Value = (ushort)0
+            });
+            raptor.Advertise("RDP1", new BatteryTrackerAdvertisement { FirmwareVersionMinor = 19 });
+
+            // The app in front (MainActivity.OnResume) and its connection loop (App.OnStart).
+            ((FakeBackgroundManagerEventSource)container.GetInstance<IBackgroundManagerEventSource>()).HandleAppStartedOrResumed();
+            var overseer = container.GetInstance<ConnectionOverseer>();
+            await overseer.SetFocusedTracker("RDP1");
+            Task.Run(overseer.OverseeBluetoothActivity);
+            try
+            {
+                var read = container.GetInstance<BatteryTrackerService>().ReadParameter("RDP1", (int)id);
+                Assert.AreSame(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(30))), "no answer");
+                var response = await read;
+                Assert.IsFalse(response.WasSuccessful);
+                Assert.AreEqual(id, response.Parameter.ParameterId);
+            }
+            finally
+            {
+                await overseer.PauseBluetoothActivity();
+            }
+        }
+    }
+}
