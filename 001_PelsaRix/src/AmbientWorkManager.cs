@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
@@ -91,27 +90,12 @@ namespace PelsaRix
                     new Work<ReadEventLogStatus, ReadEventLogState>(
                         new ReadEventLog(tracker, commandFactory, configRepo, OrgModelRepositories, AppStateHolder, OrgSyncRepository, readingProcessorFactory),
                         tracker.Serial, orgId)));
-
-            // Event log reads are also queued by BatteryTrackerService; when one of those was
-            // already queued, the queue drops this class's request, which then never ends. A
-            // tracker's status entry disappears when its connection's work is over, so that is
-            // when such a request is forgotten.
-            AppStateHolder.TrackerWorkStatus
-                .Select(statuses => statuses?.Keys.ToImmutableHashSet() ?? ImmutableHashSet<string>.Empty)
-                .Scan((Previous: ImmutableHashSet<string>.Empty, Current: ImmutableHashSet<string>.Empty),
-                      (pair, current) => (pair.Current, current))
-                .Subscribe(pair =>
-                {
-                    foreach (var serial in pair.Previous.Except(pair.Current))
-                    {
-                        Forget(serial, WorkType.READ_EVENT_LOG);
-                    }
-                });
         }
 
         /// <summary>
         /// Requests the work unless this class already has work of that type queued for the
-        /// tracker. The entry is dropped when the work leaves the queue.
+        /// tracker. The entry is dropped when the work leaves the queue, or is refused by it
+        /// because BatteryTrackerService queued the same work first.
         /// </summary>
         async void Request<TResult, TState>(string serial, WorkType type, Func<string, Work<TResult, TState>> createWork)
             where TResult : class where TState : class

@@ -39,7 +39,9 @@ namespace PelsaRix
         {
             var session = appStorage.UserSession;
             var notificationTime = NotificationTimeFor(session);
-            var organizationId = appStorage.CurrentOrganizationId;
+            // The storage migration writes an empty id for "no organization", which the app
+            // holds as null.
+            var organizationId = string.IsNullOrEmpty(appStorage.CurrentOrganizationId) ? null : appStorage.CurrentOrganizationId;
             var apiHost = appStorage.ApiHost;
             var recommendedAppVersion = appStorage.RecommendedAppVersion;
             var allowBluetoothRecommendation = appStorage.AllowBluetoothRecommendation;

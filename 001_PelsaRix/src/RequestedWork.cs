@@ -138,7 +138,7 @@ namespace PelsaRix
 
                 // Only one item of each type is kept per tracker, except passthrough types, which
                 // may queue repeatedly. The pending list is published only when something was
-                // really added.
+                // really added. A duplicate ends at once, so no caller waits on it for ever.
                 if (!requestedWork[addTransaction.Work.TrackerSerial].Any(w =>
                     w.Type == addTransaction.Work.Type && !typesAllowingDupes.Contains(w.Type)
                     ))
@@ -149,6 +149,7 @@ namespace PelsaRix
                 else
                 {
                     System.Console.WriteLine($"Deduping {addTransaction.Work.Type} work on {addTransaction.Work.TrackerSerial}");
+                    addTransaction.Work.Terminate();
                 }
 
 

@@ -126,32 +126,42 @@ namespace PelsaRix
 
         /// <summary>
         /// Completes once the subscription is in place. A subscription already held under the same
-        /// callback id is disposed first. The subscription is let go when the stream ends.
+        /// callback id is disposed first. The subscription is held from the start, so an
+        /// unsubscribe that arrives while the event method still runs ends it too. The
+        /// subscription is let go when the stream ends.
         /// </summary>
         public async Task SubscribeEvent(string name, string payload, string callbackId,
             Action<string> onNext, Action onCompleted, Action<string> onError)
         {
             var webEvent = events[name];
-            var result = await Invoke(webEvent.Owner, webEvent.Method, payload);
-            if (result == null)
-            {
-                throw new InvalidOperationException($"{name} returned no stream.");
-            }
-
-            var itemType = ObservedType(webEvent.Method.ReturnType) ?? ObservedType(result.GetType());
-            if (itemType == null)
-            {
-                throw new InvalidOperationException($"{name} returned {result.GetType().Name}, not a stream.");
-            }
-            var subscribe = typeof(WebCallbackRepository)
-                .GetMethod(nameof(SubscribeTyped), BindingFlags.NonPublic | BindingFlags.Instance)
-                .MakeGenericMethod(itemType);
-
             UnsubscribeEvent(callbackId);
             Subscription subscription = null;
             subscription = new Subscription(() => subscriptions.TryRemove(new KeyValuePair<string, IDisposable>(callbackId, subscription)));
             subscriptions[callbackId] = subscription;
-            subscribe.Invoke(this, new object[] { result, subscription, onNext, onCompleted, onError });
+            try
+            {
+                var result = await Invoke(webEvent.Owner, webEvent.Method, payload);
+                if (result == null)
+                {
+                    throw new InvalidOperationException($"{name} returned no stream.");
+                }
+
+                var itemType = ObservedType(webEvent.Method.ReturnType) ?? ObservedType(result.GetType());
+                if (itemType == null)
+                {
+                    throw new InvalidOperationException($"{name} returned {result.GetType().Name}, not a stream.");
+                }
+                var subscribe = typeof(WebCallbackRepository)
+                    .GetMethod(nameof(SubscribeTyped), BindingFlags.NonPublic | BindingFlags.Instance)
+                    .MakeGenericMethod(itemType);
+
+                subscribe.Invoke(this, new object[] { result, subscription, onNext, onCompleted, onError });
+            }
+            catch
+            {
+                subscription.Release();
+                throw;
+            }
         }
 
         public void UnsubscribeEvent(string callbackId)

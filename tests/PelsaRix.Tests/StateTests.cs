@@ -17,6 +17,7 @@ namespace PelsaRix
             var orgId = CurrentOrganizationId;
             // The first start, as App.SetUpStateSystem does it: nothing stored yet.
             await container.GetInstance<AppStateUtils>().RehydrateAppStateHolder("0.19.0");
+            Assert.IsNull(AppStateHolder.LatestOrganizationId);
             container.GetInstance<AppStatePersister>();
 
             var session = new ApplicationState.UserSession { Email = "anna@example.com", Token = "token-anna", Name = "Anna" };

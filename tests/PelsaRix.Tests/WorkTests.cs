@@ -39,6 +39,27 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task SyncAskedForWhileTheAmbientSyncIsQueuedReturns()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var latest = FakeBatteryTrackerConfiguration();
+            var tracker = FakeBatteryTracker(FakeBattery(), t => { t.Serial = "SYN1"; t.BatteryTrackerConfigurationId = latest.Id; });
+            await InsertFakes();
+            var queue = container.GetInstance<RequestedWork>();
+            container.GetInstance<AmbientWorkManager>();
+
+            // Events the app has not read: the ambient work queues an event log read.
+            await container.GetInstance<IAdapter>().StartScanningForDevicesAsync();
+            container.GetInstance<FakeRaptor>().Advertise("SYN1", new BatteryTrackerAdvertisement { CurrentEventIndex = 5, FirmwareVersionMinor = 19 });
+            await queue.PendingWorkChanged.FirstAsync(serials => serials.Contains("SYN1")).Timeout(TimeSpan.FromSeconds(20));
+            await container.GetInstance<IAdapter>().StopScanningForDevicesAsync();
+
+            var read = container.GetInstance<BatteryTrackerService>().StopPollingAndReadEventLog(tracker.Id);
+            Assert.AreSame(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(20))), "the call never returns");
+            CollectionAssert.AreEqual(new[] { WorkType.READ_EVENT_LOG }, await QueuedWork(queue, "SYN1"));
+        }
+
+        [Test]
         public async Task WaterPressureReadingCompletesTheDueWateringTask()
         {
             SetUpContainerWithCurrentOrganization();
