@@ -52,10 +52,10 @@ namespace PelsaRix
 	public class BatteryException : BatteryExceptionRecord, IBatteryException
 	{
 		/// <summary>
-		/// Ignore keeps SQLite mapping to the int column on the base class. This enum view casts in
-		/// both directions.
+		/// SQLite maps this enum view, stored as an int, to the State column: it hides the base
+		/// class's int property, which the mapping then skips. It casts in both directions.
 		/// </summary>
-		[Ignore]
+		[Indexed]
 		public new BatteryExceptionState State
 		{
 			get

@@ -132,9 +132,10 @@ namespace PelsaRix
         /// <summary>
         /// A new, not yet set up command for a received command ID, to be filled in with
         /// SetupCommand(message); null for an ID no command class handles. A ReadLatest command
-        /// built here expects the current (0.18.100 and later) reply layout.
+        /// built here uses the reply layout of trackerVersion, by default the current (0.18.100
+        /// and later) one.
         /// </summary>
-        public BatteryTrackerCommand GenerateCommandForId(CommandId commandId)
+        public BatteryTrackerCommand GenerateCommandForId(CommandId commandId, Dalrador.SemVer.SemanticVersion? trackerVersion = null)
         {
             switch (commandId)
             {
@@ -143,7 +144,7 @@ namespace PelsaRix
                 case CommandId.ReadDataCommand:
                     return new ReadDataCommand();
                 case CommandId.ReadLatestCommand:
-                    return new ReadLatestCommand(BuildTimeConstants.FirmwareV19MinVersion);
+                    return new ReadLatestCommand(trackerVersion ?? BuildTimeConstants.FirmwareV19MinVersion);
                 case CommandId.WriteParameterCommand:
                     return new WriteParameterCommand();
                 case CommandId.ReadParameterCommand:

@@ -535,7 +535,9 @@ namespace PelsaRix
 
             int parameterId = payload[0];
             var paramInfo = BatteryTrackerConfigurationRepository.ParameterInfoForId(parameterId);
-            var data = payload.Skip(2).ToArray();
+            // Zero-extended, as a parameter may be sent in fewer bytes than its type holds (a
+            // 2-byte uint, see Setup).
+            var data = payload.Skip(2).Concat(new byte[4]).ToArray();
 
             Object value = null;
 
@@ -853,8 +855,7 @@ namespace PelsaRix
                 return dataBytes;
             }
 
-            var value = Activator.CreateInstance(_currentParam.DataType);
-            value = resp.Value;
+            var value = Convert.ChangeType(resp.Value, _currentParam.DataType);
             Array.Copy((Byte[])getBytes.Invoke(this, new object[] { value }), 0, dataBytes, ReadParameterResponseDecode.ValueOffset, _currentParam.DataLength);
 
             return dataBytes;

@@ -212,7 +212,8 @@ namespace PelsaRix
         [WebEvent]
         public async Task<IObservable<BatteryTrackerReadDataStatus>> GetReadDataStatus(string trackerId)
         {
-            // Only status updates whose TrackerId matches the requested id are passed on.
+            // Fed by StopPollingAndReadEventLog. Only status updates whose TrackerId matches the
+            // requested id are passed on.
             return trackerReadDataStatusSubject.AsObservable().Where(update => update.TrackerId == trackerId);
         }
 
@@ -310,6 +311,17 @@ namespace PelsaRix
                 batteryTrackerConfigurationRepo, this.OrgModelRepositories, this.AppStateHolder, this.OrgSyncRepository, batteryReadingProcessorFactory);
 
             var work = new Work<ReadEventLogStatus, ReadEventLogState>(commandWorkDef, tracker.Serial, this.AppStateHolder.LatestOrganizationId);
+
+            // The progress of reading the events is what GetReadDataStatus reports.
+            BatteryTrackerReadDataStatus readDataStatus = null;
+            var readDataStatusSubscription = work.StatusChanges
+                .Where(status => status.CurrentStage == ReadEventLog.ReadingEventsText)
+                .Subscribe(status =>
+                {
+                    readDataStatus = readDataStatus ?? new BatteryTrackerReadDataStatus(trackerId, status.TotalUnits);
+                    readDataStatus.UpdateFor(status.CompletedUnits);
+                    trackerReadDataStatusSubject.OnNext(readDataStatus);
+                });
             await workManager.RequestWork(work);
 
             // Polling is stopped only after the event log work is queued, as with the firmware
@@ -317,7 +329,10 @@ namespace PelsaRix
             await workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
 
             //Last will end up being the completed read event log
-            return await work.ResultObservableLastOrNothing();
+            using (readDataStatusSubscription)
+            {
+                return await work.ResultObservableLastOrNothing();
+            }
         }
 
         [WebCallback]

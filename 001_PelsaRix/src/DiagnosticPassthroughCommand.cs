@@ -34,6 +34,22 @@ namespace PelsaRix
             BytesToSend = msg.ToArray();
         }
 
+        /// <summary>
+        /// The tracker's side: the received UART frame is kept, and the simulated reply echoes its
+        /// subsystem and command with no data, as a UART command without reply data is answered.
+        /// </summary>
+        protected override BatteryTrackerCommand ParseCommand(byte[] payload)
+        {
+            BytesToSend = new[] { (byte)CommandId }.Concat(payload).ToArray();
+            return this;
+        }
+
+        public override byte[] SimulateResponse(BLEResponse response)
+        {
+            var frame = new RaptorUARTPacketDecoder().Split(BytesToSend.Skip(3).Take(2)).First();
+            return new[] { (byte)ResponseId }.Concat(frame).ToArray();
+        }
+
         protected override Response ParseResponse(byte[] message)
         {
             var handler = UartCommand.ProtocolHandler;

@@ -84,6 +84,13 @@ namespace PelsaRix
 
 		private BatteryTrackerAdvertisement globalAdvertisement;
 
+		/// <summary>
+		/// The firmware version the tracker runs, and advertises, once an executed bootload has
+		/// restarted it. The bootload commands carry only the image, not its version, so a test or
+		/// the launcher sets it; null keeps the advertised version.
+		/// </summary>
+		public Dalrador.SemVer.SemanticVersion? FirmwareVersionAfterBootload { get; set; }
+
 		public FakeRaptor(BatteryTrackerCommandFactory commandFactory, BatteryTrackerRepository batteryTrackerRepo, IAdapter adapter)
 		{
 			this.commandFactory = commandFactory;
@@ -252,7 +259,7 @@ namespace PelsaRix
 			}
 			byte[] messagePayload = protocolHandler.MessagePayload;
 			CommandId aCommand = (CommandId)messagePayload[0];
-			BatteryTrackerCommand batteryTrackerCommand = commandFactory.GenerateCommandForId(aCommand)?.SetupCommand(messagePayload);
+			BatteryTrackerCommand batteryTrackerCommand = commandFactory.GenerateCommandForId(aCommand, raptor.LastFirmwareVersion)?.SetupCommand(messagePayload);
 			if (batteryTrackerCommand == null)
 			{
 				Console.WriteLine($"ERROR: Unknown command {aCommand}");
@@ -313,6 +320,12 @@ namespace PelsaRix
 				protocolHandler.Cleanup();
 				if (expectedResponse.ShouldDisconnect)
 				{
+					if (receivedCommand is ExecuteBootloadCommand && FirmwareVersionAfterBootload is Dalrador.SemVer.SemanticVersion version)
+					{
+						defaultAdvertisement.FirmwareVersionMajor = (byte)version.Major;
+						defaultAdvertisement.FirmwareVersionMinor = (byte)version.Minor;
+						defaultAdvertisement.FirmwareVersionSubMinor = (byte)version.Patch;
+					}
 					// After the disconnect, the tracker advertises again with only a fresh time.
 					// Every other field comes from the merge in Advertise.
 					Task.Run(() => Disconnect(raptor).ContinueWith(delegate

@@ -109,9 +109,10 @@ namespace PelsaRix {
         }
 
         /// <summary>
-        /// Ignored by SQLite so only the int State column from the base record is mapped.
+        /// SQLite maps this enum view, stored as an int, to the State column: it hides the base
+        /// record's int property, which the mapping then skips.
         /// </summary>
-        [Ignore]
+        [Indexed]
         public BatteryExceptionState State { get => (BatteryExceptionState)base.State; set => base.State = (int)value; }
     }
 }

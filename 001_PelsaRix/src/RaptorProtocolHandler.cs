@@ -206,17 +206,23 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// Writes an advertisement as a tracker's manufacturer data in the V19 layout, the exact
-        /// inverse of ExtractAdvertisingData for firmware 0.18.100 and later: ManufacturerId 2,
-        /// SerialNumber 4 (its first 4 bytes, zero-padded), device name 2 (zeros), CurrentTime 4
-        /// (Unix seconds), Voltage 4 (mV), AmbientTemperature 1 (signed °C), FluidLevel 1,
-        /// CurrentEventIndex 2, the five Last*ExceptionIndex 2 each, firmware version 3,
-        /// BatteryAngle 1, TimestampReconstructionBusy 1; numbers in machine byte order as
-        /// BitConverter reads them back. Missing values are written as zeros.
+        /// Writes an advertisement as a tracker's manufacturer data in the layout of the firmware
+        /// version it holds, the exact inverse of ExtractAdvertisingData. From 0.18.100 on (V19):
+        /// ManufacturerId 2, SerialNumber 4 (its first 4 bytes, zero-padded), device name 2
+        /// (zeros), CurrentTime 4 (Unix seconds), Voltage 4 (mV), AmbientTemperature 1 (signed
+        /// °C), FluidLevel 1, CurrentEventIndex 2, the five Last*ExceptionIndex 2 each, firmware
+        /// version 3, BatteryAngle 1, TimestampReconstructionBusy 1. Before (V18): the same up to
+        /// AmbientTemperature, then an unused byte, FluidLevel 1, BatteryAngle 1,
+        /// CurrentEventIndex 2, LastImpactExceptionIndex 2, 2 unused, LastPowerExceptionIndex 2,
+        /// 2 unused, firmware version 3, TimestampReconstructionBusy 1. Numbers in machine byte
+        /// order as BitConverter reads them back. Missing values are written as zeros.
         /// </summary>
         public static byte[] AdvertisementToBytes(BatteryTrackerAdvertisement advertisement)
         {
             var bytes = new List<byte>();
+            var v18 = new Dalrador.SemVer.SemanticVersion(advertisement.FirmwareVersionMajor, advertisement.FirmwareVersionMinor,
+                advertisement.FirmwareVersionSubMinor) < BuildTimeConstants.FirmwareV19MinVersion;
+            var angle = (byte)(advertisement.BatteryAngle?.InDegrees ?? 0);
 
             bytes.AddRange(FixedLength(advertisement.ManufacturerId, 2));
             bytes.AddRange(FixedLength(advertisement.SerialNumber == null ? null : System.Text.Encoding.Default.GetBytes(advertisement.SerialNumber), 4));
@@ -224,17 +230,37 @@ namespace PelsaRix
             bytes.AddRange(BitConverter.GetBytes((uint)advertisement.CurrentTime.ToUnixTime()));
             bytes.AddRange(BitConverter.GetBytes(advertisement.Voltage?.InMillivolts ?? 0u));
             bytes.Add((byte)(advertisement.AmbientTemperature?.InCelsius ?? 0));
+            if (v18)
+            {
+                bytes.Add(0);
+            }
             bytes.Add((byte)(advertisement.FluidLevel?.IntValue ?? 0));
+            if (v18)
+            {
+                bytes.Add(angle);
+            }
             bytes.AddRange(BitConverter.GetBytes(advertisement.CurrentEventIndex));
             bytes.AddRange(BitConverter.GetBytes(advertisement.LastImpactExceptionIndex));
-            bytes.AddRange(BitConverter.GetBytes(advertisement.LastPowerExceptionIndex));
-            bytes.AddRange(BitConverter.GetBytes(advertisement.LastBatteryVoltageExceptionIndex));
-            bytes.AddRange(BitConverter.GetBytes(advertisement.LastAmbientTemperatureExceptionIndex));
-            bytes.AddRange(BitConverter.GetBytes(advertisement.LastAngleExceptionIndex));
+            if (v18)
+            {
+                bytes.AddRange(new byte[2]);
+                bytes.AddRange(BitConverter.GetBytes(advertisement.LastPowerExceptionIndex));
+                bytes.AddRange(new byte[2]);
+            }
+            else
+            {
+                bytes.AddRange(BitConverter.GetBytes(advertisement.LastPowerExceptionIndex));
+                bytes.AddRange(BitConverter.GetBytes(advertisement.LastBatteryVoltageExceptionIndex));
+                bytes.AddRange(BitConverter.GetBytes(advertisement.LastAmbientTemperatureExceptionIndex));
+                bytes.AddRange(BitConverter.GetBytes(advertisement.LastAngleExceptionIndex));
+            }
             bytes.Add(advertisement.FirmwareVersionMajor);
             bytes.Add(advertisement.FirmwareVersionMinor);
             bytes.Add(advertisement.FirmwareVersionSubMinor);
-            bytes.Add((byte)(advertisement.BatteryAngle?.InDegrees ?? 0));
+            if (!v18)
+            {
+                bytes.Add(angle);
+            }
             bytes.Add(Convert.ToByte(advertisement.TimestampReconstructionBusy));
 
             return bytes.ToArray();

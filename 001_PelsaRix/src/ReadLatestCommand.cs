@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace PelsaRix
@@ -68,11 +69,40 @@ namespace PelsaRix
         {
             var readLatestResponse = (ReadLatestBLEResponse)response;
 
-            // Returns 21 zero bytes whose first byte is not the response ID, so parsing it gives
-            // an unsuccessful response.
-            byte[] _ = new byte[21];
+            // The layout ParseResponse reads for this firmware. Before the V19 minimum version
+            // (21 bytes): ID, Voltage 4, HalfVoltage 4, AmbientTemperature 1, FluidTemperature 1,
+            // FluidLevel 1, BatteryAngle 1, BatteryCapacity 2, DirtyVoltage 4, CurrentEventIndex 2
+            // (the parser skips the bytes of the three values of matching width it does not read).
+            // From then on (18 bytes): ID, Voltage 4, HalfVoltage 4, battery current 2 (zero),
+            // AmbientTemperature 1, FluidLevel 1, BatteryAngle 1, water pressure 2 (zero),
+            // CurrentEventIndex 2.
+            var v19 = trackerVersion >= BuildTimeConstants.FirmwareV19MinVersion;
+            var bytes = new List<byte> { (byte)ResponseId };
+            bytes.AddRange(BitConverter.GetBytes((uint)readLatestResponse.Voltage));
+            bytes.AddRange(BitConverter.GetBytes((uint)readLatestResponse.HalfVoltage));
+            if (v19)
+            {
+                bytes.AddRange(new byte[2]);
+            }
+            bytes.Add((byte)readLatestResponse.AmbientTemperature);
+            if (!v19)
+            {
+                bytes.Add((byte)readLatestResponse.FluidTemperature);
+            }
+            bytes.Add((byte)readLatestResponse.FluidLevel);
+            bytes.Add((byte)readLatestResponse.BatteryAngle);
+            if (v19)
+            {
+                bytes.AddRange(new byte[2]);
+            }
+            else
+            {
+                bytes.AddRange(BitConverter.GetBytes((ushort)readLatestResponse.BatteryCapacity));
+                bytes.AddRange(BitConverter.GetBytes((uint)readLatestResponse.DirtyVoltage));
+            }
+            bytes.AddRange(BitConverter.GetBytes((ushort)readLatestResponse.CurrentEventIndex));
 
-            return _;
+            return bytes.ToArray();
         }
     }
 }

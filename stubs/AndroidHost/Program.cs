@@ -122,7 +122,11 @@ namespace AndroidHost
             // and advertises it through the FakeAdapter.
             if (trackers.Any())
             {
-                var fakeRaptor = ((App)Xamarin.Forms.Application.Current).Container.GetInstance<FakeRaptor>();
+                var container = ((App)Xamarin.Forms.Application.Current).Container;
+                var fakeRaptor = container.GetInstance<FakeRaptor>();
+                // A bootloaded tracker comes back on the bundled firmware, the image the app sends.
+                fakeRaptor.FirmwareVersionAfterBootload = Dalrador.SemVer.SemanticVersion.Parse(
+                    container.GetInstance<BatteryTrackerFirmwareRepository>().ExtractDefaultVersion());
                 fakeRaptor.Start(trackers);
                 trackers.ForEach(serial => fakeRaptor.Advertise(serial));
             }

@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.OS;
+using Dalrador.SemVer;
+using NUnit.Framework;
+
+namespace PelsaRix
+{
+    /// <summary>
+    /// The tracker jobs as the app runs them: the web call on BatteryTrackerService, the connection
+    /// overseer loop App.OnStart starts, the work queue, the link over FakeAdapter, and FakeRaptor
+    /// answering as the tracker (it runs firmware 0.17.0 unless told otherwise).
+    /// </summary>
+    [TestFixture]
+    public class TrackerJobsTests : UnitTestBase
+    {
+        const string Serial = "T001";
+        static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
+
+        FakeRaptor raptor;
+
+        BatteryTrackerService Service => container.GetInstance<BatteryTrackerService>();
+        BatteryTrackerRepository Trackers => container.GetInstance<BatteryTrackerRepository>();
+
+        public override void RegisterDIAssets()
+        {
+            base.RegisterDIAssets();
+            container.Register<IFileAccessHelper, BundledFirmwareFiles>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IOrganizationApi, UploadsKeepingApi>(SimpleInjector.Lifestyle.Singleton);
+        }
+
+        [SetUp]
+        public void SetUp()
+        {
+            EnsureMainThread();
+            SetUpContainerWithCurrentOrganization();
+            // The activity resumes: the app is in the foreground.
+            ((FakeBackgroundManagerEventSource)container.GetInstance<IBackgroundManagerEventSource>()).HandleAppStartedOrResumed();
+            raptor = container.GetInstance<FakeRaptor>();
+            raptor.Start();
+            raptor.Advertise(Serial);
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            // This test's app goes idle: no scanning and no work while Bluetooth activity is paused.
+            container.GetInstance<ConnectionOverseer>().PauseBluetoothActivity().Wait();
+            raptor.Reset();
+        }
+
+        [Test]
+        public async Task J7_StatusShowsTheAdvertisedTrackerAsFoundAndConnected()
+        {
+            // The app scans while the organization has installed trackers (here one not nearby).
+            FakeBatteryTracker(FakeBattery());
+            await InsertFakes();
+            StartApp();
+
+            var status = await First(await Service.BatteryTrackerStatusUpdates(Serial), s => s.Connected);
+            var all = await First(await Service.BatteryTrackerStatusUpdatesAll(), s => s.ContainsKey(Serial));
+
+            Assert.That(status.IsReconstructingTimestamp, Is.False);
+            Assert.That(all[Serial].State, Is.EqualTo(EquipmentListState.FOUND));
+        }
+
+        [Test]
+        public async Task J8_InstallCreatesTheTrackerRowAndASecondInstallOnTheBatteryFails()
+        {
+            var battery = FakeBattery();
+            await InsertFakes();
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var installed = await Within(Service.InstallTracker(battery.Id, Serial));
+
+            var row = await Trackers.FindById(installed.Tracker.Id);
+            Assert.That(row.Serial, Is.EqualTo(Serial));
+            Assert.That(row.BatteryId, Is.EqualTo(battery.Id));
+            Assert.ThrowsAsync<BatteryAlreadyHasTrackerException>(() => Within(Service.InstallTracker(battery.Id, Serial)));
+
+            await Service.UninstallTracker(row.Id, battery.Id);
+            Assert.That((await Trackers.FindById(row.Id)).BatteryId, Is.Null);
+        }
+
+        [Test]
+        public async Task J9_APollReturnsTheTrackersVoltage()
+        {
+            var tracker = await InstalledTracker();
+            raptor.SetupGlobalResponse(CommandId.ReadLatestCommand, new ReadLatestBLEResponse { Voltage = 12345, AmbientTemperature = 21 });
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var latest = await First(await Service.PollLatestValues(tracker.Id, 2));
+
+            Assert.That(latest.WasSuccessful, Is.True);
+            Assert.That(latest.Voltage.InMillivolts, Is.EqualTo(12345u));
+            Assert.That(latest.AmbientTemperature.InCelsius, Is.EqualTo(21));
+        }
+
+        [Test]
+        public async Task ACommandTheTrackerNacksIsSentAgainAndCompletes()
+        {
+            var tracker = await InstalledTracker();
+            raptor.SetupGlobalResponses(CommandId.ReadLatestCommand, new BLEResponse[]
+            {
+                new ReadLatestBLEResponse { ShouldNack = true, MissingPacketIndices = new[] { 0 } },
+                new ReadLatestBLEResponse { Voltage = 12500 }
+            });
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var latest = await First(await Service.PollLatestValues(tracker.Id, 2));
+
+            Assert.That(latest.Voltage.InMillivolts, Is.EqualTo(12500u));
+            Assert.That(raptor.CommandLog.Count(entry => entry.Command is ReadLatestCommand), Is.EqualTo(2));
+        }
+
+        [Test]
+        public async Task J10_AnEventLogReadStoresTheReadingsTheTrackerHolds()
+        {
+            var config = FakeBatteryTrackerConfiguration(c => c.SyncEventLimit = 100);
+            var tracker = await InstalledTracker(config.Id);
+            raptor.SetupGlobalResponse(CommandId.ReadLatestCommand, new ReadLatestBLEResponse { CurrentEventIndex = 3 });
+            raptor.SetupGlobalResponse(CommandId.ReadDataCommand, new ReadDataBLEResponse
+            {
+                Events = new[] { new EventReading { EventID = 7, Data = FluidLevel.FromInt(4), Timestamp = DateTime.UtcNow.AddHours(-1) } }
+            });
+            var progress = (await Service.GetReadDataStatus(tracker.Id)).Replay();
+            progress.Connect();
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            await Within(Service.StopPollingAndReadEventLog(tracker.Id));
+
+            // Stored readings go to the cloud at once, and are then deleted from the phone.
+            var api = (UploadsKeepingApi)container.GetInstance<IOrganizationApi>();
+            await Eventually(async () => api.Uploaded.OfType<BatteryReadingRecord>().Count() >= 3);
+            Assert.That(api.Uploaded.OfType<BatteryReadingRecord>().Select(r => (r.BatteryId, r.ReadingType, r.Value)),
+                Is.EqualTo(Enumerable.Repeat((tracker.BatteryId, BatteryReadingType.AVG_FLUID_LEVEL, (int?)4), 3)));
+            Assert.That((await Trackers.FindById(tracker.Id)).LastSeenExceptionIndex, Is.EqualTo(3));
+            var last = await progress.Take(3).LastAsync().Timeout(Patience).ToTask();
+            Assert.That((last.ReadingsProcessed, last.TotalReadings), Is.EqualTo((3, 3)));
+        }
+
+        [Test]
+        public async Task J11_AFirmwareUpdateSendsTheWholeFileAndTheTrackerComesBackOnIt()
+        {
+            var tracker = await InstalledTracker();
+            // What the organization's sync sets; the tracker restarts on the firmware it was sent.
+            AppStateHolder.newestAvailableFirmwareversion = "0.19.0";
+            raptor.FirmwareVersionAfterBootload = new SemanticVersion(0, 19, 0);
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var result = await (await Service.UpdateFirmwareWithProgress(tracker.Id)).LastAsync().Timeout(Patience).ToTask();
+
+            var sent = raptor.CommandLog.Select(entry => entry.Command).OfType<WriteBootloadDataCommand>().SelectMany(c => c.BytesToSend.Skip(1));
+            Assert.That(sent, Is.EqualTo(File.ReadAllBytes(Path.Combine(BundledFirmwareFiles.Bundle, "firmware_image_raptor_0_19_0.bin"))));
+            Assert.That(result.NewFirmwareVersion, Is.EqualTo("0.19.0"));
+            Assert.That((await Trackers.FindById(tracker.Id)).FirmwareVersion, Is.EqualTo("0.19.0"));
+        }
+
+        [Test]
+        public async Task J12_TheNewConfigurationsParametersReachTheTracker()
+        {
+            var old = FakeBatteryTrackerConfiguration();
+            var latest = FakeBatteryTrackerConfiguration(c => c.AmbientOverTemperatureThreshold = old.AmbientOverTemperatureThreshold + 5);
+            var tracker = await InstalledTracker(old.Id);
+            var written = raptor.ReceivedCommandStream.Select(entry => entry.Command).OfType<WriteParameterCommand>()
+                .FirstAsync(c => c.CurrentParam.ParameterId == ConfigurationParameterId.AMBIENT_OVER_TEMP_THRSHD)
+                .Timeout(Patience).ToTask();
+            // App.Setup creates the manager of the work nobody asks for, configuration updates among it.
+            container.GetInstance<AmbientWorkManager>();
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            Assert.That(Convert.ToInt32((await written).ParamValue), Is.EqualTo(latest.AmbientOverTemperatureThreshold));
+            await Eventually(async () => (await Trackers.FindById(tracker.Id)).BatteryTrackerConfigurationId == latest.Id);
+        }
+
+        [Test]
+        public async Task ATestModeCommandPassesThroughToTheTracker()
+        {
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            Assert.That(await Within(Service.TESTMODE_EnterTestMode(Serial)), Is.True);
+
+            var received = raptor.CommandLog.Select(entry => entry.Command).OfType<DiagnosticPassthroughCommand>().Single();
+            var sent = new BatteryTrackerCommandFactory().DiagnosticPassthrough(new BatteryTrackerUartCommandFactory().EnterTestMode1());
+            Assert.That(received.BytesToSend, Is.EqualTo(sent.BytesToSend));
+        }
+
+        /// <summary>
+        /// An installed tracker with this serial on a new battery, as the app stored it.
+        /// </summary>
+        async Task<BatteryTracker> InstalledTracker(string configId = null)
+        {
+            var tracker = FakeBatteryTracker(FakeBattery(), t =>
+            {
+                t.Serial = Serial;
+                t.FirmwareVersion = "0.17.0";
+                t.BatteryTrackerConfigurationId = configId;
+            });
+            await InsertFakes();
+            return tracker;
+        }
+
+        /// <summary>
+        /// What App.OnStart starts for the trackers: the connection overseer loop.
+        /// </summary>
+        void StartApp()
+        {
+            new InfiniteTaskFactory("ConnectionOverseer:OverseeBluetoothActivity", container.GetInstance<ConnectionOverseer>().OverseeBluetoothActivity).Start();
+        }
+
+        static Task<T> First<T>(IObservable<T> values, Func<T, bool> predicate = null)
+        {
+            return values.FirstAsync(predicate ?? (_ => true)).Timeout(Patience).ToTask();
+        }
+
+        static async Task<T> Within<T>(Task<T> task)
+        {
+            if (await Task.WhenAny(task, Task.Delay(Patience)) != task)
+            {
+                throw new TimeoutException();
+            }
+            return await task;
+        }
+
+        static async Task Eventually(Func<Task<bool>> condition)
+        {
+            var giveUp = DateTime.UtcNow + Patience;
+            while (!await condition())
+            {
+                Assert.That(DateTime.UtcNow, Is.LessThan(giveUp), "condition not met in time");
+                await Task.Delay(100);
+            }
+        }
+
+        /// <summary>
+        /// The app connects and stops scanning on the main thread (Device.BeginInvokeOnMainThread):
+        /// a main Looper runs on a thread of its own unless one has been prepared already.
+        /// </summary>
+        static void EnsureMainThread()
+        {
+            lock (typeof(Looper))
+            {
+                if (Looper.MainLooper == null)
+                {
+                    var prepared = new ManualResetEventSlim();
+                    new Thread(() =>
+                    {
+                        Looper.PrepareMainLooper();
+                        prepared.Set();
+                        Looper.Loop();
+                    }) { IsBackground = true, Name = "main" }.Start();
+                    prepared.Wait();
+                }
+                if (!Xamarin.Forms.Forms.IsInitialized)
+                {
+                    Xamarin.Forms.Forms.Init(null, null);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The test API, keeping the records the app uploads.
+        /// </summary>
+        class UploadsKeepingApi : TestOrganizationApi, IOrganizationApi
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<object> Uploaded = new System.Collections.Concurrent.ConcurrentQueue<object>();
+
+            public new Task<Newtonsoft.Json.Linq.JObject> PostMany<T>(string uri, IEnumerable<T> items)
+            {
+                foreach (var item in items)
+                {
+                    Uploaded.Enqueue(item);
+                }
+                return base.PostMany(uri, items);
+            }
+        }
+
+        /// <summary>
+        /// The test file helper, with the bundled firmware where the app's build puts the assets
+        /// (assets/firmware in the output folder), read in place.
+        /// </summary>
+        class BundledFirmwareFiles : IFileAccessHelper
+        {
+            public static string Bundle => Path.Combine(TestContext.CurrentContext.TestDirectory, "assets", "firmware");
+
+            readonly UnitTestFileAccessHelper files = new UnitTestFileAccessHelper();
+
+            public string ExtractResource(string filename) => filename == null ? null : Path.Combine(Bundle, filename);
+            public IEnumerable<string> GetBundledFilesByExtension(string extension) => Directory.GetFiles(Bundle, "*." + extension).Select(Path.GetFileName);
+            public IEnumerable<string> GetExternalFilesByExtension(string extension) => new string[0];
+            public string GetLocalPath(string filename = null) => files.GetLocalPath(filename);
+            public string GetBundledPath(string filename = null) => files.GetBundledPath(filename);
+            public void DeleteFile(string file) => files.DeleteFile(file);
+        }
+    }
+}
