@@ -78,9 +78,15 @@ namespace PelsaRix
                 // empty list is emitted.
                 return installedTrackers.Any() ? Observable.FromAsync<List<BatteryTracker>>(async unit => {
 
-                    var latestConfigId = (await batteryTrackerConfigRepo.FindLatestOrDefaultConfiguration()).Id;
+                    // With no stored configuration the trackers keep the defaults they were
+                    // installed with: the default built on each call has a new id every time.
+                    var latestConfig = await batteryTrackerConfigRepo.FindLatest();
+                    if (latestConfig == null)
+                    {
+                        return new List<BatteryTracker>();
+                    }
 
-                    return (await batteryTrackerRepo.FindTrackersWithOldConfigurations(latestConfigId)).ToList();
+                    return (await batteryTrackerRepo.FindTrackersWithOldConfigurations(latestConfig.Id)).ToList();
                 })
                 : Observable.Return(new List<BatteryTracker>());
             }).Merge();
