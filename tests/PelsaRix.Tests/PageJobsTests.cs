@@ -155,7 +155,7 @@ namespace PelsaRix
         [Test]
         public async Task AKnownBatteryCodeIsAcceptedWhenSelectingAndRejectedWhenRegistering()
         {
-            AndroidMainThread.Start();
+            MainThread.Ensure();
             var context = new Android.Content.ContextWrapper();
             Xamarin.Forms.Forms.Init(context, null);
             platform = c =>
@@ -186,7 +186,7 @@ namespace PelsaRix
                 page.Scan(battery.BarcodeString);
                 CollectionAssert.AreEqual(new[] { battery.BarcodeString }, scans.Single());
                 // The back key: the navigation page pops the scanner.
-                await AndroidMainThread.Run(() => app.MainPage.SendBackButtonPressed());
+                await MainThread.Run(() => app.MainPage.SendBackButtonPressed());
                 await ended.WaitAsync(Patience);
 
                 (scans, ended) = Collect(await service.ScanBarcode("battery", false));
@@ -194,7 +194,7 @@ namespace PelsaRix
                 page.Scan(battery.BarcodeString);
                 page.Scan("new");
                 CollectionAssert.AreEqual(new[] { "new" }, scans.Single());
-                await AndroidMainThread.Run(() => ((Xamarin.Forms.Button)((Xamarin.Forms.Element)page.Content).FindByName("cancelButton")).SendClicked());
+                await MainThread.Run(() => ((Xamarin.Forms.Button)((Xamarin.Forms.Element)page.Content).FindByName("cancelButton")).SendClicked());
                 await ended.WaitAsync(Patience);
             }
             finally
@@ -254,76 +254,15 @@ namespace PelsaRix
     }
 
     /// <summary>
-    /// The Android main thread for tests: the main Looper, prepared once and looping on a
-    /// background thread for the rest of the run (a Looper cannot be unprepared).
-    /// </summary>
-    static class AndroidMainThread
-    {
-        static readonly object gate = new object();
-
-        public static void Start()
-        {
-            lock (gate)
-            {
-                if (Looper.MainLooper != null)
-                {
-                    return;
-                }
-                var prepared = new ManualResetEventSlim();
-                new Thread(() =>
-                {
-                    Looper.PrepareMainLooper();
-                    prepared.Set();
-                    while (true)
-                    {
-                        // An exception from a message ends Loop (on a device, the app); here it is
-                        // printed and the loop goes on, so one test cannot end the run.
-                        try
-                        {
-                            Looper.Loop();
-                            return;
-                        }
-                        catch (Exception e)
-                        {
-                            Console.Error.WriteLine(e);
-                        }
-                    }
-                }) { Name = "main", IsBackground = true }.Start();
-                prepared.Wait();
-            }
-        }
-
-        public static Task Run(Action action)
-        {
-            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            new Handler(Looper.MainLooper).Post(() =>
-            {
-                try
-                {
-                    action();
-                    done.SetResult(true);
-                }
-                catch (Exception e)
-                {
-                    done.SetException(e);
-                }
-            });
-            return done.Task;
-        }
-    }
-
-    /// <summary>
     /// Console output captured while it is not disposed: the lines the stand-ins print.
     /// </summary>
     sealed class CapturedConsole : IDisposable
     {
-        readonly StringWriter text = new StringWriter();
-        readonly TextWriter writer;
+        readonly WebBridgeTests.LineWriter writer = new WebBridgeTests.LineWriter();
         readonly TextWriter previous = Console.Out;
 
         public CapturedConsole()
         {
-            writer = TextWriter.Synchronized(text);
             Console.SetOut(writer);
         }
 
@@ -332,21 +271,12 @@ namespace PelsaRix
         /// </summary>
         public async Task<string> Line(string start, string part = "")
         {
-            for (var waited = 0; waited < 15000; waited += 20)
+            string line = null;
+            if (!await Task.Run(() => writer.WaitUntil(() => (line = writer.CompleteLines().FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal) && l.Contains(part))) != null, TimeSpan.FromSeconds(15))))
             {
-                string printed;
-                lock (writer)
-                {
-                    printed = text.ToString();
-                }
-                var line = printed.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal) && l.Contains(part));
-                if (line != null)
-                {
-                    return line;
-                }
-                await Task.Delay(20);
+                throw new TimeoutException($"No line \"{start}...{part}\" was printed.");
             }
-            throw new TimeoutException($"No line \"{start}...{part}\" was printed.");
+            return line;
         }
 
         public void Dispose()

@@ -30,8 +30,8 @@ namespace PelsaRix
                 ((BluetoothLE)CrossBluetoothLE.Current).Adapter = previousAdapter ?? new Robotics.Mobile.Fake.Bluetooth.LE.FakeAdapter();
                 using (var console = new CapturedConsole())
                 {
-                    AndroidMainThread.Start();
-                    await AndroidMainThread.Run(() =>
+                    MainThread.Ensure();
+                    await MainThread.Run(() =>
                     {
                         var application = new Application();
                         instrumentation.CallApplicationOnCreate(application);
@@ -52,7 +52,7 @@ namespace PelsaRix
                         await console.Line("xamarinCallbacks.returnValues([\"1\","));
 
                     // The user leaves the app.
-                    await AndroidMainThread.Run(() =>
+                    await MainThread.Run(() =>
                     {
                         instrumentation.CallActivityOnPause(activity);
                         instrumentation.CallActivityOnStop(activity);
@@ -65,7 +65,7 @@ namespace PelsaRix
             {
                 if (activity != null)
                 {
-                    await AndroidMainThread.Run(activity.Finish);
+                    await MainThread.Run(activity.Finish);
                 }
                 Xamarin.Forms.Application.Current = previousApp;
                 ((BluetoothLE)CrossBluetoothLE.Current).Adapter = previousAdapter;

@@ -38,7 +38,7 @@ namespace PelsaRix
         [SetUp]
         public void SetUp()
         {
-            EnsureMainThread();
+            MainThread.Ensure();
             SetUpContainerWithCurrentOrganization();
             // The activity resumes: the app is in the foreground.
             ((FakeBackgroundManagerEventSource)container.GetInstance<IBackgroundManagerEventSource>()).HandleAppStartedOrResumed();
@@ -242,32 +242,6 @@ namespace PelsaRix
             {
                 Assert.That(DateTime.UtcNow, Is.LessThan(giveUp), "condition not met in time");
                 await Task.Delay(100);
-            }
-        }
-
-        /// <summary>
-        /// The app connects and stops scanning on the main thread (Device.BeginInvokeOnMainThread):
-        /// a main Looper runs on a thread of its own unless one has been prepared already.
-        /// </summary>
-        static void EnsureMainThread()
-        {
-            lock (typeof(Looper))
-            {
-                if (Looper.MainLooper == null)
-                {
-                    var prepared = new ManualResetEventSlim();
-                    new Thread(() =>
-                    {
-                        Looper.PrepareMainLooper();
-                        prepared.Set();
-                        Looper.Loop();
-                    }) { IsBackground = true, Name = "main" }.Start();
-                    prepared.Wait();
-                }
-                if (!Xamarin.Forms.Forms.IsInitialized)
-                {
-                    Xamarin.Forms.Forms.Init(null, null);
-                }
             }
         }
 

@@ -189,32 +189,4 @@ namespace PelsaRix
             }
         }
     }
-
-    /// <summary>
-    /// The main thread the app posts to (Device.BeginInvokeOnMainThread), as Forms.Init and the
-    /// main Looper give it on the phone; started once for the test process.
-    /// </summary>
-    public static class MainThread
-    {
-        static readonly object gate = new object();
-
-        public static void Ensure()
-        {
-            lock (gate)
-            {
-                if (Looper.MainLooper == null)
-                {
-                    var ready = new ManualResetEventSlim();
-                    new Thread(() =>
-                    {
-                        Looper.PrepareMainLooper();
-                        ready.Set();
-                        Looper.Loop();
-                    }) { IsBackground = true, Name = "main" }.Start();
-                    ready.Wait();
-                }
-                Xamarin.Forms.Forms.Init(null, null);
-            }
-        }
-    }
 }
