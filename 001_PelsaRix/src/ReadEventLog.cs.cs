@@ -36,7 +36,7 @@ namespace PelsaRix
 	{
 		private readonly BatteryTrackerConfigurationRepository batteryTrackerConfigurationRepo;
 		private readonly OrgModelRepositories orgModelRepos;
-		private readonly BatteryTracker tracker;
+		private BatteryTracker tracker;
 		private readonly OrgSyncRepository orgSyncRepo;
 		private readonly BatteryReadingProcessorFactory batteryReadingProcessorFactory;
 
@@ -92,8 +92,9 @@ namespace PelsaRix
 		private AppStateHolder appStateHolder { get; }
 
 		/// <summary>
-		/// Reloads the latest tracker configuration on every call, so SyncEventLimit reflects the
-		/// newest stored config even when state is reused.
+		/// Reloads the tracker row and the latest tracker configuration on every call, so work
+		/// that ran on the tracker since this was queued (a firmware update) is not overwritten,
+		/// and SyncEventLimit reflects the newest stored config even when state is reused.
 		/// </summary>
 		public async Task<ReadEventLogState> GetUpdatedState (ReadEventLogState currentState, BatteryTrackerBLE trackerBle)
 		{
@@ -101,6 +102,7 @@ namespace PelsaRix
 			{
 				currentState = new ReadEventLogState ();
 			}
+			tracker = await orgModelRepos.BatteryTrackerRepository.FindById (tracker.Id) ?? tracker;
 			var trackerConfig = await batteryTrackerConfigurationRepo.FindLatest ();
 			currentState.TrackerConfig = trackerConfig;
 

@@ -184,6 +184,7 @@ namespace PelsaRix {
 
                 await SyncRepository.QueueUpdatedModels(new List<ScheduledMaintenanceTask> { newSchedule });
                 await SyncRepository.QueueDeleteModels<MaintenanceTask>(taskIdsToRemove);
+                await SyncRepository.QueueNewModels<MaintenanceTask>(newTasks);
                 await SyncRepository.QueueUpdatedModels(tasksToUpdate);
                 await CompleteTasksForSchedule(newSchedule);
             }

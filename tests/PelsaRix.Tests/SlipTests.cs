@@ -19,18 +19,7 @@ namespace PelsaRix
             var battery = FakeBattery();
             await InsertFakes();
             var service = container.GetInstance<ScheduledMaintenanceTaskService>();
-            var schedule = new JObject
-            {
-                ["id"] = Guid.NewGuid().ToString(),
-                ["name"] = "Weekly",
-                ["maintenance_type"] = "water",
-                ["start_date"] = DateTime.UtcNow.Date,
-                ["recurring"] = true,
-                ["recurrence_period"] = 1,
-                ["recurrence_units"] = "weeks",
-                ["battery_ids"] = new JArray(battery.Id),
-                ["charger_ids"] = new JArray()
-            };
+            var schedule = WeeklySchedule(battery.Id);
             Assert.AreEqual("created", await service.SaveSchedule(schedule));
 
             schedule["maintenance_type"] = "equalize";
@@ -41,6 +30,41 @@ namespace PelsaRix
             Assert.IsNotEmpty(tasks);
             Assert.That(tasks.Select(t => t.MaintenanceType), Is.All.EqualTo("equalize"));
         }
+
+        [Test]
+        public async Task EquipmentAddedToAScheduleHasItsNewTasksQueuedForTheServer()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var first = FakeBattery();
+            var second = FakeBattery();
+            await InsertFakes();
+            var service = container.GetInstance<ScheduledMaintenanceTaskService>();
+            var schedule = WeeklySchedule(first.Id);
+            await service.SaveSchedule(schedule);
+
+            schedule["battery_ids"] = new JArray(first.Id, second.Id);
+            Assert.AreEqual("updated", await service.SaveSchedule(schedule));
+
+            var newTasks = (await CurrentOrgModelRepositories.MaintenanceTaskRepository.FindAll())
+                .Where(t => t.EquipmentId == second.Id).Select(t => t.Id).ToList();
+            var queued = (await GetCurrentOrganizationDb().Table<Sync>()
+                .Where(s => s.RecordType == "MaintenanceTask" && s.Action == "Create").ToListAsync()).Select(s => s.RecordId);
+            Assert.IsNotEmpty(newTasks);
+            Assert.That(newTasks, Is.SubsetOf(queued));
+        }
+
+        static JObject WeeklySchedule(string batteryId) => new JObject
+        {
+            ["id"] = Guid.NewGuid().ToString(),
+            ["name"] = "Weekly",
+            ["maintenance_type"] = "water",
+            ["start_date"] = DateTime.UtcNow.Date,
+            ["recurring"] = true,
+            ["recurrence_period"] = 1,
+            ["recurrence_units"] = "weeks",
+            ["battery_ids"] = new JArray(batteryId),
+            ["charger_ids"] = new JArray()
+        };
 
         [Test]
         public async Task AmbientAveragingWindowMapsBetweenRecordAndTracker()
