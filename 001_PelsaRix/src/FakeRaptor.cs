@@ -91,6 +91,9 @@ namespace PelsaRix
 		/// </summary>
 		public Dalrador.SemVer.SemanticVersion? FirmwareVersionAfterBootload { get; set; }
 
+		/// <summary>The firmware version each bootloaded tracker advertises, by serial.</summary>
+		private readonly ConcurrentDictionary<string, Dalrador.SemVer.SemanticVersion> firmwareVersions = new ConcurrentDictionary<string, Dalrador.SemVer.SemanticVersion>();
+
 		public FakeRaptor(BatteryTrackerCommandFactory commandFactory, BatteryTrackerRepository batteryTrackerRepo, IAdapter adapter)
 		{
 			this.commandFactory = commandFactory;
@@ -322,9 +325,7 @@ namespace PelsaRix
 				{
 					if (receivedCommand is ExecuteBootloadCommand && FirmwareVersionAfterBootload is Dalrador.SemVer.SemanticVersion version)
 					{
-						defaultAdvertisement.FirmwareVersionMajor = (byte)version.Major;
-						defaultAdvertisement.FirmwareVersionMinor = (byte)version.Minor;
-						defaultAdvertisement.FirmwareVersionSubMinor = (byte)version.Patch;
+						firmwareVersions[raptor.BroadcastSerialNumber] = version;
 					}
 					// After the disconnect, the tracker advertises again with only a fresh time.
 					// Every other field comes from the merge in Advertise.
@@ -415,6 +416,12 @@ namespace PelsaRix
 						propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
 					}
 				}
+			}
+			if (firmwareVersions.TryGetValue(serial, out Dalrador.SemVer.SemanticVersion firmwareVersion))
+			{
+				batteryTrackerAdvertisement2.FirmwareVersionMajor = (byte)firmwareVersion.Major;
+				batteryTrackerAdvertisement2.FirmwareVersionMinor = (byte)firmwareVersion.Minor;
+				batteryTrackerAdvertisement2.FirmwareVersionSubMinor = (byte)firmwareVersion.Patch;
 			}
 			Console.WriteLine("RAPTOR: Sending Advertisment: " + BitConverter.ToString(RaptorProtocolHandler.AdvertisementToBytes(batteryTrackerAdvertisement2)));
 			if (batteryTrackerBLE == null)
