@@ -93,7 +93,7 @@ namespace PelsaRix
                             var proxyKey = filter.FilterName;
                             return has
                                 ? $"{proxyKey} IS NOT NULL AND {proxyKey} != ''"
-                                : $"({proxyKey} IS NULL OR {proxyKey} == '')";
+                                : $"{proxyKey} IS NULL OR {proxyKey} == ''";
                         }
                     }
                 },
@@ -222,9 +222,9 @@ namespace PelsaRix
                     queryString.Add(queryChunk);
                 }
 
-                // Chunks are joined with AND: each filter narrows the result, while options within
+                // Chunks are joined with AND, each in brackets: each filter narrows the result, while options within
                 // one filter are alternatives through IN.
-                filterQuery = "WHERE " + string.Join(" AND ", queryString);
+                filterQuery = "WHERE " + string.Join(" AND ", queryString.Select(q => $"({q})"));
             }
 
             return new FilterQuery() {
