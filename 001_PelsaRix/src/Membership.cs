@@ -5,8 +5,7 @@ namespace PelsaRix
     /// Memberships are not stored locally: the sync engines read their fields straight from the
     /// JSON, and an organization row keeps only its MembershipId.
     /// </summary>
-    public class Membership : IRecordType
+    public class Membership
     {
-        public string Id { get; set; }
     }
 }

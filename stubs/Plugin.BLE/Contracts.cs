@@ -62,8 +62,6 @@ namespace Plugin.BLE.Abstractions.Contracts
     {
         Guid Id { get; }
 
-        string Name { get; }
-
         int Rssi { get; }
 
         DeviceState State { get; }

@@ -40,7 +40,7 @@ namespace Robotics.Mobile.Fake.Bluetooth.LE
 
         public IDevice CreateDevice(int rssi, BatteryTrackerAdvertisement advertisement)
         {
-            var device = devices.GetOrAdd(advertisement.SerialNumber, serial => new FakeDevice(this, serial));
+            var device = devices.GetOrAdd(advertisement.SerialNumber, _ => new FakeDevice(this));
             TriggerDeviceAdvertisement(device, advertisement, rssi);
             return device;
         }
@@ -125,17 +125,15 @@ namespace Robotics.Mobile.Fake.Bluetooth.LE
         private BatteryTrackerAdvertisement advertisement;
         private DateTime advertisedAt;
 
-        public FakeDevice(FakeAdapter adapter, string serial)
+        public FakeDevice(FakeAdapter adapter)
         {
             this.adapter = adapter;
-            Name = serial;
             Id = Guid.NewGuid();
             write = new FakeCharacteristic(BatteryTrackerBLE.RaptorWriteCharacteristicUuid, bytes => adapter.Written(this, bytes));
             notify = new FakeCharacteristic(BatteryTrackerBLE.RaptorReadCharacteristicUuid, null);
         }
 
         public Guid Id { get; }
-        public string Name { get; }
         public int Rssi { get; private set; }
         public DeviceState State { get; set; }
         public IList<AdvertisementRecord> AdvertisementRecords { get; private set; } = new List<AdvertisementRecord>();

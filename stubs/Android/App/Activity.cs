@@ -222,10 +222,5 @@ namespace Android.App
         {
             activity.PerformStop();
         }
-
-        public void CallActivityOnDestroy(Activity activity)
-        {
-            activity.PerformDestroy();
-        }
     }
 }

@@ -22,7 +22,7 @@ namespace Android.App
         public void SetRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation)
         {
             Cancel(operation, print: false);
-            var due = Math.Max(0, triggerAtMillis - Now(type));
+            var due = Math.Max(0, triggerAtMillis - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var timer = new Timer(_ => operation.Send(), null, due, intervalMillis);
             lock (alarms)
             {
@@ -70,13 +70,6 @@ namespace Android.App
                     });
                 }
             }
-        }
-
-        static long Now(AlarmType type)
-        {
-            return type == AlarmType.Rtc || type == AlarmType.RtcWakeup
-                ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-                : Environment.TickCount64;
         }
     }
 

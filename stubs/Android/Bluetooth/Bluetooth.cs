@@ -1,13 +1,11 @@
 // Stands in for Android.Bluetooth (BluetoothAdapter, BluetoothDevice, BluetoothClass,
 // MajorDeviceClass, BluetoothSocket) of the Xamarin.Android bindings: classic Bluetooth with
 // paired serial-port devices. The launcher pairs a simulated device (AddBondedDevice) and sends
-// text from it to the sockets connected to it (SendFromBondedDevices); what the app writes to a
-// socket is printed as one stdout line "serial-out {...}".
+// text from it to the sockets connected to it (SendFromBondedDevices).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Java.Util;
@@ -145,23 +143,17 @@ namespace Android.Bluetooth
     {
         readonly UUID uuid;
         readonly SocketInputStream input = new SocketInputStream();
-        readonly SocketOutputStream output;
         bool closed;
 
         internal BluetoothSocket(BluetoothDevice device, UUID uuid)
         {
             RemoteDevice = device;
             this.uuid = uuid;
-            output = new SocketOutputStream(device);
         }
 
         public BluetoothDevice RemoteDevice { get; }
 
-        public bool IsConnected { get; private set; }
-
         public Stream InputStream => input;
-
-        public Stream OutputStream => output;
 
         /// <summary>
         /// Blocks until connected; throws IOException if the socket is closed or the device offers
@@ -178,7 +170,6 @@ namespace Android.Bluetooth
                 throw new IOException("read failed, socket might closed or timeout, read ret: -1");
             }
             RemoteDevice.Attach(this);
-            IsConnected = true;
         }
 
         public Task ConnectAsync()
@@ -192,7 +183,6 @@ namespace Android.Bluetooth
         public void Close()
         {
             closed = true;
-            IsConnected = false;
             RemoteDevice.Detach(this);
             input.Close();
         }
@@ -260,34 +250,5 @@ namespace Android.Bluetooth
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-    }
-
-    sealed class SocketOutputStream : Stream
-    {
-        readonly BluetoothDevice device;
-
-        public SocketOutputStream(BluetoothDevice device)
-        {
-            this.device = device;
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            HostOutput.Line("serial-out", new
-            {
-                address = device.Address,
-                text = Encoding.UTF8.GetString(buffer, offset, count),
-            });
-        }
-
-        public override bool CanRead => false;
-        public override bool CanSeek => false;
-        public override bool CanWrite => true;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
     }
 }

@@ -1,6 +1,5 @@
 // Stands in for Android.Graphics.Color and Android.Graphics.Drawables.Drawable/GradientDrawable of
-// the Xamarin.Android bindings (ThickBorderEffect draws a border with them). Nothing is drawn; the
-// values are kept.
+// the Xamarin.Android bindings (ThickBorderEffect draws a border with them). Nothing is drawn.
 namespace Android.Graphics
 {
     public struct Color
@@ -33,14 +32,8 @@ namespace Android.Graphics.Drawables
 
     public class GradientDrawable : Drawable
     {
-        internal int StrokeWidth { get; private set; }
-
-        internal Android.Graphics.Color StrokeColor { get; private set; }
-
         public void SetStroke(int width, Android.Graphics.Color color)
         {
-            StrokeWidth = width;
-            StrokeColor = color;
         }
     }
 }
