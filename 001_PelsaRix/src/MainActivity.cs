@@ -74,7 +74,7 @@ namespace PelsaRix
             }
         }
 
-        static Page ShownPage()
+        public static Page ShownPage()
         {
             var mainPage = Xamarin.Forms.Application.Current?.MainPage;
             var modalPage = mainPage?.Navigation.ModalStack.LastOrDefault();

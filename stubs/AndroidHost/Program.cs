@@ -206,7 +206,7 @@ namespace AndroidHost
 
         static void Scan(string code)
         {
-            var page = ShownPage();
+            var page = MainActivity.ShownPage();
             if (page is ZXingScannerPage scanner)
             {
                 scanner.Scan(code);
@@ -215,17 +215,6 @@ namespace AndroidHost
             {
                 Console.Error.WriteLine($"scan: the page shown is {page?.GetType().Name ?? "none"}, not the QR scanner");
             }
-        }
-
-        static Xamarin.Forms.Page ShownPage()
-        {
-            var mainPage = Xamarin.Forms.Application.Current?.MainPage;
-            var modalPage = mainPage?.Navigation.ModalStack.LastOrDefault();
-            if (modalPage != null)
-            {
-                return modalPage;
-            }
-            return (mainPage as Xamarin.Forms.NavigationPage)?.CurrentPage ?? mainPage;
         }
 
         static void Background()
