@@ -36,7 +36,7 @@ namespace PelsaRix
     /// UnsubscribeEvent(callbackId) disposes the subscription.
     ///
     /// "WebCallbackRepository.Log" prints the page's log line (its arguments joined by spaces)
-    /// through ILogPrinter, or to the console when none is registered.
+    /// through ILogPrinter.
     /// </summary>
     public class WebCallbackRepository
     {
@@ -155,7 +155,7 @@ namespace PelsaRix
                     .GetMethod(nameof(SubscribeTyped), BindingFlags.NonPublic | BindingFlags.Instance)
                     .MakeGenericMethod(itemType);
 
-                subscribe.Invoke(this, new object[] { result, subscription, onNext, onCompleted, onError });
+                InvokeUnwrapped(subscribe, this, new object[] { result, subscription, onNext, onCompleted, onError });
             }
             catch
             {
@@ -256,16 +256,7 @@ namespace PelsaRix
             return payload =>
             {
                 var instance = container.GetInstance(owner);
-                object value;
-                try
-                {
-                    value = property.GetValue(instance);
-                }
-                catch (TargetInvocationException e) when (e.InnerException != null)
-                {
-                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                    throw;
-                }
+                var value = InvokeUnwrapped(property.GetMethod, instance, null);
                 return Task.FromResult(new[] { ToJson(value) });
             };
         }
@@ -279,17 +270,7 @@ namespace PelsaRix
             var arguments = ConvertArguments(method.GetParameters(), payload);
             var instance = container.GetInstance(owner);
 
-            object returned;
-            try
-            {
-                returned = method.Invoke(instance, arguments);
-            }
-            catch (TargetInvocationException e) when (e.InnerException != null)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
-
+            var returned = InvokeUnwrapped(method, instance, arguments);
             if (returned is Task task)
             {
                 await task;
@@ -301,6 +282,23 @@ namespace PelsaRix
                 return null;
             }
             return returned;
+        }
+
+        /// <summary>
+        /// Invokes the method and throws an exception it throws as itself, not wrapped in
+        /// TargetInvocationException.
+        /// </summary>
+        static object InvokeUnwrapped(MethodInfo method, object instance, object[] arguments)
+        {
+            try
+            {
+                return method.Invoke(instance, arguments);
+            }
+            catch (TargetInvocationException e) when (e.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
 
         object[] ConvertArguments(ParameterInfo[] parameters, string payload)
@@ -340,15 +338,7 @@ namespace PelsaRix
             var values = string.IsNullOrWhiteSpace(payload) ? new JArray() : JArray.Parse(payload);
             var line = string.Join(" ", values.Select(v => v.Type == JTokenType.String ? (string)v : v.ToString(Formatting.None)));
 
-            var printer = container.GetRegistration(typeof(ILogPrinter));
-            if (printer != null)
-            {
-                ((ILogPrinter)printer.GetInstance()).Print("WEB: " + line);
-            }
-            else
-            {
-                Console.WriteLine("WEB: " + line);
-            }
+            container.GetInstance<ILogPrinter>().Print("WEB: " + line);
             return Task.FromResult(new[] { "null" });
         }
 
