@@ -10,8 +10,7 @@ namespace PelsaRix
     /// order; the caller adds the leading '?'. Names and values are escaped. A null value is sent
     /// empty ("updated_after="), a sequence is sent once per element with "[]" after the name
     /// ("groups[]=batteries&amp;groups[]=chargers"), a DateTime as UTC ISO 8601
-    /// ("2024-05-01T10:00:00.0000000Z"), a bool as "true"/"false", and numbers in the invariant
-    /// culture.
+    /// ("2024-05-01T10:00:00.0000000Z"), and numbers in the invariant culture.
     /// </summary>
     public static class ApiParams
     {
@@ -51,8 +50,6 @@ namespace PelsaRix
                         ? dateTime.ToUniversalTime()
                         : DateTime.SpecifyKind(dateTime, DateTimeKind.Utc);
                     return utc.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
-                case bool flag:
-                    return flag ? "true" : "false";
                 case IFormattable formattable:
                     return formattable.ToString(null, CultureInfo.InvariantCulture);
                 default:

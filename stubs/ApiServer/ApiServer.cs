@@ -478,68 +478,28 @@ public static class ApiServer
     }
 
     /// <summary>
-    /// groups=a,b or groups=a&amp;groups=b or groups[]=a&amp;groups[]=b or groups=["a","b"]; null
-    /// when none is named.
+    /// groups[]=a&amp;groups[]=b, as ApiParams sends them; null when none is named.
     /// </summary>
     static List<string> ReadGroups(IQueryCollection query)
     {
-        var names = new List<string>();
-        foreach (var pair in query.Where(q => q.Key == "groups" || q.Key.StartsWith("groups[", StringComparison.Ordinal)))
-        {
-            foreach (var value in pair.Value)
-            {
-                var text = value?.Trim() ?? "";
-                IEnumerable<string> parts;
-                try
-                {
-                    parts = text.StartsWith("[") ? JArray.Parse(text).Select(t => ApiStore.Str(t) ?? "") : text.Split(',');
-                }
-                catch (JsonException)
-                {
-                    parts = text.Trim('[', ']').Split(',');
-                }
-                names.AddRange(parts.Select(p => p.Trim().Trim('"')).Where(p => p.Length > 0));
-            }
-        }
-        return names.Count == 0 ? null : names.Distinct().ToList();
+        var names = query["groups[]"].ToList();
+        return names.Count == 0 ? null : names;
     }
 
     /// <summary>
-    /// Empty gives null (no lower bound). Unix seconds (or milliseconds), or any date-time text;
-    /// a time without a zone is UTC.
+    /// Empty gives null (no lower bound); otherwise UTC ISO 8601 as ApiParams sends it.
     /// </summary>
     static bool TryParseTime(string text, out DateTime? time)
     {
         time = null;
-        if (string.IsNullOrWhiteSpace(text))
+        if (string.IsNullOrEmpty(text))
         {
             return true;
         }
-        text = text.Trim();
-        long unix;
-        if (long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out unix))
-        {
-            try
-            {
-                time = (unix > 100000000000L ? DateTimeOffset.FromUnixTimeMilliseconds(unix) : DateTimeOffset.FromUnixTimeSeconds(unix)).UtcDateTime;
-                return true;
-            }
-            catch (ArgumentOutOfRangeException)
-            {
-                return false;
-            }
-        }
-        var styles = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
-        DateTime parsed;
-        // A "+" of an offset that was not escaped in the query arrives as a space.
-        if (DateTime.TryParse(text, CultureInfo.InvariantCulture, styles, out parsed) ||
-            DateTime.TryParse(text, CultureInfo.CurrentCulture, styles, out parsed) ||
-            DateTime.TryParse(text.Replace(' ', '+'), CultureInfo.InvariantCulture, styles, out parsed))
-        {
-            time = parsed;
-            return true;
-        }
-        return false;
+        var parsed = DateTime.TryParseExact(text, "yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture,
+            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var value);
+        time = value;
+        return parsed;
     }
 
     /// <summary>
