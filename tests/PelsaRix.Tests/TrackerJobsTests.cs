@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using System.Threading;
 using System.Threading.Tasks;
-using Android.OS;
 using Dalrador.SemVer;
 using NUnit.Framework;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Android.OS;
 using Newtonsoft.Json.Linq;
 using NUnit.Framework;
 

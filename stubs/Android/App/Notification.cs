@@ -2,7 +2,6 @@
 // NotificationImportance and NotificationManager of the Xamarin.Android bindings, and for the
 // system icon ids in Android.Resource. A posted notification is printed as one stdout line
 // "notification {...}", its removal as "notification-cancel {...}".
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.Content;

@@ -1,7 +1,6 @@
 // Stands in for Android.Content.Context, ContextWrapper and ComponentName of the Xamarin.Android
 // bindings. Every context of the one simulated process (the Application, the activity, a service)
 // shares the same assets, resources, package manager and system services.
-using System;
 using Android.App;
 using Android.Content.PM;
 using Android.Content.Res;
