@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reactive.Linq;
@@ -248,38 +247,6 @@ namespace PelsaRix
                 await Task.Delay(20);
             }
             throw new TimeoutException("The QR scanner page was not shown.");
-        }
-    }
-
-    /// <summary>
-    /// Console output captured while it is not disposed: the lines the stand-ins print.
-    /// </summary>
-    sealed class CapturedConsole : IDisposable
-    {
-        readonly WebBridgeTests.LineWriter writer = new WebBridgeTests.LineWriter();
-        readonly TextWriter previous = Console.Out;
-
-        public CapturedConsole()
-        {
-            Console.SetOut(writer);
-        }
-
-        /// <summary>
-        /// The first line that starts with start and contains part, once printed.
-        /// </summary>
-        public async Task<string> Line(string start, string part = "")
-        {
-            string line = null;
-            if (!await Task.Run(() => writer.WaitUntil(() => (line = writer.CompleteLines().FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal) && l.Contains(part))) != null, TimeSpan.FromSeconds(15))))
-            {
-                throw new TimeoutException($"No line \"{start}...{part}\" was printed.");
-            }
-            return line;
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(previous);
         }
     }
 }

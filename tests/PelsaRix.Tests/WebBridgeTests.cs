@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using NUnit.Framework;
@@ -71,8 +69,7 @@ namespace PelsaRix
         {
             readonly PelsaRixWebView webView;
             readonly Newtonsoft.Json.JsonSerializer serializer;
-            readonly TextWriter original = Console.Out;
-            readonly LineWriter writer = new LineWriter();
+            readonly CapturedConsole console;
             int nextId;
 
             public Page(PelsaRixWebView webView, Newtonsoft.Json.JsonSerializer serializer)
@@ -80,10 +77,10 @@ namespace PelsaRix
                 MainThread.Ensure();
                 this.webView = webView;
                 this.serializer = serializer;
-                Console.SetOut(writer);
+                console = new CapturedConsole();
             }
 
-            public string Output => writer.Text;
+            public string Output => console.Text;
 
             public void Send(string callback, string funcName, string payload, string callbackId)
             {
@@ -110,7 +107,7 @@ namespace PelsaRix
             }
 
             public System.Collections.Generic.IEnumerable<JArray> Lines(string function) =>
-                writer.CompleteLines()
+                console.CompleteLines()
                     .Where(line => line.StartsWith(function + "(", StringComparison.Ordinal))
                     .Select(line => JArray.Parse(line.Trim().Substring(function.Length + 1).TrimEnd(')')));
 
@@ -120,72 +117,13 @@ namespace PelsaRix
             public JArray WaitFor(string function, string callbackId)
             {
                 JArray found = null;
-                Assert.IsTrue(writer.WaitUntil(() =>
+                Assert.IsTrue(console.WaitUntil(() =>
                     (found = Lines(function).FirstOrDefault(args => (string)args[0] == callbackId)) != null,
                     TimeSpan.FromSeconds(20)), $"No {function} for {callbackId}:\n{Output}");
                 return found;
             }
 
-            public void Dispose() => Console.SetOut(original);
-        }
-
-        public sealed class LineWriter : TextWriter
-        {
-            readonly StringBuilder text = new StringBuilder();
-            readonly System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
-            int lineStart;
-
-            public override Encoding Encoding => Encoding.UTF8;
-
-            public string Text
-            {
-                get { lock (text) return text.ToString(); }
-            }
-
-            public string[] CompleteLines()
-            {
-                lock (text) return lines.ToArray();
-            }
-
-            public override void Write(char value)
-            {
-                lock (text)
-                {
-                    text.Append(value);
-                    if (value == '\n')
-                    {
-                        lines.Add(text.ToString(lineStart, text.Length - lineStart).TrimEnd());
-                        lineStart = text.Length;
-                        Monitor.PulseAll(text);
-                    }
-                }
-            }
-
-            public override void Write(string value)
-            {
-                foreach (var c in value ?? "")
-                {
-                    Write(c);
-                }
-            }
-
-            public bool WaitUntil(Func<bool> condition, TimeSpan timeout)
-            {
-                var deadline = DateTime.UtcNow + timeout;
-                lock (text)
-                {
-                    while (!condition())
-                    {
-                        var left = deadline - DateTime.UtcNow;
-                        if (left <= TimeSpan.Zero)
-                        {
-                            return false;
-                        }
-                        Monitor.Wait(text, left);
-                    }
-                    return true;
-                }
-            }
+            public void Dispose() => console.Dispose();
         }
     }
 }
