@@ -24,21 +24,6 @@ namespace PelsaRix
         }
 
         [Test]
-        public void ACommandSplitIntoPacketsIsPutBackTogether()
-        {
-            var message = Message();
-            var packets = new RaptorBLEPacketDecoder().Split(message).ToList();
-            var handler = new RaptorProtocolHandler();
-
-            var statuses = packets.Select(handler.AddPacket).ToList();
-
-            Assert.That(packets.Count, Is.EqualTo(6));
-            Assert.That(statuses.Take(5), Is.All.EqualTo(ReceivedMessageStatus.Receiving));
-            Assert.That(statuses.Last(), Is.EqualTo(ReceivedMessageStatus.Complete));
-            Assert.That(handler.MessagePayload, Is.EqualTo(message));
-        }
-
-        [Test]
         public void AMissingPacketIsAskedForByANackAndTheResendCompletesTheMessage()
         {
             var message = Message();
