@@ -34,7 +34,8 @@ namespace PelsaRix
         [Test]
         public async Task EquipmentAddedToAScheduleHasItsNewTasksQueuedForTheServer()
         {
-            SetUpContainerWithCurrentOrganization();
+            // Not "test": the auto-push then waits 2 s before it sends (and clears) the queue.
+            SetUpContainerWithCurrentOrganization(environment: "development");
             var first = FakeBattery();
             var second = FakeBattery();
             await InsertFakes();
