@@ -76,9 +76,6 @@ namespace Android.App
     public enum AlarmType
     {
         RtcWakeup = 0,
-        Rtc = 1,
-        ElapsedRealtimeWakeup = 2,
-        ElapsedRealtime = 3,
     }
 
     public sealed class PendingIntent : Java.Lang.Object

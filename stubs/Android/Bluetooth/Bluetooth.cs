@@ -133,9 +133,6 @@ namespace Android.Bluetooth
 
     public enum MajorDeviceClass
     {
-        Misc = 0,
-        Computer = 256,
-        Phone = 512,
         Uncategorized = 7936,
     }
 
