@@ -10,6 +10,7 @@ namespace PelsaRix
     /// Records maintenance done on equipment in the current organization: stores the events and
     /// their data, queues them for sync, and completes the scheduled tasks those events fulfil.
     /// </summary>
+    [HasWebCallbacks]
     public class PerformTaskService : ServiceBase
     {
         readonly ScheduledMaintenanceTaskService scheduleService;
@@ -34,6 +35,7 @@ namespace PelsaRix
         /// tasks its completion rules accept (the same rules as
         /// ScheduledMaintenanceTaskService.CompleteTasksForSchedule).
         /// </summary>
+        [WebCallback]
         public async Task<FinishMaintenanceResults> FinishMaintenance(string maintenanceType, string equipmentType, MaintenanceBlob[] blobs)
         {
             var orgModelRepos = OrgModelRepositories;

@@ -1,4 +1,4 @@
-// Stands in for the company's REST API that the app syncs with (JOBS.md §3: Api.cs, SyncWorker.cs,
+// Stands in for the company's REST API that the app syncs with (001_PelsaRix/src: Api.cs, SyncWorker.cs,
 // OrgSyncEngine.cs, UserSyncEngine.cs, OrganizationApi.cs, UserApi.cs). A small working server on a
 // loopback address: it stores per organisation what the app posts and answers every call the app
 // makes (records, memberships, the bulk pull, the firmware download, the version gate).
