@@ -23,32 +23,13 @@ namespace PelsaRix
 
             var container = new SimpleInjector.Container();
 
-            // The activity is the Context, so context-dependent services such as Vibrator are
-            // built from it.
-            var context = this;
-            container.Register<Android.Content.Context>(() => context, SimpleInjector.Lifestyle.Singleton);
-
             // Created here, before the activity starts, so that it sees this activity's start.
             backgroundManagerEventSource = new BackgroundManagerEventSource(Application);
 
-            container.Register<IBluetoothSerial, BluetoothSerial>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<AppStateService>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<INotificationIntegration, NotificationIntegration>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<ISettings, Settings>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<INavigation, Navigation>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IPlatform, DroidPlatform>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IAppVersion, DroidVersion>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IScreenMetrics, ScreenMetrics>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IBackgroundable, DroidBackgroundable>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IFileAccessHelper, DroidFileAccessHelper>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IPersistentStorage, SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IOrganizationApi, OrganizationApi>(SimpleInjector.Lifestyle.Transient);
-            container.Register<IUserApi, UserApi>(SimpleInjector.Lifestyle.Transient);
-            container.Register<ILogPrinter, LogPrinter>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<ICrashReporter, CrashReporter>(SimpleInjector.Lifestyle.Singleton);
+            // The activity is the Context, so context-dependent services such as Vibrator are
+            // built from it.
+            BackgroundNotificationService.RegisterPlatformServices(container, this);
             container.RegisterInstance<IBackgroundManagerEventSource>(backgroundManagerEventSource);
-            container.Register<IVibrator, Vibrator>(SimpleInjector.Lifestyle.Singleton);
-            container.Register<IPermissionRequests, PermissionRequests>(SimpleInjector.Lifestyle.Singleton);
 
             var path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
             App.ConfigureContainer(container, path);

@@ -63,6 +63,33 @@ namespace PelsaRix
             }
         }
 
+        /// <summary>
+        /// The Android implementations of the platform services, with context as the singleton
+        /// Context; MainActivity registers the same ones. The background event source is left to
+        /// the caller.
+        /// </summary>
+        internal static void RegisterPlatformServices(SimpleInjector.Container container, Context context)
+        {
+            container.Register<Context>(() => context, SimpleInjector.Lifestyle.Singleton);
+            container.Register<IBluetoothSerial, BluetoothSerial>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<AppStateService>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<INotificationIntegration, NotificationIntegration>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<ISettings, Settings>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<INavigation, Navigation>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IPlatform, DroidPlatform>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IAppVersion, DroidVersion>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IScreenMetrics, ScreenMetrics>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IBackgroundable, DroidBackgroundable>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IFileAccessHelper, DroidFileAccessHelper>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IPersistentStorage, SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IOrganizationApi, OrganizationApi>(SimpleInjector.Lifestyle.Transient);
+            container.Register<IUserApi, UserApi>(SimpleInjector.Lifestyle.Transient);
+            container.Register<ILogPrinter, LogPrinter>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<ICrashReporter, CrashReporter>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IVibrator, Vibrator>(SimpleInjector.Lifestyle.Singleton);
+            container.Register<IPermissionRequests, PermissionRequests>(SimpleInjector.Lifestyle.Singleton);
+        }
+
         async System.Threading.Tasks.Task setup()
         {
             try
@@ -81,29 +108,10 @@ namespace PelsaRix
 
                 // Captures the service itself as the singleton Context, so context-dependent
                 // services such as Vibrator are built from this service.
-                var con = this;
-                container.Register<Context>(() => con, SimpleInjector.Lifestyle.Singleton);
-
-                container.Register<IBluetoothSerial, BluetoothSerial>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<AppStateService>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<INotificationIntegration, NotificationIntegration>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<ISettings, Settings>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<INavigation, Navigation>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IPlatform, DroidPlatform>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IAppVersion, DroidVersion>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IScreenMetrics, ScreenMetrics>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IBackgroundable, DroidBackgroundable>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IFileAccessHelper, DroidFileAccessHelper>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IPersistentStorage, SimpleStorage>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IOrganizationApi, OrganizationApi>(SimpleInjector.Lifestyle.Transient);
-                container.Register<IUserApi, UserApi>(SimpleInjector.Lifestyle.Transient);
-                container.Register<ILogPrinter, LogPrinter>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<ICrashReporter, CrashReporter>(SimpleInjector.Lifestyle.Singleton);
+                RegisterPlatformServices(container, this);
                 // Uses the fake event source because a service has no activities whose lifecycle
                 // could be tracked.
                 container.RegisterSingleton<IBackgroundManagerEventSource>(() => new FakeBackgroundManagerEventSource());
-                container.Register<IVibrator, Vibrator>(SimpleInjector.Lifestyle.Singleton);
-                container.Register<IPermissionRequests, PermissionRequests>(SimpleInjector.Lifestyle.Singleton);
 
                 var path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                 // Shared registrations are added only after the platform ones they depend on, with
