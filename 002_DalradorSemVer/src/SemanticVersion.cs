@@ -241,11 +241,25 @@ namespace Dalrador.SemVer { using JetBrains.Annotations;
             // A release sorts after any pre-release with the same numbers: false sorts before
             // true, so 1.0.0-alpha < 1.0.0.
             if (result == 0) result = (!IsPreRelease).CompareTo(!other.IsPreRelease);
-            // Identifiers are compared as one dot-joined string, character by character, so
-            // "alpha.10" sorts before "alpha.2" because '1' < '2'. Metadata never takes part in
-            // ordering.
-            if (result == 0) result = string.Compare(string.Join(".", Identifiers), string.Join(".", other.Identifiers), StringComparison.Ordinal);
+            // Identifiers are compared one by one, so "alpha.2" sorts before "alpha.10", and a
+            // shorter list that matches the start of a longer one sorts first. Metadata never takes
+            // part in ordering.
+            if (result == 0) result = Identifiers.Zip(other.Identifiers, CompareIdentifiers).FirstOrDefault(c => c != 0);
+            if (result == 0) result = Identifiers.Count.CompareTo(other.Identifiers.Count);
             return result;
+        }
+
+        /// <summary>
+        ///   Compares two pre-release identifiers: numeric ones by value and before alphanumeric
+        ///   ones, the rest in ASCII order.
+        /// </summary>
+        private static int CompareIdentifiers(string left, string right)
+        {
+            bool leftNumeric = left.All(char.IsDigit), rightNumeric = right.All(char.IsDigit);
+            // Numeric identifiers have no leading zeros, so the longer one is the larger.
+            if (leftNumeric && rightNumeric && left.Length != right.Length) return left.Length.CompareTo(right.Length);
+            if (leftNumeric != rightNumeric) return leftNumeric ? -1 : 1;
+            return string.CompareOrdinal(left, right);
         }
 
         /// <summary>
@@ -431,8 +445,8 @@ namespace Dalrador.SemVer { using JetBrains.Annotations;
             if (input == null) throw new ArgumentNullException("input");
 
             SemanticVersion version;
-            // A mismatch becomes FormatException; only exceptions from the constructor or a null
-            // input pass through otherwise.
+            // A mismatch or an invalid identifier becomes FormatException; only a null input
+            // passes through otherwise.
             if (!TryParse(input, out version)) { throw new FormatException("The input string has an incorrect format."); }
             return version;
         }
@@ -466,8 +480,10 @@ namespace Dalrador.SemVer { using JetBrains.Annotations;
             var identifiers = ParseIdentifiers(match.Groups["identifiers"]);
             var metadata = ParseIdentifiers(match.Groups["metadata"]);
 
-            // The constructor checks every identifier again with IsValidIdentifier, which is
-            // stricter than the regex character class.
+            // IsValidIdentifier is stricter than the regex character class; the constructor would
+            // throw on what it refuses.
+            if (identifiers != null && !identifiers.All(IsValidIdentifier)) { return false; }
+            if (metadata != null && !metadata.All(IsValidIdentifier)) { return false; }
             version = new SemanticVersion(
                 major, minor, patch, identifiers, metadata
             );
