@@ -10,6 +10,7 @@ namespace PelsaRix
     public abstract class GetCalibrationCommand : CalibrationCommand
     {
         public abstract int DataLength { get; }
+        protected override int ResponseLength => DataLength;
         protected abstract override byte CommandId { get; set; }
         protected override UartResponse ParseResult(IEnumerable<byte> message)
         {
@@ -24,9 +25,8 @@ namespace PelsaRix
             }
             else
             {
-                // The value is read as a 4-byte integer, so a 1- or 2-byte payload throws
-                // ArgumentException here.
-                calibrationValue =  BitConverter.ToInt32(message.ToArray(), 0);
+                // The value is the signed 1- or 2-byte offset that SetCalibrationCommand writes.
+                calibrationValue = DataLength == 1 ? (sbyte)message.First() : BitConverter.ToInt16(message.ToArray(), 0);
             }
 
             return new GetCalibrationResponse()

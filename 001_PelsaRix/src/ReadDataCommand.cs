@@ -255,7 +255,7 @@ namespace PelsaRix
                     // A failure keeps the readings decoded so far and reports the error alongside
                     // WasSuccessful = true, so callers must check Exception as well as the flag.
                     reading = DecodeReading(startTimestamp, message.Skip(i).ToArray());
-                    startTimestamp = reading.Timestamp;
+                    startTimestamp = reading?.Timestamp ?? startTimestamp;
                 }
                 catch (Exception ex)
                 {
@@ -324,11 +324,9 @@ namespace PelsaRix
             evt.IsCritical = reading.IsCritical;
             var evtByte = EncodeEvent(evt);
 
-            // Every event here is offset from the single first timestamp, while DecodeReading
-            // chains offsets from the previous event. So only the first one or two events in a
-            // simulated reply decode to their original times. Convert.ToInt16 throws on gaps above
-            // 32767 seconds.
-            var timestamp = BitConverter.GetBytes(Convert.ToInt16((reading.Timestamp - startTimestamp).TotalSeconds));
+            // The offset is from the previous event's time, as DecodeReading chains them, in the
+            // two unsigned bytes it reads, so Convert.ToUInt16 throws on gaps above 65535 seconds.
+            var timestamp = BitConverter.GetBytes(Convert.ToUInt16((reading.Timestamp - startTimestamp).TotalSeconds));
 
             var valueBytes = new byte[reading.Data.DataLength];
             var dataType = reading.Data.DataType;
@@ -395,9 +393,11 @@ namespace PelsaRix
             Array.Copy(BitConverter.GetBytes((int)firstTimestamp.ToUnixTime()), 0, value, ReadDataResponseDecode.StartIndexTimestampOffset, ReadDataResponseDecode.StartIndexTimestampSize);
 
             var eventsIdx = ReadDataResponseDecode.FirstEventOffset;
+            var previousTimestamp = firstTimestamp;
             foreach (var evt in readDataResponse.Events)
             {
-                var eventBytes = EncodeReading(firstTimestamp, evt);
+                var eventBytes = EncodeReading(previousTimestamp, evt);
+                previousTimestamp = evt.Timestamp;
                 Array.Copy(eventBytes, 0, value, eventsIdx, eventBytes.Count());
                 eventsIdx += eventBytes.Count();
             }

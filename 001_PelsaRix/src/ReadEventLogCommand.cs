@@ -105,15 +105,16 @@ namespace PelsaRix
                 .Take(EventDataSize)
                 .ToArray(), 0);
                 
-                // The checked conversions throw OverflowException when the stored value does not
-                // fit the target type, for example 300 into a Byte.
+                // The unsigned conversions throw OverflowException when the stored value does not
+                // fit the target type, for example 300 into a Byte. Signed types take the low bytes
+                // as they are, so a negative value keeps its sign.
                 if(eventDataCraziness is Byte)
                 {
                     eventDataCraziness = Convert.ToByte(uintEventData);
                 }
                 else if(eventDataCraziness is SByte)
                 {
-                    eventDataCraziness = Convert.ToSByte(uintEventData);
+                    eventDataCraziness = (sbyte)uintEventData;
                 }
                 else if(eventDataCraziness is UInt16)
                 {
@@ -125,11 +126,11 @@ namespace PelsaRix
                 }
                 else if(eventDataCraziness is Int16)
                 {
-                    eventDataCraziness = Convert.ToInt16(uintEventData);
+                    eventDataCraziness = (short)uintEventData;
                 }
                 else if(eventDataCraziness is Int32)
                 {
-                    eventDataCraziness = Convert.ToInt32(uintEventData);
+                    eventDataCraziness = (int)uintEventData;
                 }
                 else
                 {

@@ -8,7 +8,8 @@ namespace PelsaRix
 {
     /// <summary>
     /// The BLE protocol as both ends use it: packets of a message (RaptorBLEPacketDecoder and
-    /// RaptorProtocolHandler), the tracker's advertisement and the ReadLatest reply.
+    /// RaptorProtocolHandler), the tracker's advertisement, the ReadLatest and ReadData replies,
+    /// and the test-mode calibration and event-log replies.
     /// </summary>
     [TestFixture]
     public class ProtocolTests
@@ -111,6 +112,46 @@ namespace PelsaRix
             Assert.That(latest.Voltage.InMillivolts, Is.EqualTo(12650u));
             Assert.That(latest.AmbientTemperature.InCelsius, Is.EqualTo(25));
             Assert.That(latest.CurrentEventIndex, Is.EqualTo(42));
+        }
+
+        [Test]
+        public void ASimulatedReadDataReplyDecodesToItsEventsTimes()
+        {
+            var start = new DateTime(2024, 5, 6, 7, 0, 0, DateTimeKind.Utc);
+            var times = new[] { start, start.AddSeconds(10), start.AddSeconds(25), start.AddHours(10) };
+            var command = new BatteryTrackerCommandFactory().ReadData(0);
+            var events = times.Select(t => new EventReading { EventID = 7, Data = FluidLevel.FromInt(4), Timestamp = t }).ToArray();
+
+            command.ReceivedMessage(command.SimulateResponse(new ReadDataBLEResponse { Events = events }));
+
+            Assert.That(((ReadDataResponse)command.Result).Readings.Select(r => r.Timestamp), Is.EqualTo(times));
+        }
+
+        [Test]
+        public void ACalibrationReplyDecodesIntoItsSignedOffset()
+        {
+            var command = new BatteryTrackerUartCommandFactory().GetCalibration("BatteryVoltage");
+
+            command.ReceivedMessage(command.BytesToSend.Concat(BitConverter.GetBytes((short)-300)).ToArray());
+            var calibration = (GetCalibrationResponse)command.Result;
+
+            Assert.That((calibration.WasSuccessful, calibration.CalibrationValue), Is.EqualTo((true, -300)));
+        }
+
+        [Test]
+        public void ABelowZeroTemperatureInTheEventLogIsReadAsNegative()
+        {
+            var command = new BatteryTrackerUartCommandFactory().ReadEventLog(3);
+            // Subsystem and command, then the record: time 4, index 2, meta 2, data 4.
+            var reply = command.BytesToSend.Take(2).ToList();
+            reply.AddRange(BitConverter.GetBytes(1714979289u));
+            reply.AddRange(BitConverter.GetBytes((ushort)3));
+            reply.AddRange(new byte[] { (byte)((byte)EventId.AVG_AMBIENT_TEMP << 3 | 1), 0 });
+            reply.AddRange(BitConverter.GetBytes(-5));
+
+            command.ReceivedMessage(reply.ToArray());
+
+            Assert.That(((Temperature)((ReadEventLogResponse)command.Result).Data).InCelsius, Is.EqualTo(-5));
         }
     }
 }
