@@ -416,8 +416,8 @@ namespace PelsaRix
 
         /// <summary>
         /// Packs ID, parameter ID, data length and the value in the platform's byte order. A value
-        /// that does not fit is logged and sent as zero bytes rather than rejected; an unknown
-        /// parameter ID or data type throws.
+        /// that does not fit is logged and its conversion error thrown, so nothing is sent; an
+        /// unknown parameter ID or data type throws too.
         /// </summary>
         public void Setup(int parameterId, Object paramValue)
         {
@@ -438,6 +438,7 @@ namespace PelsaRix
                     catch
                     {
                         Console.WriteLine($"COMMUNICATION ERROR: Failed to convert value for a {CurrentParam.ParameterName} command. The value of {ParamValue} doesn't fit in a single byte");
+                        throw;
                     }
                 }
                 else if (CurrentParam.DataType == typeof(sbyte))
@@ -449,6 +450,7 @@ namespace PelsaRix
                     catch
                     {
                         Console.WriteLine($"COMMUNICATION ERROR: Failed to convert value for a {CurrentParam.ParameterName} command. The value of {ParamValue} doesn't fit into an sbyte");
+                        throw;
                     }
                 }
                 else if (CurrentParam.DataType == typeof(UInt16))
@@ -462,6 +464,7 @@ namespace PelsaRix
                     catch
                     {
                         Console.WriteLine($"COMMUNICATION ERROR: Failed to convert value for a {CurrentParam.ParameterName} command. The value of {ParamValue} doesn't fit into a UInt16");
+                        throw;
                     }
 
                 }
@@ -474,6 +477,7 @@ namespace PelsaRix
                     catch
                     {
                         Console.WriteLine($"COMMUNICATION ERROR: Failed to convert value for a {CurrentParam.ParameterName} command. The value of {ParamValue} doesn't fit into a UInt32");
+                        throw;
                     }
                 }
                 else if (CurrentParam.DataType == typeof(Int16))
@@ -485,6 +489,7 @@ namespace PelsaRix
                     catch
                     {
                         Console.WriteLine($"COMMUNICATION ERROR: Failed to convert value for a {CurrentParam.ParameterName} command. The value of {ParamValue} doesn't fit into an Int16");
+                        throw;
                     }
                 }
                 else if (CurrentParam.DataType == typeof(Int32))
@@ -496,6 +501,7 @@ namespace PelsaRix
                     catch
                     {
                         Console.WriteLine($"COMMUNICATION ERROR: Failed to convert value for a {CurrentParam.ParameterName} command. The value of {ParamValue} doesn't fit into an Int32");
+                        throw;
                     }
                 }
                 else

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -111,7 +110,8 @@ namespace PelsaRix
 		{
 			// Log entries are added through this subscription. FindResponse counts them, so a
 			// scripted sequence only moves forward while logging is active.
-			loggingSubscription = receivedCommandStream.SubscribeOn(Scheduler.Default).Subscribe(delegate(CommandLogEntry c)
+			loggingSubscription?.Dispose();
+			loggingSubscription = receivedCommandStream.Subscribe(delegate(CommandLogEntry c)
 			{
 				commandLog.Add(c);
 			});
@@ -354,9 +354,9 @@ namespace PelsaRix
 
 		/// <summary>
 		/// Merges newAdvertisement over the tracker's base advertisement. Null fields and
-		/// value-type fields left at their default keep the base value. Arrays, and strings,
-		/// measurement units or non-default values that differ, take the new value. For example,
-		/// Rssi 0 keeps the base -30, while Rssi -50 replaces it.
+		/// value-type fields left at their default keep the base value. Arrays, values equal to the
+		/// base, and strings, measurement units or non-default values that differ, take the new
+		/// value. For example, Rssi 0 keeps the base -30, while Rssi -50 replaces it.
 		/// </summary>
 		public void Advertise(string serial, BatteryTrackerAdvertisement newAdvertisement = null)
 		{
@@ -415,6 +415,10 @@ namespace PelsaRix
 					{
 						propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
 					}
+				}
+				else
+				{
+					propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
 				}
 			}
 			if (firmwareVersions.TryGetValue(serial, out Dalrador.SemVer.SemanticVersion firmwareVersion))
@@ -516,7 +520,7 @@ namespace PelsaRix
 		{
 			BLEResponse result = null;
 			int num = commandLog.Count((CommandLogEntry c) => c.Tracker.BroadcastSerialNumber == serial && c.Command.CommandId == command.CommandId);
-			if (trackerExpectedResponses.ContainsKey(serial))
+			if (trackerExpectedResponses.ContainsKey(serial) && trackerExpectedResponses[serial].ContainsKey(command.CommandId))
 			{
 				IEnumerable<BLEResponse> source = trackerExpectedResponses[serial][command.CommandId];
 				result = ((num > source.Count()) ? source.Last() : source.ElementAt(num - 1));

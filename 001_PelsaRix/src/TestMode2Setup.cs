@@ -140,10 +140,9 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// 20 + 20 + 40 + 50 = 130, not 143, so the length check below fails unless the parts add
-        /// up to 143 bytes.
+        /// 20 + 20 + 40 + 50 = 130 bytes.
         /// </summary>
-        private const int TotalDataSize = 143;
+        private const int TotalDataSize = 130;
 
         public byte[] ImpactBytesAtTime(int timeValue)
         {
@@ -248,11 +247,11 @@ namespace PelsaRix
 
 
             // Test mode is exited even when earlier steps failed. The result of exiting is not
-            // included in the returned value.
+            // included in the returned value; the result of entering is.
             await Task.Run(() => BatteryTrackerService.TESTMODE_ExitTestMode(TrackerSerial));
             
             return desiredParamResults.All(r => r.WasSuccessful) && otherParamResulsts.All(r => r.WasSuccessful) 
-                    && fluidPadResp.All(f => f) && calibrationsResp;
+                    && testModeResolved && fluidPadResp.All(f => f) && calibrationsResp;
 
         }
     }

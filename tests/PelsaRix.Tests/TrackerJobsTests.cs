@@ -196,6 +196,93 @@ namespace PelsaRix
             Assert.That(received.BytesToSend, Is.EqualTo(sent.BytesToSend));
         }
 
+        [Test]
+        public async Task TestMode2SendsTheFixturesDataToTheTracker()
+        {
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+            var fixture = new TenReadingsFixture(Service);
+
+            Assert.That(await Within(Service.TESTMODE_2_RunTest(Serial, fixture)), Is.True);
+
+            // The pass-through ID, then the UART frame: start, length, subsystem, command, data, checksum.
+            var frame = raptor.CommandLog.Select(entry => entry.Command).OfType<DiagnosticPassthroughCommand>().First().BytesToSend;
+            var data = fixture.FluidTempBytes.Concat(fixture.AmbientTempBytes).Concat(fixture.AngleBytes).Concat(fixture.VoltageBytes);
+            Assert.That(frame.Skip(5).Take(frame.Length - 6), Is.EqualTo(data));
+        }
+
+        [Test]
+        public async Task AParameterValueThatDoesNotFitIsRefusedAndNothingIsWritten()
+        {
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            Assert.ThrowsAsync<OverflowException>(() => Within(Service.WriteParameter(Serial, (int)ConfigurationParameterId.AMBIENT_OVER_TEMP_THRSHD, 300)));
+            Assert.That(raptor.CommandLog.Select(entry => entry.Command).OfType<WriteParameterCommand>(), Is.Empty);
+        }
+
+        [Test]
+        public async Task ACommandTheTrackersOwnScriptLacksGetsTheDefaultResponse()
+        {
+            var tracker = await InstalledTracker();
+            raptor.SetupTrackerResponse(Serial, CommandId.ReadDataCommand, new ReadDataBLEResponse { Events = new EventReading[0] });
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var latest = await First(await Service.PollLatestValues(tracker.Id, 2));
+
+            Assert.That(latest.WasSuccessful, Is.True);
+        }
+
+        [Test]
+        public async Task AfterResetAndStartAScriptBeginsWithItsFirstResponse()
+        {
+            var tracker = await InstalledTracker();
+            raptor.Reset();
+            raptor.Start();
+            raptor.SetupGlobalResponses(CommandId.ReadLatestCommand, new BLEResponse[]
+            {
+                new ReadLatestBLEResponse { Voltage = 12100 },
+                new ReadLatestBLEResponse { Voltage = 12200 }
+            });
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var latest = await First(await Service.PollLatestValues(tracker.Id, 2));
+
+            Assert.That(latest.Voltage.InMillivolts, Is.EqualTo(12100u));
+        }
+
+        [Test]
+        public void AnAdvertisedValueEqualToTheTrackersOwnIsSent()
+        {
+            raptor.Advertise(Serial, new BatteryTrackerAdvertisement { FirmwareVersionMinor = 17, Rssi = -30 });
+
+            var device = ((Robotics.Mobile.Fake.Bluetooth.LE.FakeAdapter)container.GetInstance<Plugin.BLE.Abstractions.Contracts.IAdapter>()).FindDevice(Serial);
+            Assert.That((device.Raptor.LastAdvertisement.FirmwareVersionMinor, device.Rssi), Is.EqualTo(((byte)17, -30)));
+        }
+
+        /// <summary>
+        /// A test-mode-2 fixture with ten entries in each part of its test data.
+        /// </summary>
+        class TenReadingsFixture : TestMode2Fixture
+        {
+            public TenReadingsFixture(BatteryTrackerService service) : base(service, Serial)
+            {
+                FluidTempValues = new TupleList<byte, byte>();
+                AmbientTempValues = new TupleList<byte, byte>();
+                AngleValues = new TupleList<byte, short>();
+                VoltageValues = new TupleList<byte, uint>();
+                for (byte i = 0; i < 10; i++)
+                {
+                    FluidTempValues.Add(i, 20);
+                    AmbientTempValues.Add(i, 25);
+                    AngleValues.Add(i, 10);
+                    VoltageValues.Add(i, 12000);
+                }
+            }
+        }
+
         /// <summary>
         /// An installed tracker with this serial on a new battery, as the app stored it.
         /// </summary>
