@@ -301,8 +301,8 @@ namespace PelsaRix
           DataLength = 1,
           DataType = typeof(byte),
           DefaultValue = 4,
-          MinValue = 4,
-          MaxValue = 0
+          MinValue = 0,
+          MaxValue = 4
         }
       }, 
       {ConfigurationParameterId.IMPACT_THRSHD,
@@ -412,7 +412,7 @@ namespace PelsaRix
           DataType = typeof(uint),
           DefaultValue = 100,
           MinValue = 1,
-          MaxValue = 50,
+          MaxValue = 100,
         }
       },
       {ConfigurationParameterId.PRESSURE_PK_PK_THRSHD, 

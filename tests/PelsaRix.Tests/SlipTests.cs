@@ -126,5 +126,16 @@ namespace PelsaRix
                 await overseer.PauseBluetoothActivity();
             }
         }
+
+        [Test]
+        public async Task EachWritableParametersDefaultLiesWithinItsBoundaries()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var defaults = BatteryTrackerConfigurationRepository.WritableParameters.Values.ToDictionary(p => p.ParameterName, p => p.DefaultValue);
+
+            var boundaries = await container.GetInstance<BatteryTrackerConfigurationRepository>().GetConfigurationBoundaries(defaults.Keys);
+
+            Assert.That(boundaries.Where(b => defaults[b.Name] < b.Min || defaults[b.Name] > b.Max).Select(b => b.Name), Is.Empty);
+        }
     }
 }
