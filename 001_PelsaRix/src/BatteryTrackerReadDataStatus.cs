@@ -37,9 +37,8 @@ namespace PelsaRix
             // Elapsed time since construction, not just the last chunk.
             double lastChunkTime = durationTimer.Elapsed.TotalSeconds;
             // Estimates only every 50 readings and after 5 seconds, e.g. 20 s for 100 of 500 gives
-            // 20*400/100 = 80 s; zero readings never pass this with a division since 0 % 50 is 0
-            // only after the time check, so callers should pass a positive count.
-            if (lastChunkTime > minChunkCompletionToLog && ReadingsProcessed % 50 == 0)
+            // 20*400/100 = 80 s; zero readings give no estimate.
+            if (lastChunkTime > minChunkCompletionToLog && ReadingsProcessed > 0 && ReadingsProcessed % 50 == 0)
             {
                 EstimatedSecondsRemaining = (int) (lastChunkTime * ((double) TotalReadings - ReadingsProcessed) / (double) ReadingsProcessed);
             }

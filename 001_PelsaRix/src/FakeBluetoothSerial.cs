@@ -11,17 +11,17 @@ namespace PelsaRix
     {
         Task IBluetoothSerial.Connect(string device)
         {
-            return new Task(() => { });
+            return Task.CompletedTask;
         }
 
         Task IBluetoothSerial.ConnectInsecure(string device)
         {
-            return new Task(() => { });
+            return Task.CompletedTask;
         }
 
         Task IBluetoothSerial.Disconnect()
         {
-            return new Task(() => { });
+            return Task.CompletedTask;
         }
 
         Task<IEnumerable<BluetoothDeviceDesc>> IBluetoothSerial.ListDevices()
