@@ -119,8 +119,7 @@ namespace PelsaRix
         }
 
         /// <summary>
-        /// Either handle may be null if demo mode was never enabled; the org reset checks for that,
-        /// the user reset does not.
+        /// Either handle may be null if demo mode was never enabled; both resets then do nothing.
         /// </summary>
         [WebCallback]
         public async Task<bool> Reset()
@@ -289,13 +288,16 @@ namespace PelsaRix
 
         /// <summary>
         /// Reopens the demo user database with a forced reset; unlike the org reset it shifts no
-        /// dates and assumes handles is not null.
+        /// dates.
         /// </summary>
         private void ResetDemoUserHandles(UserHandles handles)
         {
-            var dbTask = this.sqliteConnectionFactory.OpenAndMigrateUserForDemo("xyz-token-123", true);
-            dbTask.Wait();
-            handles.AsyncDb.DbTask = dbTask;
+            if (handles != null)
+            {
+                var dbTask = this.sqliteConnectionFactory.OpenAndMigrateUserForDemo("xyz-token-123", true);
+                dbTask.Wait();
+                handles.AsyncDb.DbTask = dbTask;
+            }
         }
     }
 }

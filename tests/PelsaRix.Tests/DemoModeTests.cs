@@ -78,6 +78,12 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task ResetBeforeEnableDoesNothing()
+        {
+            Assert.That(await container.GetInstance<DemoService>().Reset(), Is.True);
+        }
+
+        [Test]
         public async Task StartTakesTheBundledFirmwareAsTheDefaultVersion()
         {
             // SetUpContainerWithCurrentOrganization stored 0.17.0 as the default; the bundled image wins.
