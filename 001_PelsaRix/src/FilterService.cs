@@ -457,7 +457,8 @@ namespace PelsaRix
     }
 
     /// <summary>
-    /// One row per filter key; selected options are stored comma-joined in a single column.
+    /// One row per filter key; selected options are stored comma-joined in a single column, each
+    /// escaped as in a URI so a comma inside an option does not split it.
     /// </summary>
     [SQLite.Table("Filter")]
     public class FilterRecord
@@ -472,10 +473,9 @@ namespace PelsaRix
         [SQLite.Ignore]
         public IEnumerable<string> Options
         {
-            // A missing string reads as no options; an option containing a comma would split into
-            // two when read back.
-            get { return OptionsString?.Split(',') ?? new string[] { }; }
-            set { OptionsString = String.Join(",", value); }
+            // A missing string reads as no options.
+            get { return OptionsString?.Split(',').Select(Uri.UnescapeDataString) ?? new string[] { }; }
+            set { OptionsString = String.Join(",", value.Select(Uri.EscapeDataString)); }
         }
     }
 }

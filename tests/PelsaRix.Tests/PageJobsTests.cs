@@ -77,6 +77,19 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task ALocationWithACommaIsOneFilterOption()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var battery = FakeBattery(b => b.Location = "Dock 1, North");
+            FakeBattery();
+            await InsertFakes();
+            var filters = container.GetInstance<FilterService>();
+
+            CollectionAssert.AreEqual(new[] { "Dock 1, North" }, await filters.ToggleFilter("Location", "Dock 1, North"));
+            CollectionAssert.AreEqual(new[] { battery.Id }, (await container.GetInstance<BatteryRepository>().FindAllFiltered()).Select(b => b.Id));
+        }
+
+        [Test]
         public async Task SettingTheNotificationTimeSchedulesTheAlarmAndADueTaskMakesTheReminder()
         {
             platform = c =>
