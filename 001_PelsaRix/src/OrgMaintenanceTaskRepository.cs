@@ -120,7 +120,7 @@ namespace PelsaRix
         /// </summary>
         public async Task<IEnumerable<MaintenanceTask>> FindTasksThatShouldBeMarkedAsComplete(IEnumerable<string> equipmentIds)
         {
-            // Only whole days of the threshold are used.
+            // Only whole days of the threshold are used, as ticks like the stored dates.
             int qMaxCompletionDays = BuildTimeConstants.EarlyTaskCompletionThreshold.Days;
             string q = $@"
         SELECT mt.*
@@ -129,7 +129,7 @@ namespace PelsaRix
           ON me.State = 'complete'
           AND mt.EquipmentId = me.EquipmentId
           AND mt.MaintenanceType = me.maintenanceType
-          AND me.MaintenanceTime >= (mt.DueDate - {qMaxCompletionDays})
+          AND me.MaintenanceTime >= (mt.DueDate - {qMaxCompletionDays * TimeSpan.TicksPerDay})
         WHERE
           mt.Completed != 1
           AND mt.EquipmentId IN {{0}}

@@ -25,9 +25,10 @@ namespace PelsaRix
         {
             // The schedule row is removed before its equipment joins, so no join row is left
             // pointing at a schedule that still exists.
-            await DeleteAllById(new string[] { id });
+            var deleted = await DeleteAllById(new string[] { id });
             String eqSchedRemovalString = @"DELETE FROM EquipmentScheduledMaintenanceTask WHERE ScheduledMaintenanceTaskId = {0}";
-            return await AsyncDb.Execute(eqSchedRemovalString, id);
+            await AsyncDb.Execute(eqSchedRemovalString, id);
+            return deleted;
         }
 
         /// <summary>
@@ -57,11 +58,15 @@ namespace PelsaRix
                 var scheduleId = schedule.Value<string>("id");
                 var batteryIds = schedule.Value<JArray>("battery_ids");
                 // A schedule links either batteries or chargers; charger_ids is read only when
-                // battery_ids is absent or empty. If both are missing, the Values call below fails
-                // on null.
+                // battery_ids is absent or empty. If both are missing (a deleted record, say), the
+                // schedule's joins are left as they are.
                 if (batteryIds == null || batteryIds.Count == 0)
                 {
                     batteryIds = schedule.Value<JArray>("charger_ids");
+                }
+                if (batteryIds == null)
+                {
+                    continue;
                 }
                 // A repeated schedule id in the payload overwrites the earlier entry, so the last
                 // one wins.
@@ -171,11 +176,11 @@ namespace PelsaRix
         FROM ScheduledMaintenanceTask smt
         LEFT OUTER JOIN EquipmentScheduledMaintenanceTask bsmt ON smt.Id = bsmt.ScheduledMaintenanceTaskId
         LEFT OUTER JOIN MaintenanceTask mt ON mt.ScheduledMaintenanceTaskId = smt.Id
-        WHERE smt.MaintenanceType = {0} AND smt.Recurring = 1 AND bsmt.EquipmentId IN {1} AND smt.Id != {2}";
+        WHERE smt.MaintenanceType = {0} AND smt.Recurring = 1 AND smt.Id IN (SELECT ScheduledMaintenanceTaskId FROM EquipmentScheduledMaintenanceTask WHERE EquipmentId IN {1}) AND smt.Id != {2}
+        GROUP BY smt.Id";
 
             var results = await AsyncDb.Query<ScheduledMaintenanceTask>(query, maintenanceType, equipmentIds, scheduleId);
-            // A grouped query over no matching rows can still yield one row of nulls, so rows
-            // without an Id are dropped.
+            // Rows without an Id are dropped.
             return results.Where((s) => s.Id != null); 
         }
 

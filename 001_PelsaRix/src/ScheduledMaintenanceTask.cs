@@ -66,20 +66,14 @@ namespace PelsaRix
     }
 
     /// <summary>
-    /// Removes the id from the middle, the end and then the start of the list. Example: "a,b,c"
-    /// minus "b" gives "a,c".
+    /// Removes every entry equal to the id. Example: "a,b,c" minus "b" gives "a,c"; an empty
+    /// list becomes null.
     /// </summary>
     public void RemoveBattery(string batteryId)
     {
       if(EquipmentIdsString != null && EquipmentIdsString != "") {
-        this.EquipmentIdsString = this.EquipmentIdsString.Replace("," + batteryId + ",", ",");
-        this.EquipmentIdsString = this.EquipmentIdsString.Replace("," + batteryId, "");
-        this.EquipmentIdsString = this.EquipmentIdsString.Replace(batteryId + ",", "");
-        // Substring matches count too. Removing "b1" from "b10" leaves "b10" unchanged, which
-        // still contains "b1", so the whole list is cleared to null.
-        if(this.EquipmentIdsString.Contains(batteryId)) {
-          this.EquipmentIdsString = null;
-        }
+        var remaining = EquipmentIds.Where(id => id != batteryId);
+        this.EquipmentIdsString = remaining.Any() ? string.Join(",", remaining) : null;
       }
     }
 

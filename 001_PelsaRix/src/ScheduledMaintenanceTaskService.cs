@@ -159,11 +159,12 @@ namespace PelsaRix {
                 var incompleteTasksForRemovedEquipment = await MaintenanceTaskRepository.FindIncompleteTasks(removedEquipmentIds, newSchedule.Id);
                 var tasksToRemove = incompleteTasksForRemovedEquipment.ToList();
                 var tasksToUpdate = new List<MaintenanceTask>();
-                // Only this schedule's incomplete tasks take the new maintenance type. Completed
-                // tasks keep the type they were done under.
+                // Only this schedule's incomplete tasks take the new maintenance type; those of
+                // removed equipment are deleted instead. Completed tasks keep the type they were
+                // done under.
                 if(newSchedule.MaintenanceType != oldSchedule.MaintenanceType) {
                     var updatedTasks = await UpdateTaskMaintenanceTypesForSchedule(newSchedule);
-                    tasksToUpdate = updatedTasks.ToList();
+                    tasksToUpdate = updatedTasks.Where(t => !removedEquipmentIds.Contains(t.EquipmentId)).ToList();
                 }
 
                 // Only added equipment gets fresh tasks. Equipment kept from before keeps its
@@ -280,9 +281,12 @@ namespace PelsaRix {
 
             // A schedule without a start date counts from today.
             var nextDueDate = schedule.StartDate != null ? schedule.StartDate ?? today : today;
+            // A schedule whose step does not move the date forward (a zero period, an unknown
+            // unit) has only its first occurrence, like a one-off.
+            var recurring = schedule.Recurring == true && NextDueDateForSchedule(today, schedule) > today;
 
             //Move up the due date until it is no longer in the past
-            while((today - nextDueDate).Days > 0 && schedule.Recurring == true) {
+            while((today - nextDueDate).Days > 0 && recurring) {
                 nextDueDate = NextDueDateForSchedule(nextDueDate, schedule);
             }
 
@@ -303,9 +307,8 @@ namespace PelsaRix {
                 nextDueDate = NextDueDateForSchedule(nextDueDate, schedule);
             }
 
-            // Only recurring schedules continue. Each step must move the date forward, or this
-            // loop does not end.
-            while((cutoff - nextDueDate).Days > 0 && schedule.Recurring == true) {
+            // Only recurring schedules continue.
+            while((cutoff - nextDueDate).Days > 0 && recurring) {
 
                 newTasks.AddRange(equipmentIds.Select(e => new MaintenanceTask {
                     Id = Guid.NewGuid().ToString(),
@@ -335,7 +338,8 @@ namespace PelsaRix {
             var nextDueDate = NextDueDateForSchedule(maintenanceTime.Date, schedule);
 
             var newTasks = new List<MaintenanceTask>();
-            while((cutoff - nextDueDate).Days > 0) {
+            // A step that does not move the date forward gives no tasks.
+            while((cutoff - nextDueDate).Days > 0 && nextDueDate > maintenanceTime.Date) {
                 var task = new MaintenanceTask {
                     Id = Guid.NewGuid().ToString(),
                     EquipmentId = maintenanceEvent.EquipmentId,

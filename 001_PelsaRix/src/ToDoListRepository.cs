@@ -75,7 +75,7 @@ namespace PelsaRix
       string query = $@"
         SELECT
           MaintenanceType,
-          Count(distinct EquipmentId) AS EquipmentCount,
+          EquipmentCount,
           DueDate,
           'task' AS ObjectType,
           Identifier,
@@ -87,6 +87,7 @@ namespace PelsaRix
         FROM (
           SELECT
             mt.*,
+            COUNT(DISTINCT mt.EquipmentId) AS EquipmentCount,
             case when COUNT(DISTINCT mt.EquipmentId) = 1 then eq.Identifier end AS Identifier,
             case when COUNT(DISTINCT eq.Location) > 1 then 'Multiple' else eq.Location end AS LocationDesc,
             case when COUNT(DISTINCT eq.SubLocation1) = 1 then eq.SubLocation1 end AS SubLocation1Desc,
@@ -127,7 +128,7 @@ namespace PelsaRix
         SELECT
           MaintenanceType,
           'event' AS ObjectType,
-          COUNT(DISTINCT EquipmentId) AS EquipmentCount,
+          EquipmentCount,
           Identifier,
           LocationDesc,
           SubLocation1Desc,
@@ -136,6 +137,7 @@ namespace PelsaRix
         FROM (
           SELECT
             me.*,
+            COUNT(DISTINCT me.EquipmentId) AS EquipmentCount,
             CASE WHEN COUNT(DISTINCT me.EquipmentId) = 1 THEN eq.Identifier END AS Identifier,
             CASE WHEN COUNT(DISTINCT eq.Location) > 1 THEN 'Multiple' else eq.Location END AS LocationDesc,
             CASE WHEN COUNT(DISTINCT eq.SubLocation1) = 1 THEN eq.SubLocation1 END AS SubLocation1Desc,

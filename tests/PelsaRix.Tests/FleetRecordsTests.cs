@@ -69,6 +69,34 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task MaintenanceDoneDaysBeforeTheDueDateCompletesTheTask()
+        {
+            var battery = FakeBattery();
+            var task = FakeMaintenanceTask(battery, act: t => t.DueDate = DateTime.UtcNow.AddDays(2));
+            FakeMaintenanceEvent(battery);
+            await InsertFakes();
+
+            var due = await CurrentOrgModelRepositories.MaintenanceTaskRepository.FindTasksThatShouldBeMarkedAsComplete(new[] { battery.Id });
+            Assert.AreEqual(new[] { task.Id }, due.Select(t => t.Id));
+        }
+
+        [Test]
+        public async Task ToDoEntriesCountTheirEquipment()
+        {
+            var (first, second) = (FakeBattery(), FakeBattery());
+            var (schedule, due) = (FakeScheduledMaintenanceTask(), DateTime.UtcNow.Date);
+            foreach (var battery in new[] { first, second })
+            {
+                FakeMaintenanceTask(battery, schedule, t => t.DueDate = due);
+                FakeMaintenanceEvent(battery, e => e.State = "in_progress");
+            }
+            await InsertFakes();
+
+            var entries = await container.GetInstance<ToDoListRepository>().Find();
+            Assert.AreEqual(new[] { ("event", 2), ("task", 2) }, entries.Select(e => (e.ObjectType, e.EquipmentCount)));
+        }
+
+        [Test]
         public async Task VisibleExceptionsMergeLocalAndServerRows()
         {
             var battery = FakeBattery();

@@ -32,6 +32,24 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task RetypingAScheduleWhileRemovingEquipmentDropsThatEquipmentsTasks()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var (kept, removed) = (FakeBattery(), FakeBattery());
+            await InsertFakes();
+            var service = container.GetInstance<ScheduledMaintenanceTaskService>();
+            var schedule = WeeklySchedule(kept.Id);
+            schedule["battery_ids"] = new JArray(kept.Id, removed.Id);
+            await service.SaveSchedule(schedule);
+
+            schedule["maintenance_type"] = "equalize";
+            schedule["battery_ids"] = new JArray(kept.Id);
+            await service.SaveSchedule(schedule);
+
+            CollectionAssert.IsEmpty(await container.GetInstance<MaintenanceTaskRepository>().FindIncompleteTasksForEquipment(removed.Id));
+        }
+
+        [Test]
         public async Task EquipmentAddedToAScheduleHasItsNewTasksQueuedForTheServer()
         {
             // Not "test": the auto-push then waits 2 s before it sends (and clears) the queue.
@@ -52,6 +70,66 @@ namespace PelsaRix
                 .Where(s => s.RecordType == "MaintenanceTask" && s.Action == "Create").ToListAsync()).Select(s => s.RecordId);
             Assert.IsNotEmpty(newTasks);
             Assert.That(newTasks, Is.SubsetOf(queued));
+        }
+
+        [Test]
+        public async Task ANewScheduleTakesItsEquipmentFromEveryConflictingSchedule()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var (first, second, third) = (FakeBattery(), FakeBattery(), FakeBattery());
+            await InsertFakes();
+            var service = container.GetInstance<ScheduledMaintenanceTaskService>();
+            var a = WeeklySchedule(first.Id);
+            a["battery_ids"] = new JArray(first.Id, third.Id);
+            var (b, c) = (WeeklySchedule(second.Id), WeeklySchedule(first.Id));
+            c["battery_ids"] = new JArray(first.Id, second.Id);
+            foreach (var schedule in new[] { a, b, c })
+            {
+                await service.SaveSchedule(schedule);
+            }
+
+            var counts = (await container.GetInstance<ScheduledMaintenanceTaskRepository>().FindMaster()).ToDictionary(s => s.Id, s => s.EquipmentCount);
+            Assert.AreEqual((1, 0, 2), (counts[(string)a["id"]], counts[(string)b["id"]], counts[(string)c["id"]]));
+        }
+
+        [Test]
+        public async Task ASyncedScheduleDeletionWithoutEquipmentListsIsApplied()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var deleted = new JObject { ["id"] = Guid.NewGuid().ToString(), ["deleted_at"] = true };
+
+            Assert.IsTrue(await CurrentOrgModelRepositories.ScheduledMaintenanceTaskRepository.SyncTable(new JArray(deleted)));
+        }
+
+        [Test]
+        public async Task RemovingABatteryFromTheSyncScheduleKeepsOneWhoseIdStartsWithIt()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var longer = FakeBattery(b => b.Id = "b10");
+            var shorter = FakeBattery(b => b.Id = "b1");
+            await InsertFakes();
+            var service = container.GetInstance<ScheduledMaintenanceTaskService>();
+            await service.AddBatteryToSyncSchedule(longer.Id);
+            await service.AddBatteryToSyncSchedule(shorter.Id);
+
+            await service.RemoveBatteryFromSyncSchedule(shorter.Id);
+
+            CollectionAssert.AreEqual(new[] { longer.Id }, (await service.GetSyncSchedule()).EquipmentIds);
+        }
+
+        [Test]
+        public async Task ARecurringScheduleWithAZeroPeriodIsSaved()
+        {
+            SetUpContainerWithCurrentOrganization();
+            var battery = FakeBattery();
+            await InsertFakes();
+            var schedule = WeeklySchedule(battery.Id);
+            schedule["start_date"] = DateTime.UtcNow.Date.AddDays(-10);
+            schedule["recurrence_period"] = 0;
+
+            var save = Task.Run(() => container.GetInstance<ScheduledMaintenanceTaskService>().SaveSchedule(schedule));
+            Assert.AreSame(save, await Task.WhenAny(save, Task.Delay(TimeSpan.FromSeconds(30))), "no answer");
+            Assert.AreEqual("created", await save);
         }
 
         static JObject WeeklySchedule(string batteryId) => new JObject
