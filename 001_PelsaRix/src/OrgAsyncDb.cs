@@ -137,9 +137,9 @@ namespace PelsaRix
         return false;
       }
       string tableName = GetTableName<T>();
-      // Keeps {0} as a placeholder so Execute expands it to one "?" per id.
+      // Keeps {0} as a placeholder so BuildSQLStatement expands it to one "?" per id.
       string deleteQuery = string.Format("DELETE FROM {0} WHERE Id IN {1}", tableName, "{0}");
-      var count = await Execute(deleteQuery, ids.ToArray());
+      var count = await db.ExecuteAsync(BuildSQLStatement(deleteQuery, ids.ToArray()), FlattenArguments(ids.ToArray()).ToArray());
       return count > 0;
     }
 
