@@ -199,7 +199,7 @@ namespace PelsaRix
 
         protected override void OnStart()
         {
-            System.Console.WriteLine($"Beginning OnStart on thread ${System.Threading.Thread.CurrentThread.ManagedThreadId}");
+            System.Console.WriteLine($"Beginning OnStart on thread {System.Threading.Thread.CurrentThread.ManagedThreadId}");
             if (Uri != null)
             {
                 Container.GetInstance<PelsaRixWebView>().Uri = Uri;

@@ -61,8 +61,8 @@ namespace PelsaRix
         [WebCallback]
         public Task<bool> OpenExternal(string url)
         {
-            // An unparsable url is swallowed and still reports true, so the web side cannot tell a
-            // rejected link from one that was opened.
+            // An unparsable url reports false, so the web side can tell a rejected link from one
+            // that was opened.
             Uri uriPath = null;
 
             try
@@ -71,7 +71,7 @@ namespace PelsaRix
             }
             catch
             {
-                return Task.FromResult(true);
+                return Task.FromResult(false);
             }
 
             // Opening a link touches the UI, so it is marshalled onto the main thread; the
