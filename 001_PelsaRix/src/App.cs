@@ -209,8 +209,10 @@ namespace PelsaRix
                 Container.GetInstance<PelsaRixWebView>().LoadFromContent("www/index.html");
             }
 
+            // Run on a pool thread: the blocking wait must not hold the main thread that the
+            // setup's awaits resume on.
             System.Console.WriteLine("Executing SetUpStateSystem maybe on a new thread?");
-            SetUpStateSystem().Wait();
+            System.Threading.Tasks.Task.Run(SetUpStateSystem).Wait();
             System.Console.WriteLine($"Returned to OnStart after call to SetUpStateSystem on thread {System.Threading.Thread.CurrentThread.ManagedThreadId}");
 
             // Load our work manager, which triggers its creation.
