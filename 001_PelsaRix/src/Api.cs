@@ -123,12 +123,10 @@ namespace PelsaRix
 
         public void RefreshAppVersion()
         {
-            // Touches the backing field directly, so calling this before Client has been read once
-            // throws NullReferenceException.
             this.Logger.Print("RefreshAppVersion rewriting HttpClient's header");
             // The user has logged in, load the correct AppVersion to the header.
-            this.client.DefaultRequestHeaders.Remove("X-PelsaRixAppVersion");
-            this.client.DefaultRequestHeaders.Add("X-PelsaRixAppVersion", AppVersion.SemanticVersion);
+            this.Client.DefaultRequestHeaders.Remove("X-PelsaRixAppVersion");
+            this.Client.DefaultRequestHeaders.Add("X-PelsaRixAppVersion", AppVersion.SemanticVersion);
         }
 
         private string SerializeResource<T>(string resourceName, T obj)

@@ -68,7 +68,9 @@ namespace PelsaRix
         }
 
         public string GetLatestFirmwareVersionForOrg(string orgId) {
-            return appStateHolder.newestAvailableFirmwareversion;
+            return orgId != null && appStateHolder.LatestLatestAvailableFirmwareForOrg.TryGetValue(orgId, out var version)
+                ? version
+                : appStateHolder.newestAvailableFirmwareversion;
         }
 
         /// <summary>

@@ -41,17 +41,17 @@ namespace PelsaRix
 
         }
 
-        // async void means the IntentService can count the intent as handled at the first await,
-        // before the sync and notifications finish.
-        protected override async void OnHandleIntent(Intent intent)
+        // Waits for the sync and notifications, so the IntentService counts the intent as handled
+        // only once they finish.
+        protected override void OnHandleIntent(Intent intent)
         {
             try
             {
-                await setup();
+                setup().Wait();
                 var syncEngine = container.GetInstance<SyncEngine>();
-                if (await syncEngine.SyncAll())
+                if (syncEngine.SyncAll().Result)
                 {
-                    await container.GetInstance<NotificationIntegration>().ShowNotifications();
+                    container.GetInstance<NotificationIntegration>().ShowNotifications().Wait();
                 }
             }
             catch(Exception e)
@@ -106,17 +106,22 @@ namespace PelsaRix
                     logPrinter = new LogPrinter();
                 }
 
-                // Captures the service itself as the singleton Context, so context-dependent
-                // services such as Vibrator are built from this service.
-                RegisterPlatformServices(container, this);
-                // Uses the fake event source because a service has no activities whose lifecycle
-                // could be tracked.
-                container.RegisterSingleton<IBackgroundManagerEventSource>(() => new FakeBackgroundManagerEventSource());
+                // A container already in use (a later intent to this service) keeps its
+                // registrations.
+                if (!SimpleInjector.Advanced.AdvancedExtensions.IsLocked(container))
+                {
+                    // Captures the service itself as the singleton Context, so context-dependent
+                    // services such as Vibrator are built from this service.
+                    RegisterPlatformServices(container, this);
+                    // Uses the fake event source because a service has no activities whose lifecycle
+                    // could be tracked.
+                    container.RegisterSingleton<IBackgroundManagerEventSource>(() => new FakeBackgroundManagerEventSource());
 
-                var path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
-                // Shared registrations are added only after the platform ones they depend on, with
-                // the personal folder as the storage path.
-                App.ConfigureContainer(container, path);
+                    var path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+                    // Shared registrations are added only after the platform ones they depend on, with
+                    // the personal folder as the storage path.
+                    App.ConfigureContainer(container, path);
+                }
 
                 // The default firmware version is extracted first because rehydrating the app
                 // state needs it.
@@ -127,6 +132,7 @@ namespace PelsaRix
             {
                 container.GetInstance<ICrashReporter>().LogEvent(TrackingEvents.AndroidNotificationServiceSetupFailure);
                 Log.Error("PelsaRix", $"Caught an exception in Background Notification Service setup(): {e}");
+                throw;
             }
         }
     }

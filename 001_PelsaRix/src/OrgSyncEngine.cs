@@ -124,10 +124,9 @@ namespace PelsaRix
             {
                 foreach (var user in usersData)
                 {
-                    // If a user has no membership, FirstOrDefault returns null and the next line
-                    // throws. A missing organization_memberships key throws here as well.
-                    var membership = memberships.FirstOrDefault(m => m["user_id"].ToString() == user["id"].ToString());
-                    user["admin"] = membership["admin"];
+                    // A user without a membership (or without its admin flag) is no admin.
+                    var membership = memberships?.FirstOrDefault(m => m["user_id"].ToString() == user["id"].ToString());
+                    user["admin"] = membership?["admin"] ?? false;
                 }
                 repoTasks.Add(OrgModelRepositories.UserRepository.SyncTable(usersData));
             }

@@ -44,11 +44,13 @@ namespace PelsaRix
             try
             {
                 fileStream = new FileStream(pathname, FileMode.Create, FileAccess.Write, FileShare.None);
-                // The stream is closed whether the copy succeeds or fails.
+                // The stream is closed whether the copy succeeds or fails; a failed copy then
+                // throws.
                 await content.CopyToAsync(fileStream).ContinueWith(
                     (copyTask) =>
                     {
                         fileStream.Close();
+                        copyTask.GetAwaiter().GetResult();
                     });
                 return pathname;
             }
@@ -57,6 +59,8 @@ namespace PelsaRix
                 if (fileStream != null)
                 {
                     fileStream.Close();
+                    // A partly written file is not kept, so it is not taken for that version.
+                    File.Delete(pathname);
                 }
                 throw;
             }

@@ -199,58 +199,61 @@ namespace PelsaRix {
                 }
             });
 
-            // Cleared before the syncs so the map holds only versions reported by this run; the
-            // org syncs write into it concurrently, hence the ConcurrentDictionary.
-            FirmwareVersionsPerOrg.Clear();
-
-            int shouldUpdate = 0;
+            // End is called however the run ends after Start, so the background work is closed
+            // even when the run stops early or throws.
             try {
-                // One org reporting the app out of date ends the whole run; WhenAll rethrows that
-                // exception here, and any other exception propagates to the caller.
-                await Task.WhenAll(orgIds.Select(Sync));
-            } catch(AppOutOfDateException) {
-                shouldUpdate = 1;
-            }
+                // Cleared before the syncs so the map holds only versions reported by this run; the
+                // org syncs write into it concurrently, hence the ConcurrentDictionary.
+                FirmwareVersionsPerOrg.Clear();
 
-            switch(shouldUpdate) {
-                case 1:
-                {
-                    await appStateHolder.UpdateState(state => {
-                        state.OutOfDate = true;
-                        return state;
-                    }).Unwrap();
-                    // End is called on every return path after Start so the background work is
-                    // closed even when the run stops early.
-                    backgroundable.End();
-                    return false;
+                int shouldUpdate = 0;
+                try {
+                    // One org reporting the app out of date ends the whole run; WhenAll rethrows that
+                    // exception here, and any other exception propagates to the caller.
+                    await Task.WhenAll(orgIds.Select(Sync));
+                } catch(AppOutOfDateException) {
+                    shouldUpdate = 1;
                 }
-                default:
-                    break;
+
+                switch(shouldUpdate) {
+                    case 1:
+                    {
+                        await appStateHolder.UpdateState(state => {
+                            state.OutOfDate = true;
+                            return state;
+                        }).Unwrap();
+                        return false;
+                    }
+                    default:
+                        break;
+                }
+
+                // Fetches firmware only after every org sync has finished, because those syncs fill
+                // FirmwareVersionsPerOrg; an empty map yields no fetches.
+                await Task.WhenAll(FindOrgsNeedingFirmware().Select(GetFirmware));
+
+                // Only versions now present locally are published to app state, so a failed fetch
+                // leaves that org's latest firmware unchanged.
+                var wheresTheFirmware = FirmwareVersionsPerOrg.Where(orgKvp => batteryTrackerFirmwareRepo.FirmwareVersionExists(orgKvp.Value));
+
+                foreach(var orgKvp in wheresTheFirmware) {
+                    string orgId = orgKvp.Key;
+                    string firmwareVersion = orgKvp.Value;
+
+                    await appStateHolder.UpdateState(currenState =>
+                    {
+                        currenState.LatestAvailableFirmwareForOrg = currenState.LatestAvailableFirmwareForOrg.SetItem(orgId, firmwareVersion);
+                        return currenState;
+                    }).Unwrap();
+                }
+
+                batteryTrackerFirmwareRepo.CleanupUnusedFirmwareVersions();
+
+                return true;
             }
-
-            // Fetches firmware only after every org sync has finished, because those syncs fill
-            // FirmwareVersionsPerOrg; an empty map yields no fetches.
-            await Task.WhenAll(FindOrgsNeedingFirmware().Select(GetFirmware));
-
-            // Only versions now present locally are published to app state, so a failed fetch
-            // leaves that org's latest firmware unchanged.
-            var wheresTheFirmware = FirmwareVersionsPerOrg.Where(orgKvp => batteryTrackerFirmwareRepo.FirmwareVersionExists(orgKvp.Value));
-
-            foreach(var orgKvp in wheresTheFirmware) {
-                string orgId = orgKvp.Key;
-                string firmwareVersion = orgKvp.Value;
-
-                await appStateHolder.UpdateState(currenState =>
-                {
-                    currenState.LatestAvailableFirmwareForOrg = currenState.LatestAvailableFirmwareForOrg.SetItem(orgId, firmwareVersion);
-                    return currenState;
-                }).Unwrap();
+            finally {
+                backgroundable.End();
             }
-
-            batteryTrackerFirmwareRepo.CleanupUnusedFirmwareVersions();
-
-            backgroundable.End();
-            return true;
         }
 
         public IEnumerable<string> FindOrgsNeedingFirmware() {

@@ -402,9 +402,10 @@ namespace PelsaRix {
         /// if the server responded, the sync is marked as failed so it can be resolved;
         /// if the server didn't respond, a copy of the sync is queued again.
         /// </summary>
-        /// <returns>The ids of the syncs that were queued again</returns>
+        /// <returns>The ids of the syncs that were queued again, which the copies replace</returns>
         private async Task<IList<string>> RequeueFailedSyncs(IEnumerable<Sync> syncs, IEnumerable<ApiResponse> responses) {
             var requeuedSyncs = new List<Sync>();
+            var requeuedSyncIds = new List<string>();
             
             // Looks up the sync by RecordId. For deletes, the response id may be a
             // DependentRecordId instead, and then no sync matches.
@@ -428,11 +429,12 @@ namespace PelsaRix {
                       RecordType = syncToRequeue.RecordType
                     };
                     requeuedSyncs.Add(requeuedSync);
+                    requeuedSyncIds.Add(syncToRequeue.Id);
                   }
                 }
             }
             await SyncRepository.InsertOrReplaceAll(requeuedSyncs);
-            return requeuedSyncs.Select((s) => s.Id).ToList();
+            return requeuedSyncIds;
         }
 
         /// <summary>
@@ -450,8 +452,9 @@ namespace PelsaRix {
             using (IEnumerator<ApiResponse> updateResponseEnumerator = updateResponses.GetEnumerator()) {
                 while (updateResponseEnumerator.MoveNext()) {
                     ApiResponse updateResponse = updateResponseEnumerator.Current;
-                    // Assumes the response id matches a queued sync's RecordId.
-                    Sync associatedSyncRecord = syncs.FirstOrDefault((s) => s.RecordId == updateResponse.RecordId);
+                    // The response id is the one the request was sent with: DependentRecordId ??
+                    // RecordId, as the success pass in SyncDirtyRecords matches it.
+                    Sync associatedSyncRecord = syncs.FirstOrDefault((s) => (s.DependentRecordId ?? s.RecordId) == updateResponse.RecordId);
                     // re-query by id to work on the current copy of the record
                     var associatedRecord = await ModelRepositories.FindById(associatedSyncRecord.RecordType, associatedSyncRecord.RecordId);
                     if (associatedRecord == null) {
@@ -522,38 +525,43 @@ namespace PelsaRix {
                 return true;
             }
             isSyncing = true;
-            var syncs = await SyncRepository.FindAll();
-            var syncCount = syncs.Count();
-            var responses = new List<ApiResponse>();
+            try {
+                var syncs = await SyncRepository.FindAll();
+                var syncCount = syncs.Count();
+                var responses = new List<ApiResponse>();
 
-            // Pruning must come before sending, or redundant requests would go to the server.
-            syncs = await PruneUnnecessarySyncs(syncs);
-            // Record types are sent in the order the subclass gives, so records that others depend
-            // on go first.
-            foreach (var syncInfo in ModelQueueOrdering) {
-                var newResponses = await SyncAllRecordsOfType(syncs, syncInfo);
-                responses.AddRange(newResponses);
+                // Pruning must come before sending, or redundant requests would go to the server.
+                syncs = await PruneUnnecessarySyncs(syncs);
+                // Record types are sent in the order the subclass gives, so records that others depend
+                // on go first.
+                foreach (var syncInfo in ModelQueueOrdering) {
+                    var newResponses = await SyncAllRecordsOfType(syncs, syncInfo);
+                    responses.AddRange(newResponses);
+                }
+                // First, get all synced records that are successful. Successful includes syncRecords which are deletions to be synced. (ie we can remove those unnecessary sync records because we've already synced the delete with the api)
+                var successfulResponses = responses.Where((r) => r.WasSuccessful).ToList();
+                // Successes are matched on DependentRecordId ?? RecordId, the same id DeleteRecords
+                // sends.
+                var syncIdsToRemove = syncs
+                  .Where((s) => successfulResponses.Select((r) => r.RecordId).Contains(s.DependentRecordId ?? s.RecordId))
+                  .Select((s) => s.Id).ToList();
+                // Next, we need to ensure we handle failed requests by requeuing the appropriate syncs
+                syncIdsToRemove.AddRange((await RequeueFailedSyncs(syncs, responses)));
+                // Resolve any failed syncs by deleting the local record or overwriting it with the server's copy
+                syncIdsToRemove.AddRange((await ResolveFailedSyncs(syncs.Where((s) => s.Failed))));
+                // Perform any sync updates that don't result in new syncs, like updating records with a primary key after a create / update / delete operation
+                syncIdsToRemove.AddRange((await UpdateRecordsThatNeedUpdating(syncs, responses)));
+
+                // Erase any unneccessary syncs.
+                await SyncRepository.DeleteAllById(syncIdsToRemove);
+
+                // True only when every sync left after pruning was removed in this run.
+                return syncIdsToRemove.Count == syncs.Count();
             }
-            // First, get all synced records that are successful. Successful includes syncRecords which are deletions to be synced. (ie we can remove those unnecessary sync records because we've already synced the delete with the api)
-            var successfulResponses = responses.Where((r) => r.WasSuccessful).ToList();
-            // Successes are matched on DependentRecordId ?? RecordId, the same id DeleteRecords
-            // sends.
-            var syncIdsToRemove = syncs
-              .Where((s) => successfulResponses.Select((r) => r.RecordId).Contains(s.DependentRecordId ?? s.RecordId))
-              .Select((s) => s.Id).ToList();
-            // Next, we need to ensure we handle failed requests by requeuing the appropriate syncs
-            syncIdsToRemove.AddRange((await RequeueFailedSyncs(syncs, responses)));
-            // Resolve any failed syncs by deleting the local record or overwriting it with the server's copy
-            syncIdsToRemove.AddRange((await ResolveFailedSyncs(syncs.Where((s) => s.Failed))));
-            // Perform any sync updates that don't result in new syncs, like updating records with a primary key after a create / update / delete operation
-            syncIdsToRemove.AddRange((await UpdateRecordsThatNeedUpdating(syncs, responses)));
-
-            // Erase any unneccessary syncs.
-            await SyncRepository.DeleteAllById(syncIdsToRemove);
-
-            isSyncing = false;
-            // True only when every sync left after pruning was removed in this run.
-            return syncIdsToRemove.Count == syncs.Count();
+            finally {
+                // Reset on every exit, so a run that throws does not block later runs.
+                isSyncing = false;
+            }
         }
 
         public abstract Task<bool> UpdateTables(JObject data);

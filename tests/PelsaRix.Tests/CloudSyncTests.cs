@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
@@ -58,6 +61,8 @@ namespace PelsaRix
             container.Register<IOrganizationApi, OrganizationApi>(Lifestyle.Transient);
             container.Register<IUserApi, UserApi>(Lifestyle.Transient);
             container.Register<IFileAccessHelper, FixtureFiles>(Lifestyle.Singleton);
+            // What the reminder's notifications go through (B6).
+            container.Register<Android.Content.Context>(() => new Android.Content.ContextWrapper(), Lifestyle.Singleton);
         }
 
         /// <summary>
@@ -183,6 +188,84 @@ namespace PelsaRix
 
             Assert.AreEqual("guest@example.com", (string)(await CurrentOrgApi.Get("Invite", invite.Token))["invite"]?["email"]);
             Assert.IsNotNull(await CurrentOrgModelRepositories.InviteRepository.FindById(invite.Id));
+        }
+
+        [Test]
+        public async Task TheLatestFirmwareIsTheOneSyncedForTheCurrentOrganization()
+        {
+            // This organisation's sync found 0.19.0; another organisation's bulk pull, done later, named 0.20.0.
+            await AppStateHolder.UpdateState(state =>
+            {
+                state.LatestAvailableFirmwareForOrg = state.LatestAvailableFirmwareForOrg.SetItem(CurrentOrganizationId, "0.19.0");
+                return state;
+            }).Unwrap();
+            AppStateHolder.newestAvailableFirmwareversion = "0.20.0";
+
+            Assert.AreEqual("0.19.0", container.GetInstance<BatteryTrackerFirmwareRepository>().GetLatestFirmwareVersionForOrg(CurrentOrganizationId));
+        }
+
+        [Test]
+        public async Task AUserWithoutAMembershipIsStoredAsNoAdmin()
+        {
+            var id = Guid.NewGuid().ToString();
+            var users = new JArray(new JObject { ["id"] = id, ["email"] = "member@example.com" });
+
+            Assert.IsTrue(await CurrentOrgSyncEngine.UpdateTables(new JObject { ["users"] = users }));
+            Assert.IsFalse((await CurrentOrgModelRepositories.UserRepository.FindById(id)).Admin);
+        }
+
+        [Test]
+        public async Task APushRefusedAsOutOfDateDoesNotStopLaterPushes()
+        {
+            var id = Guid.NewGuid().ToString();
+            var config = container.GetInstance<Config>();
+            await using (var oldAppsRefused = await StartServer("--min-app-version", "1000.0.0"))
+            {
+                await config.Load(new Config.Data { ApiHost = BaseUrl(oldAppsRefused), Environment = "development" });
+                await LocalForage.SetItems("battery", NewBattery(id, "Queued battery"));
+                Assert.CatchAsync(() => CurrentOrgSyncEngine.SyncDirtyRecords());
+            }
+
+            await config.Load(new Config.Data { ApiHost = BaseUrl(server), Environment = "development" });
+            Assert.IsTrue(await CurrentOrgSyncEngine.SyncDirtyRecords());
+            Assert.AreEqual("Queued battery", (string)(await CurrentOrgApi.Get("Battery", id))["battery"]["identifier"]);
+        }
+
+        [Test]
+        public void AFirmwareFileThatIsNotWrittenWholeIsAnErrorAndIsNotKept()
+        {
+            var content = new StreamContent(new GZipStream(new MemoryStream(new byte[] { 1, 2, 3 }), CompressionMode.Decompress));
+            content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = "firmware_image_raptor_0_20_0.bin" };
+
+            Assert.ThrowsAsync<InvalidDataException>(() => content.ReadAsFileAsync(FixtureFiles.Folder));
+            Assert.IsFalse(File.Exists(Path.Combine(FixtureFiles.Folder, "firmware_image_raptor_0_20_0.bin")));
+        }
+
+        /// <summary>
+        /// The service the reminder's alarm starts (B6); Handle is what its IntentService does
+        /// with one intent.
+        /// </summary>
+        class ReminderService : BackgroundNotificationService
+        {
+            public void Handle() => OnHandleIntent(null);
+        }
+
+        [Test]
+        public async Task TheReminderServiceHasSyncedAndNotifiedWhenItsIntentIsHandled()
+        {
+            FakeMaintenanceTask(FakeBattery(), act: t => t.DueDate = DateTime.Now);
+            await InsertFakes();
+            // What the app had stored when the alarm fired; the service starts from it.
+            var stored = container.GetInstance<IAppStorage>();
+            stored.UserSession = AppStateHolder.LatestUserSession;
+            stored.CurrentOrganizationId = CurrentOrganizationId;
+            stored.ApiHost = BaseUrl(server);
+
+            using (var console = new CapturedConsole())
+            {
+                new ReminderService { container = container }.Handle();
+                Assert.That(console.CompleteLines(), Has.Some.Contains("\"text\":\"1 task due today\""));
+            }
         }
     }
 }
