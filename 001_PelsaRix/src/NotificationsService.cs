@@ -129,7 +129,7 @@ namespace PelsaRix
         {
             if (session?.Email == null || session?.Token == null)
             {
-                CurrentUserToken = session?.Token;
+                CurrentUserToken = null;
                 this.NotificationIntegration.CancelNotifications();
             }
             else if (session.Token != CurrentUserToken)

@@ -21,7 +21,7 @@ namespace PelsaRix
 			if (ReferenceEquals(this, other))
 				return true;
 
-			return Id.Equals(other.Id) && Name.Equals(other.Name) && Notify.Equals(other.Notify);
+			return Equals(Id, other.Id) && Equals(Name, other.Name) && Notify.Equals(other.Notify);
 		}
 
 		public override bool Equals(object other) => Equals(other as OrgNotification);
@@ -33,6 +33,6 @@ namespace PelsaRix
 
 		public static bool operator !=(OrgNotification a, OrgNotification b) => !(a == b);
 
-		public override int GetHashCode() => Id.GetHashCode() ^ (Name?.GetHashCode() ?? 0) ^ (Notify.HasValue ? Notify.GetHashCode() : 0);
+		public override int GetHashCode() => (Id?.GetHashCode() ?? 0) ^ (Name?.GetHashCode() ?? 0) ^ (Notify.HasValue ? Notify.GetHashCode() : 0);
 	}
 }

@@ -115,6 +115,39 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task ATokenWithoutAnEmailIsSignedOutSoSigningInWithThatTokenSchedulesTheReminder()
+        {
+            platform = c =>
+            {
+                c.Register<Android.Content.Context>(() => new Android.Content.ContextWrapper(), Lifestyle.Singleton);
+                c.Register<INotificationIntegration, NotificationIntegration>(Lifestyle.Singleton);
+            };
+            SetUpContainerWithCurrentOrganization();
+            var integration = container.GetInstance<INotificationIntegration>();
+            container.GetInstance<NotificationService>();
+            var appState = container.GetInstance<AppStateService>();
+            try
+            {
+                using (var console = new CapturedConsole())
+                {
+                    await appState.SetUserInfo(new ApplicationState.UserSession { Token = "token-later" });
+                    await appState.SetUserInfo(new ApplicationState.UserSession { Email = "later@example.com", Token = "token-later" });
+                    Assert.That(console.CompleteLines(), Has.Some.StartsWith("alarm "));
+                }
+            }
+            finally
+            {
+                integration.CancelNotifications();
+            }
+        }
+
+        [Test]
+        public void OrganizationListsCompareEqualWhenNamesAreNotSet()
+        {
+            Assert.IsTrue(NotificationSettings.OrganizationListsAreEqual(new[] { new OrgNotification { Id = "a" } }, new[] { new OrgNotification { Id = "a" } }));
+        }
+
+        [Test]
         public async Task AnUpdateIsRecommendedWhenTheServersVersionIsNewerThanTheApps()
         {
             SetUpContainerWithCurrentOrganization();
