@@ -102,8 +102,7 @@ namespace PelsaRix
                 Console.WriteLine("WARNING: CurrentId is null in " + RepositoryType + " Handles Repository");
             }
 
-            // With no current id this returns a null task, so callers awaiting it throw.
-            return null;
+            return Task.FromResult<object>(null);
         }
 
         /// <summary>
@@ -111,17 +110,20 @@ namespace PelsaRix
         /// </summary>
         public virtual Task DestroyForId(string id)
         {
-            IHandles handle;
-            if (HandleMap.TryGetValue(id, out handle))
+            DoAtomic(() =>
             {
-                handle.Dispose();
-                HandleMap.Remove(id);
-            }
-            else
-            {
-                Console.WriteLine("WARNING: Could not find " + id + " in " + RepositoryType + " Handles Repository. Nothing to destroy.");
-            }
-            
+                IHandles handle;
+                if (HandleMap.TryGetValue(id, out handle))
+                {
+                    handle.Dispose();
+                    HandleMap.Remove(id);
+                }
+                else
+                {
+                    Console.WriteLine("WARNING: Could not find " + id + " in " + RepositoryType + " Handles Repository. Nothing to destroy.");
+                }
+            });
+
             return Task.FromResult<object>(null);
         }
 

@@ -93,8 +93,7 @@ namespace PelsaRix
             string repoName = typeof(T).Name + "Repository";
             PropertyInfo info = GetType().GetProperties().FirstOrDefault(p => p.Name == repoName);
 
-            // When no property matches, info stays null and GetValue below throws after the
-            // warning is printed.
+            // When no property matches, the warning is printed and null is returned.
             if (info == null)
             {
                 Console.WriteLine("WARNING: Could not find {0}", repoName);
@@ -102,7 +101,7 @@ namespace PelsaRix
 
             // The dynamic conversion fails at run time if the property is not an
             // OrgModelRepository<T>.
-            dynamic obj = info.GetValue(this);
+            dynamic obj = info?.GetValue(this);
             return obj;
         }
     }

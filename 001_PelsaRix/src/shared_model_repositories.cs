@@ -168,8 +168,6 @@ namespace PelsaRix
                     return await TagRepository.FindAllById(ids);
             }
 
-            // FindById below calls FirstOrDefault on this value, so an unknown type makes it
-            // throw.
             return null;
         }
 
@@ -231,8 +229,9 @@ namespace PelsaRix
 
         public override async Task<IRecordType> FindById(string type, string id)
         {
-            // Single lookups reuse the batch path with a one-element array.
-            return (await FindAllById(type, new string[] { id })).FirstOrDefault();
+            // Single lookups reuse the batch path with a one-element array; an unknown type finds
+            // no record.
+            return (await FindAllById(type, new string[] { id }))?.FirstOrDefault();
         }
 
         /// <summary>
@@ -461,8 +460,6 @@ namespace PelsaRix
                     return await OrganizationRepository.FindAllById(ids);
             }
 
-            // Any type other than Organization gives null, which makes FindById throw on
-            // FirstOrDefault.
             return null;
         }
 
@@ -479,7 +476,7 @@ namespace PelsaRix
 
         public override async Task<IRecordType> FindById(string type, string id)
         {
-            return (await FindAllById(type, new string[] { id })).FirstOrDefault();
+            return (await FindAllById(type, new string[] { id }))?.FirstOrDefault();
         }
 
         public override async Task<bool> Insert(string type, JObject o)

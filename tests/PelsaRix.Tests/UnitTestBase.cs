@@ -145,11 +145,11 @@ namespace PelsaRix
         public SQLiteAsyncConnection GetCurrentOrganizationDb()
         {
             var task = TryGetCurrentOrganizationDb();
-            if (task == null)
+            task.Wait();
+            if (task.Result == null)
             {
                 throw new Exception("The current container isn't configured with a current organization");
             }
-            task.Wait();
             return task.Result;
         }
 
