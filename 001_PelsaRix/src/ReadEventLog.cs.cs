@@ -146,13 +146,14 @@ namespace PelsaRix
 			// Check RTC
 			var timeSlippage = (trackerBle.LastAdvertisement.CurrentTime - trackerBle.LastAdvertisement.ReceivedAt).Duration();
             // Slippage is the absolute gap between device clock and receive time, so a clock that
-            // is ahead or behind both trigger the update. The RTC update command disconnects, but
-            // the loop below still runs afterwards.
+            // is ahead or behind both trigger the update. The RTC update command disconnects, so
+            // the work ends here and stays queued: the log is read on the next connection.
             if (timeSlippage > BuildTimeConstants.RTCUpdateThreshold)
             {
                 Console.WriteLine($"Cannot continue with ReadEventLog for {tracker.Serial}. RTC needs update. Time slippage is {timeSlippage.TotalMinutes} minutes");
                 var updateRtc = CommandFactory.UpdateRtcWithDisconnect();
                 await transact (updateRtc, cancellationToken);
+                throw new NeedToDisconnectException ($"RTC of {tracker.Serial} updated. The tracker disconnects before its event log is read.");
             }
 
 			statusChangesSubject.OnNext (new WorkStatus (Type, "Preparing Device", 1, 2));

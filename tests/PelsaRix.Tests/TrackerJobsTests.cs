@@ -148,6 +148,23 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task J10_AfterTheClockUpdateTheLogIsReadOnTheNextConnection()
+        {
+            var tracker = await InstalledTracker(FakeBatteryTrackerConfiguration().Id);
+            raptor.SetupGlobalResponse(CommandId.ReadLatestCommand, new ReadLatestBLEResponse { CurrentEventIndex = 3 });
+            // The tracker's clock is three hours behind; it answers the clock update.
+            raptor.SetupGlobalResponse(CommandId.UpdateRtcCommand, new BLEResponse());
+            raptor.Advertise(Serial, new BatteryTrackerAdvertisement { CurrentTime = DateTime.UtcNow.AddHours(-3) });
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            await Within(Service.StopPollingAndReadEventLog(tracker.Id));
+
+            var commands = raptor.CommandLog.Select(entry => entry.Command).ToList();
+            Assert.That(commands[commands.FindIndex(c => c is UpdateRtcCommand) + 1], Is.InstanceOf<DisconnectCommand>());
+        }
+
+        [Test]
         public async Task J11_AFirmwareUpdateSendsTheWholeFileAndTheTrackerComesBackOnIt()
         {
             var tracker = await InstalledTracker();
