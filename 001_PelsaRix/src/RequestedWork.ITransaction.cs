@@ -3,10 +3,12 @@ namespace PelsaRix
     public partial class RequestedWork
     {
         /// <summary>
-        /// Marker for the requests the transaction block processes one at a time.
+        /// The requests the transaction block processes one at a time; Fail hands a request's
+        /// exception to the caller awaiting it.
         /// </summary>
         private interface ITransaction
         {
+            void Fail(System.Exception exception);
         }
     }
 }

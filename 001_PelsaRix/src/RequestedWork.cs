@@ -24,6 +24,10 @@ namespace PelsaRix
             {
                 this.completionSource.SetResult(result);
             }
+            public void Fail(Exception exception)
+            {
+                this.completionSource.TrySetException(exception);
+            }
             public Task<T> Completion()
             {
                 return this.completionSource.Task;
@@ -94,10 +98,10 @@ namespace PelsaRix
             var dataflowOptions = new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = 1 };
             this.transactionBuffer = new ActionBlock<ITransaction>(
                 transaction => {
-                    // An exception is logged and the transaction is never completed, so a caller
-                    // awaiting it (for example a duplicate MarkWorkOngoing, or GetNextWorkFor
-                    // before MarkWorkOngoing) waits indefinitely. Catching it keeps the block
-                    // alive for later transactions.
+                    // An exception is logged and fails the transaction, so a caller awaiting it
+                    // (for example a duplicate MarkWorkOngoing, or GetNextWorkFor before
+                    // MarkWorkOngoing) gets it. Catching it keeps the block alive for later
+                    // transactions.
                     try
                     {
                         this.ProcessTransaction(transaction, requestedWork, ongoingWork);
@@ -105,6 +109,7 @@ namespace PelsaRix
                     catch(Exception e)
                     {
                         Console.WriteLine(e);
+                        transaction.Fail(e);
                     }
                 },
                 dataflowOptions);

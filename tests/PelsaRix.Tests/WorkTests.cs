@@ -10,8 +10,8 @@ using Plugin.BLE.Abstractions.Contracts;
 namespace PelsaRix
 {
     /// <summary>
-    /// Work nobody asks for by name: the ambient tracker work (B2) and the watering tasks an event
-    /// log completes (J10).
+    /// Work nobody asks for by name: the ambient tracker work (B2), the queue it goes to (B3) and
+    /// the watering tasks an event log completes (J10).
     /// </summary>
     public class WorkTests : UnitTestBase
     {
@@ -57,6 +57,17 @@ namespace PelsaRix
             var read = container.GetInstance<BatteryTrackerService>().StopPollingAndReadEventLog(tracker.Id);
             Assert.AreSame(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(20))), "the call never returns");
             CollectionAssert.AreEqual(new[] { WorkType.READ_EVENT_LOG }, await QueuedWork(queue, "SYN1"));
+        }
+
+        [Test]
+        public async Task WorkAskedForBeforeTheTrackerIsMarkedOngoingFailsTheCaller()
+        {
+            SetUpContainerWithCurrentOrganization();
+
+            var next = container.GetInstance<RequestedWork>().GetNextWorkFor("RTC1");
+
+            Assert.AreSame(next, await Task.WhenAny(next, Task.Delay(TimeSpan.FromSeconds(20))), "the call never returns");
+            Assert.ThrowsAsync<ApplicationException>(() => next);
         }
 
         [Test]
