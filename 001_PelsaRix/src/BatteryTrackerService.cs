@@ -134,12 +134,17 @@ namespace PelsaRix
             await workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
             await workManager.RequestWork(pollLatestSequence);
 
-            // The returned stream stops the polling work when the subscriber unsubscribes or the
-            // sequence ends, so the tracker is not left polling after the web side stops
-            // listening.
-            return pollLatestSequence.ResultObservable.Finally(async () =>
+            // The returned stream stops the polling work when the subscriber unsubscribes, so the
+            // tracker is not left polling after the web side stops listening. A work that has
+            // ended (a newer poll of this tracker stopped it) stops nothing, so the newer poll
+            // keeps running.
+            var ended = false;
+            return pollLatestSequence.ResultObservable.Do(_ => { }, _ => ended = true, () => ended = true).Finally(() =>
             {
-                await workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
+                if (!ended)
+                {
+                    workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
+                }
             });
         }
 

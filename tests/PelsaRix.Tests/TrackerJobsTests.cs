@@ -103,6 +103,21 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task J9_ANewPollKeepsRunningWhenTheOldPollsStreamEnds()
+        {
+            var tracker = await InstalledTracker();
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var old = await Service.PollLatestValues(tracker.Id, 2);
+            var polls = await Service.PollLatestValues(tracker.Id, 2);
+            // The new poll stopped the old one: a subscriber of the old stream sees it end.
+            old.Subscribe().Dispose();
+
+            Assert.That((await First(polls)).WasSuccessful, Is.True);
+        }
+
+        [Test]
         public async Task ACommandTheTrackerNacksIsSentAgainAndCompletes()
         {
             var tracker = await InstalledTracker();
