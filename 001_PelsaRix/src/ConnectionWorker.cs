@@ -61,15 +61,17 @@ namespace PelsaRix
 
 
             var organizationSubscription = appStateHolder.CurrentOrganizationId
-                                                                .Do(async orgId =>
+                                                                .Do(orgId =>
                                                                 {
                                                                     // A null organisation on either side counts as a
                                                                     // change, so any sign-out or organisation switch
-                                                                    // cancels all work for the rest of this run.
+                                                                    // cancels all work for the rest of this run. The
+                                                                    // queue is emptied without waiting, so its failure
+                                                                    // cannot take the process down.
                                                                     if (orgId == null || originalOrgId == null || !originalOrgId.Equals(orgId))
                                                                     {
                                                                         masterCancellationTokenSource.Cancel();
-                                                                        await workManager.TerminateAndRemoveAllWork();
+                                                                        workManager.TerminateAndRemoveAllWork();
                                                                         Console.WriteLine("Master cancellation token has been cancelled because org Id changed.");
                                                                     }
                                                                 }).Subscribe();
