@@ -92,7 +92,7 @@ namespace PelsaRix
 
             Advertisements = AdvertisementsWithStatuses
                 .Where((adWithStatus) => { return adWithStatus.Status == AdvertisingDataStatus.AdvertisementAndScanResponse; } )
-                .Do(async (adWithStatus) => {
+                .Do((adWithStatus) => {
                     IDevice device = adWithStatus.Device;
                     BatteryTrackerAdvertisement ad = adWithStatus.Advertisement;
 
@@ -101,7 +101,7 @@ namespace PelsaRix
                     
                     bool isAvailable = !ad.TimestampReconstructionBusy;
 
-                    await appStateHolder.UpdateState(state =>
+                    appStateHolder.UpdateState(state =>
                     {
                         // The Contains check keeps the available list free of duplicates when the
                         // same tracker keeps advertising.
