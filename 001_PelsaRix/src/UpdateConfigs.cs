@@ -60,7 +60,11 @@ namespace PelsaRix
             if (state.AccelerometerZeroRequired)
             {
                 var zeroAccelCmd = CommandFactory.ZeroAccelerometerAngle();
-                await transact.Invoke(zeroAccelCmd, cancellationToken);
+                var zeroResult = await transact.Invoke(zeroAccelCmd, cancellationToken);
+                if (!zeroResult.WasSuccessful)
+                {
+                    throw new WorkCannotContinueException(zeroAccelCmd.Name + " was not successful.");
+                }
                 state.AccelerometerZeroRequired = false;
             }
 
