@@ -36,7 +36,9 @@ namespace PelsaRix
                             return Observable.Return(new List<BatteryTracker>());
                         return Observable.FromAsync<List<BatteryTracker>>(async unit => (await batteryTrackerRepo.FindInstalledTrackers()).ToList());
                     })
-                    .Merge();
+                    // A query still running when the organisation or the trackers change again is
+                    // dropped, so an earlier organisation's list never follows a newer one.
+                    .Switch();
         }
 
         public IObservable<IList<BatteryTracker>> InstalledTrackersStream()
@@ -89,7 +91,7 @@ namespace PelsaRix
                     return (await batteryTrackerRepo.FindTrackersWithOldConfigurations(latestConfig.Id)).ToList();
                 })
                 : Observable.Return(new List<BatteryTracker>());
-            }).Merge();
+            }).Switch();
         }
 
         /// <summary>
@@ -170,7 +172,7 @@ namespace PelsaRix
                     });
                 })
                 .Merge()
-                .Select(dict => dict.Keys.Where(serial => dict[serial]).ToList());
+                .Select(dict => dict.Where(pair => pair.Value).Select(pair => pair.Key).ToList());
         }
     }
 }
