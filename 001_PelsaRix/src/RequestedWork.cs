@@ -184,14 +184,15 @@ namespace PelsaRix
             }
             else if (transaction is RemoveAllTranscaction removeAllTransaction)
             {
-                // PendingWorkChanged is not published here, so subscribers keep the last list
-                // until the next transaction that does publish.
+                // The emptied list is published, so subscribers no longer see the removed serials
+                // as having pending work.
                 EnumerableExtensions.DoForEach(requestedWork, pair =>
                 {
                     Console.WriteLine($"Terminating {pair.Value.Count} work items for {pair.Key}");
                     pair.Value.DoForEach(w => w.Terminate());
                 });
                 requestedWork.Clear();
+                this.pendingWorkChangedSubject.OnNext(getAllSerials());
                 removeAllTransaction.Complete(new Object());
             }
             else if (transaction is UpdateStateTransaction updateTransaction)
