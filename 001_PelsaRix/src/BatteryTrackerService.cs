@@ -467,7 +467,7 @@ namespace PelsaRix
 
             // Takes the last passthrough result; if the response is of another type the cast
             // yields null.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as ReadEventLogResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as ReadEventLogResponse;
         }
 
         public async Task<GetRingBufferIndexResponse> TESTMODE_GetRingBufferIndex(string serial)
@@ -479,7 +479,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // The cast yields null when the last response is not a ring buffer index response.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as GetRingBufferIndexResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as GetRingBufferIndexResponse;
         }
 
         public async Task<bool> TESTMODE_SetFluidPadThresholds(string serial, int padNumber, ushort[] thresholds)
@@ -496,7 +496,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // The cast yields null when the last response is not a fluid pad thresholds response.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as GetFluidPadThresholdsResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as GetFluidPadThresholdsResponse;
         }
 
         public async Task<GetPartNumberResponse> TESTMODE_GetPartNumber(string serial)
@@ -508,7 +508,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // The cast yields null when the last response is not a part number response.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as GetPartNumberResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as GetPartNumberResponse;
         }
 
         public async Task<bool> TESTMODE_SetPartNumber(string existingSerial, string partNumber, string newSerial,
@@ -547,7 +547,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
             var result = await work.ResultObservableLastOrNothing();
             // The cast yields null if the tracker answers with a different response type.
-            return result.Item2 as WriteParameterResponse;
+            return result?.Item2 as WriteParameterResponse;
         }
 
         public async Task<ReadParameterResponse> ReadParameter(string serial, int paramId)
@@ -563,7 +563,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
             var result = await work.ResultObservableLastOrNothing();
             // The cast yields null if the tracker answers with a different response type.
-            return result.Item2 as ReadParameterResponse;
+            return result?.Item2 as ReadParameterResponse;
         }
 
         public async Task<ReadLatestResponse> GetReadLatestValues(string serial)
@@ -582,7 +582,7 @@ namespace PelsaRix
             var result = await work.ResultObservableLastOrNothing();
             // Returns a single reading instead of the continuous stream of PollLatestValues; the
             // cast yields null for any other response type.
-            return result.Item2 as ReadLatestResponse;
+            return result?.Item2 as ReadLatestResponse;
         }
 
 
