@@ -214,8 +214,8 @@ namespace PelsaRix
 				await SendCommand (command, token);
 
 				// We need the command itself to be able to cancel itself. Hence the second token source here
-				var commandTimeoutSource = new CancellationTokenSource ();
-				var linkedSource = CancellationTokenSource.CreateLinkedTokenSource (token, commandTimeoutSource.Token);
+				using var commandTimeoutSource = new CancellationTokenSource ();
+				using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource (token, commandTimeoutSource.Token);
 				using (linkedSource.Token.Register (() => command.CancelTask ()))
 				{
 					await command.Task.TimeoutAfter (TimeSpan.FromSeconds (command.Timeout), linkedSource);

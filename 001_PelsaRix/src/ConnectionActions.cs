@@ -41,7 +41,7 @@ namespace PelsaRix
 
                 // Work stops if either this tracker's registration is cancelled (by WorkActions)
                 // or the master token is cancelled (organisation change or stop-all).
-                var combinedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(workRegistration.CancellationTokenSource.Token,
+                using var combinedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(workRegistration.CancellationTokenSource.Token,
                                                                                                 masterCancellationToken);
 
                 var combinedCancellationToken = combinedCancellationTokenSource.Token;

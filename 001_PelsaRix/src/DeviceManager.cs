@@ -211,7 +211,7 @@ namespace PelsaRix
             {
                 // Android is shit with BLE, so give it a hella long timeout
                 int maxConnectTime = platform.Info.IsAndroid ? 20 : 5;
-                CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
                 ConnectParameters connectParams = new ConnectParameters();
                 // The connect call is started on the main thread; its timeout is applied inside
