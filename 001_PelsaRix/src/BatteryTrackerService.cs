@@ -408,9 +408,9 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // Returns true only if every command both reached the tracker and reported success
-            // from the tracker; with no results at all, All yields true.
-            return await work.ResultObservable
-                        .All(pair => pair.Item2.WasSuccessful && pair.Item2.Response.WasSuccessful);
+            // from the tracker; with no results at all (the work was stopped) it yields false.
+            return await work.ResultObservable.DefaultIfEmpty()
+                        .All(pair => pair != null && pair.Item2.WasSuccessful && pair.Item2.Response.WasSuccessful);
         }
 
         /// <summary>

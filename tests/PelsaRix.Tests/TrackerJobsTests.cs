@@ -228,6 +228,17 @@ namespace PelsaRix
             Assert.That(received.BytesToSend, Is.EqualTo(sent.BytesToSend));
         }
 
+        [Test]
+        public async Task ATestModeCommandStoppedBeforeItRunsFails()
+        {
+            var tracker = await InstalledTracker();
+
+            var entered = Service.TESTMODE_EnterTestMode(Serial);
+            await Service.UninstallTracker(tracker.Id, tracker.BatteryId);
+
+            Assert.That(await Within(entered), Is.False);
+        }
+
         /// <summary>
         /// An installed tracker with this serial on a new battery, as the app stored it.
         /// </summary>
