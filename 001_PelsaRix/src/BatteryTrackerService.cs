@@ -134,12 +134,17 @@ namespace PelsaRix
             await workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
             await workManager.RequestWork(pollLatestSequence);
 
-            // The returned stream stops the polling work when the subscriber unsubscribes or the
-            // sequence ends, so the tracker is not left polling after the web side stops
-            // listening.
-            return pollLatestSequence.ResultObservable.Finally(async () =>
+            // The returned stream stops the polling work when the subscriber unsubscribes, so the
+            // tracker is not left polling after the web side stops listening. A work that has
+            // ended (a newer poll of this tracker stopped it) stops nothing, so the newer poll
+            // keeps running.
+            var ended = false;
+            return pollLatestSequence.ResultObservable.Do(_ => { }, _ => ended = true, () => ended = true).Finally(() =>
             {
-                await workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
+                if (!ended)
+                {
+                    workManager.RequestStopWork(WorkType.POLL_LATEST_VALUES, tracker.Serial);
+                }
             });
         }
 
@@ -403,9 +408,9 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // Returns true only if every command both reached the tracker and reported success
-            // from the tracker; with no results at all, All yields true.
-            return await work.ResultObservable
-                        .All(pair => pair.Item2.WasSuccessful && pair.Item2.Response.WasSuccessful);
+            // from the tracker; with no results at all (the work was stopped) it yields false.
+            return await work.ResultObservable.DefaultIfEmpty()
+                        .All(pair => pair != null && pair.Item2.WasSuccessful && pair.Item2.Response.WasSuccessful);
         }
 
         /// <summary>
@@ -462,7 +467,7 @@ namespace PelsaRix
 
             // Takes the last passthrough result; if the response is of another type the cast
             // yields null.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as ReadEventLogResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as ReadEventLogResponse;
         }
 
         public async Task<GetRingBufferIndexResponse> TESTMODE_GetRingBufferIndex(string serial)
@@ -474,7 +479,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // The cast yields null when the last response is not a ring buffer index response.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as GetRingBufferIndexResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as GetRingBufferIndexResponse;
         }
 
         public async Task<bool> TESTMODE_SetFluidPadThresholds(string serial, int padNumber, ushort[] thresholds)
@@ -491,7 +496,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // The cast yields null when the last response is not a fluid pad thresholds response.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as GetFluidPadThresholdsResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as GetFluidPadThresholdsResponse;
         }
 
         public async Task<GetPartNumberResponse> TESTMODE_GetPartNumber(string serial)
@@ -503,7 +508,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
 
             // The cast yields null when the last response is not a part number response.
-            return (await work.ResultObservableLastOrNothing()).Item2.Response as GetPartNumberResponse;
+            return (await work.ResultObservableLastOrNothing())?.Item2.Response as GetPartNumberResponse;
         }
 
         public async Task<bool> TESTMODE_SetPartNumber(string existingSerial, string partNumber, string newSerial,
@@ -542,7 +547,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
             var result = await work.ResultObservableLastOrNothing();
             // The cast yields null if the tracker answers with a different response type.
-            return result.Item2 as WriteParameterResponse;
+            return result?.Item2 as WriteParameterResponse;
         }
 
         public async Task<ReadParameterResponse> ReadParameter(string serial, int paramId)
@@ -558,7 +563,7 @@ namespace PelsaRix
             await workManager.RequestWork(work);
             var result = await work.ResultObservableLastOrNothing();
             // The cast yields null if the tracker answers with a different response type.
-            return result.Item2 as ReadParameterResponse;
+            return result?.Item2 as ReadParameterResponse;
         }
 
         public async Task<ReadLatestResponse> GetReadLatestValues(string serial)
@@ -577,7 +582,7 @@ namespace PelsaRix
             var result = await work.ResultObservableLastOrNothing();
             // Returns a single reading instead of the continuous stream of PollLatestValues; the
             // cast yields null for any other response type.
-            return result.Item2 as ReadLatestResponse;
+            return result?.Item2 as ReadLatestResponse;
         }
 
 

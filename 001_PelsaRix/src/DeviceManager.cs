@@ -92,7 +92,7 @@ namespace PelsaRix
 
             Advertisements = AdvertisementsWithStatuses
                 .Where((adWithStatus) => { return adWithStatus.Status == AdvertisingDataStatus.AdvertisementAndScanResponse; } )
-                .Do(async (adWithStatus) => {
+                .Do((adWithStatus) => {
                     IDevice device = adWithStatus.Device;
                     BatteryTrackerAdvertisement ad = adWithStatus.Advertisement;
 
@@ -101,7 +101,7 @@ namespace PelsaRix
                     
                     bool isAvailable = !ad.TimestampReconstructionBusy;
 
-                    await appStateHolder.UpdateState(state =>
+                    appStateHolder.UpdateState(state =>
                     {
                         // The Contains check keeps the available list free of duplicates when the
                         // same tracker keeps advertising.
@@ -211,7 +211,7 @@ namespace PelsaRix
             {
                 // Android is shit with BLE, so give it a hella long timeout
                 int maxConnectTime = platform.Info.IsAndroid ? 20 : 5;
-                CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
                 ConnectParameters connectParams = new ConnectParameters();
                 // The connect call is started on the main thread; its timeout is applied inside

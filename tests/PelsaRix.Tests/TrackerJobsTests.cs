@@ -103,6 +103,21 @@ namespace PelsaRix
         }
 
         [Test]
+        public async Task J9_ANewPollKeepsRunningWhenTheOldPollsStreamEnds()
+        {
+            var tracker = await InstalledTracker();
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            var old = await Service.PollLatestValues(tracker.Id, 2);
+            var polls = await Service.PollLatestValues(tracker.Id, 2);
+            // The new poll stopped the old one: a subscriber of the old stream sees it end.
+            old.Subscribe().Dispose();
+
+            Assert.That((await First(polls)).WasSuccessful, Is.True);
+        }
+
+        [Test]
         public async Task ACommandTheTrackerNacksIsSentAgainAndCompletes()
         {
             var tracker = await InstalledTracker();
@@ -145,6 +160,23 @@ namespace PelsaRix
             Assert.That((await Trackers.FindById(tracker.Id)).LastSeenExceptionIndex, Is.EqualTo(3));
             var last = await progress.Take(3).LastAsync().Timeout(Patience).ToTask();
             Assert.That((last.ReadingsProcessed, last.TotalReadings), Is.EqualTo((3, 3)));
+        }
+
+        [Test]
+        public async Task J10_AfterTheClockUpdateTheLogIsReadOnTheNextConnection()
+        {
+            var tracker = await InstalledTracker(FakeBatteryTrackerConfiguration().Id);
+            raptor.SetupGlobalResponse(CommandId.ReadLatestCommand, new ReadLatestBLEResponse { CurrentEventIndex = 3 });
+            // The tracker's clock is three hours behind; it answers the clock update.
+            raptor.SetupGlobalResponse(CommandId.UpdateRtcCommand, new BLEResponse());
+            raptor.Advertise(Serial, new BatteryTrackerAdvertisement { CurrentTime = DateTime.UtcNow.AddHours(-3) });
+            await Service.SetFocusedTracker(Serial);
+            StartApp();
+
+            await Within(Service.StopPollingAndReadEventLog(tracker.Id));
+
+            var commands = raptor.CommandLog.Select(entry => entry.Command).ToList();
+            Assert.That(commands[commands.FindIndex(c => c is UpdateRtcCommand) + 1], Is.InstanceOf<DisconnectCommand>());
         }
 
         [Test]
@@ -260,6 +292,17 @@ namespace PelsaRix
 
             var device = ((Robotics.Mobile.Fake.Bluetooth.LE.FakeAdapter)container.GetInstance<Plugin.BLE.Abstractions.Contracts.IAdapter>()).FindDevice(Serial);
             Assert.That((device.Raptor.LastAdvertisement.FirmwareVersionMinor, device.Rssi), Is.EqualTo(((byte)17, -30)));
+        }
+
+        [Test]
+        public async Task ATestModeCommandStoppedBeforeItRunsFails()
+        {
+            var tracker = await InstalledTracker();
+
+            var entered = Service.TESTMODE_EnterTestMode(Serial);
+            await Service.UninstallTracker(tracker.Id, tracker.BatteryId);
+
+            Assert.That(await Within(entered), Is.False);
         }
 
         /// <summary>
