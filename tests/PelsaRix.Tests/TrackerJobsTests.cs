@@ -226,6 +226,11 @@ namespace PelsaRix
             var received = raptor.CommandLog.Select(entry => entry.Command).OfType<DiagnosticPassthroughCommand>().Single();
             var sent = new BatteryTrackerCommandFactory().DiagnosticPassthrough(new BatteryTrackerUartCommandFactory().EnterTestMode1());
             Assert.That(received.BytesToSend, Is.EqualTo(sent.BytesToSend));
+
+            // Test mode 2 is entered with its own enter command.
+            Assert.That(await Within(Service.TESTMODE_2_EnterTestMode(Serial)), Is.True);
+            sent = new BatteryTrackerCommandFactory().DiagnosticPassthrough(new BatteryTrackerUartCommandFactory().EnterTestMode2());
+            Assert.That(raptor.CommandLog.Select(entry => entry.Command).OfType<DiagnosticPassthroughCommand>().Last().BytesToSend, Is.EqualTo(sent.BytesToSend));
         }
 
         [Test]
