@@ -26,6 +26,15 @@ namespace PelsaRix
         /// </summary>
         Action<Container> platform;
 
+        /// <summary>
+        /// The Android notifications the reminder goes through (J15).
+        /// </summary>
+        static readonly Action<Container> NotificationPlatform = c =>
+        {
+            c.Register<Android.Content.Context>(() => new Android.Content.ContextWrapper(), Lifestyle.Singleton);
+            c.Register<INotificationIntegration, NotificationIntegration>(Lifestyle.Singleton);
+        };
+
         public override void RegisterDIAssets()
         {
             base.RegisterDIAssets();
@@ -92,11 +101,7 @@ namespace PelsaRix
         [Test]
         public async Task SettingTheNotificationTimeSchedulesTheAlarmAndADueTaskMakesTheReminder()
         {
-            platform = c =>
-            {
-                c.Register<Android.Content.Context>(() => new Android.Content.ContextWrapper(), Lifestyle.Singleton);
-                c.Register<INotificationIntegration, NotificationIntegration>(Lifestyle.Singleton);
-            };
+            platform = NotificationPlatform;
             SetUpContainerWithCurrentOrganization();
             FakeMaintenanceTask(FakeBattery(), act: t => t.DueDate = DateTime.Now);
             await InsertFakes();
@@ -130,11 +135,7 @@ namespace PelsaRix
         [Test]
         public async Task ATokenWithoutAnEmailIsSignedOutSoSigningInWithThatTokenSchedulesTheReminder()
         {
-            platform = c =>
-            {
-                c.Register<Android.Content.Context>(() => new Android.Content.ContextWrapper(), Lifestyle.Singleton);
-                c.Register<INotificationIntegration, NotificationIntegration>(Lifestyle.Singleton);
-            };
+            platform = NotificationPlatform;
             SetUpContainerWithCurrentOrganization();
             var integration = container.GetInstance<INotificationIntegration>();
             container.GetInstance<NotificationService>();
