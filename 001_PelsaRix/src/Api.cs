@@ -435,6 +435,7 @@ namespace PelsaRix
 
         public virtual void Dispose()
         {
+            client?.Dispose();
         }
     }
 }

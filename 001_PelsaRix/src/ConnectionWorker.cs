@@ -158,7 +158,11 @@ namespace PelsaRix
                 // event.
                 eventSerializerSourcedCancellationTokenSource.Cancel();
 
-                //remove the finished worker tasks
+                //remove the finished worker tasks, reporting any that failed
+                foreach (var faultedTask in workerTasks.Where(t => t.IsFaulted))
+                {
+                    Console.Error.WriteLine($"A worker task failed. {faultedTask.Exception}");
+                }
                 workerTasks.RemoveAll(t => t.IsCompleted || t.IsFaulted || t.IsCanceled);
 
                 //if the master token was cancelled, this means everything must stop

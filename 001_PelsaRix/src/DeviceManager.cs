@@ -264,8 +264,9 @@ namespace PelsaRix
             // Retry failing to subscribe to the TX characteristnic because evidently that sometimes fails for
             // some unknown reason, even though you can supposedly connect.
             attempts = 0;
-            // Up to three PrepareForCommunication tries; the exception from the last one is
-            // swallowed and replaced by a ConnectionAttemptException.
+            Exception lastError = null;
+            // Up to three PrepareForCommunication tries; the exception from the last one becomes
+            // the inner exception of a ConnectionAttemptException.
             while (true)
             {
                 try
@@ -274,14 +275,15 @@ namespace PelsaRix
                     Console.WriteLine("Successful StartCharacteristicUpdates for " + trackerEntry.BroadcastSerialNumber);
                     break;
                 }
-                catch
+                catch (Exception e)
                 {
                     attempts++;
+                    lastError = e;
                 }
 
                 if (attempts == 3)
                 {
-                    throw new ConnectionAttemptException("Failed to start characteristic updates after multiple attempts") {Cause = ConnectionFailureCause.CONNECTION_TIMED_OUT_OR_BLE_ERROR};
+                    throw new ConnectionAttemptException("Failed to start characteristic updates after multiple attempts", lastError) {Cause = ConnectionFailureCause.CONNECTION_TIMED_OUT_OR_BLE_ERROR};
                 }
 
                 Console.WriteLine("Retrying StartCharacteristicUpdates for " + trackerEntry.BroadcastSerialNumber);

@@ -24,7 +24,7 @@ namespace PelsaRix
  		public JToken DataJson {
 			// Parses on every read, so a null or malformed DataJsonString throws here.
 			get { return JToken.Parse(DataJsonString); }
-			set { DataJsonString = value.ToString(Newtonsoft.Json.Formatting.None); }
+			set { DataJsonString = (value ?? JValue.CreateNull()).ToString(Newtonsoft.Json.Formatting.None); }
  		}
 	}
 }

@@ -92,6 +92,7 @@ namespace PelsaRix
         public override void Dispose()
         {
             disposables?.Dispose();
+            base.Dispose();
         }
 
         ~OrganizationApi()

@@ -24,6 +24,7 @@ namespace PelsaRix
             // worker.
             if (!registredWorkers.TryAdd(workIdentifier, registration))
             {
+                registration.CancellationTokenSource.Dispose();
                 throw new ApplicationException("Work already registered for this identifier");
             }
             Console.WriteLine("Registered work for tracker for " + workIdentifier.ToString()); 

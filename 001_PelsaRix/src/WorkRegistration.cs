@@ -23,6 +23,7 @@ namespace PelsaRix
         public void Dispose()
         {
             disposeAction(Identifier);
+            CancellationTokenSource.Dispose();
         }
     }
 }
