@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using JetBrains.Annotations;
 
-namespace Dalrador.SemVer { using JetBrains.Annotations;
-
+namespace Dalrador.SemVer
+{
     /// <summary>
     ///   A semantic version number.
     /// </summary>
