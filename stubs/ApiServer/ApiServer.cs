@@ -1,4 +1,4 @@
-// Stands in for the company's REST API that the app syncs with (001_PelsaRix/src: Api.cs, SyncWorker.cs,
+// Stands in for the company's REST API that the app syncs with (PelsaRix/src: Api.cs, SyncWorker.cs,
 // OrgSyncEngine.cs, UserSyncEngine.cs, OrganizationApi.cs, UserApi.cs). A small working server on a
 // loopback address: it stores per organisation what the app posts and answers every call the app
 // makes (records, memberships, the bulk pull, the firmware download, the version gate).
@@ -522,7 +522,7 @@ public static class ApiServer
 
     /// <summary>
     /// The .bin named like "raptor_1_37_0.bin" with the highest version, in the folder given with
-    /// --firmware, else in 001_PelsaRix/assets/firmware found above the current or the app's
+    /// --firmware, else in PelsaRix/assets/firmware found above the current or the app's
     /// directory. Null when there is none.
     /// </summary>
     static Firmware NewestFirmware(string folder)
@@ -568,7 +568,7 @@ public static class ApiServer
         {
             for (var directory = new DirectoryInfo(start); directory != null; directory = directory.Parent)
             {
-                var candidate = Path.Combine(directory.FullName, "001_PelsaRix", "assets", "firmware");
+                var candidate = Path.Combine(directory.FullName, "PelsaRix", "assets", "firmware");
                 if (Directory.Exists(candidate))
                 {
                     return candidate;

@@ -1,6 +1,6 @@
 // Stands in for Android.Content.Res.AssetManager of the Xamarin.Android bindings: the APK's assets
 // are the files under Path.Combine(AppContext.BaseDirectory, "assets") (the app project copies
-// 001_PelsaRix/assets there).
+// PelsaRix/assets there).
 using System;
 using System.IO;
 using System.Linq;

@@ -1,7 +1,7 @@
 // Stands in for Android.Content.PM.PackageManager and PackageInfo of the Xamarin.Android bindings:
 // the installed package is described by the app's AndroidManifest.xml, read from the app base
-// directory (the app project copies 001_PelsaRix/Properties/AndroidManifest.xml there) or else
-// found as 001_PelsaRix/Properties/AndroidManifest.xml in a folder above it.
+// directory (the app project copies PelsaRix/Properties/AndroidManifest.xml there) or else
+// found as PelsaRix/Properties/AndroidManifest.xml in a folder above it.
 using System;
 using System.IO;
 using System.Xml.Linq;
@@ -84,13 +84,13 @@ namespace Android.Content.PM
             }
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                var inSources = Path.Combine(dir.FullName, "001_PelsaRix", "Properties", "AndroidManifest.xml");
+                var inSources = Path.Combine(dir.FullName, "PelsaRix", "Properties", "AndroidManifest.xml");
                 if (File.Exists(inSources))
                 {
                     return inSources;
                 }
             }
-            throw new FileNotFoundException("AndroidManifest.xml is neither in the app base directory nor in 001_PelsaRix/Properties above it.", copied);
+            throw new FileNotFoundException("AndroidManifest.xml is neither in the app base directory nor in PelsaRix/Properties above it.", copied);
         }
     }
 }
