@@ -27,7 +27,6 @@ namespace PelsaRix
 
     public async Task<IEnumerable<T>> Query<T>(string query, params Object[] args) where T : new()
     {
-      string _query = query;
       IEnumerable<string> argString = RetrieveArgumentString(args);
       IEnumerable<object> queryArgs = FlattenArguments(args);
       var db = await TryGetDb();
@@ -36,8 +35,8 @@ namespace PelsaRix
       }
       // Each {n} in the query becomes "?" or "(?,?,...)" for a sequence, e.g. ids ["a","b"] give
       // "IN (?,?)", and the values go in as bound parameters.
-      _query = string.Format(query, argString.ToArray());
-      return await db.QueryAsync<T>(_query, queryArgs.ToArray());
+      string formattedQuery = string.Format(query, argString.ToArray());
+      return await db.QueryAsync<T>(formattedQuery, queryArgs.ToArray());
     }
 
     public async Task<int> Execute(string template, params Object[] args)
@@ -156,16 +155,15 @@ namespace PelsaRix
 
     public string BuildSQLStatement(string template, params object[] args)
     {
-      string _template = template;
       IEnumerable<string> argString = RetrieveArgumentString(args);
-      return string.Format(_template, argString.ToArray());
+      return string.Format(template, argString.ToArray());
     }
 
     public IEnumerable<string> RetrieveArgumentString(object[] args)
     {
       // A params call fills a real object[]; any other array type arrives here as one whole
       // argument and becomes a single "(?,...)" group.
-      var args_ = args.GetType() == typeof(object[]) ? args.Select((object arg) => 
+      return args.GetType() == typeof(object[]) ? args.Select((object arg) => 
       {
         var argType = arg?.GetType();
         var isIEnumerable = typeof(IEnumerable<object>).IsAssignableFrom(argType);
@@ -181,8 +179,6 @@ namespace PelsaRix
         }
       })
       : new string [] {$"({string.Join(",", args.Select((x) => "?"))})"};
-
-      return args_;
     }
 
     public IEnumerable<Object> FlattenArguments(object[] args)

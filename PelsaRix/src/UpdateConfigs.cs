@@ -39,8 +39,7 @@ namespace PelsaRix
                 var state = new UpdateConfigsState();
                 // Commands are built once, when the state is first created; a resumed run reuses
                 // the remaining queue even if the configuration changed in between.
-                var trackerCommandsToSend = await BatteryTrackerConfigurationHelper.GetConfigurationCommands(CommandFactory, ConfigRepo, tracker.BatteryTrackerConfigurationId);
-                state.ConfigCommandsToSend = trackerCommandsToSend;
+                state.ConfigCommandsToSend = await BatteryTrackerConfigurationHelper.GetConfigurationCommands(CommandFactory, ConfigRepo, tracker.BatteryTrackerConfigurationId);
 
                 return state;
             }
