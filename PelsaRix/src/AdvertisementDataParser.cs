@@ -30,11 +30,11 @@ namespace PelsaRix
             {
                 return null;
             }
-            var version0 = rawData.Skip(30).Take(1).First();
-            var version1 = rawData.Skip(31).Take(1).First();
-            var version2 = rawData.Skip(32).Take(1).First();
+            var major = rawData.Skip(30).Take(1).First();
+            var minor = rawData.Skip(31).Take(1).First();
+            var patch = rawData.Skip(32).Take(1).First();
 
-            var rawDataVersion = new SemanticVersion(version0, version1, version2);
+            var rawDataVersion = new SemanticVersion(major, minor, patch);
 
             // Versions from FirmwareV19MinVersion up to, but not including, 100.0.0 use the V19
             // parser; 100.0.0 and above get null.

@@ -647,7 +647,7 @@ namespace PelsaRix
             var result = new byte[3]; //1 + 1 + 1 bytes
 
             result[WriteParameterResponseDecode.CommandOffset] = (byte)ResponseId;
-            result[WriteParameterResponseDecode.ParameterIdOffset] = (byte)resp.ParameterId;
+            result[WriteParameterResponseDecode.ParameterIdOffset] = resp.ParameterId;
             result[WriteParameterResponseDecode.StatusCodeLengthOffset] = (byte)resp.ErrorCode;
 
             return result;
@@ -849,7 +849,7 @@ namespace PelsaRix
             var dataBytes = new byte[4 + _currentParam.DataLength]; //1 + 1 + 1 + 1 + DataLength bytes
 
             dataBytes[ReadParameterResponseDecode.CommandOffset] = (byte)ResponseId;
-            dataBytes[ReadParameterResponseDecode.ParameterIdOffset] = (byte)resp.ParameterId;
+            dataBytes[ReadParameterResponseDecode.ParameterIdOffset] = resp.ParameterId;
             dataBytes[ReadParameterResponseDecode.ErrorCodeOffset] = (byte)resp.ErrorCode;
             dataBytes[ReadParameterResponseDecode.ValueLengthOffset] = (byte)_currentParam.DataLength;
 

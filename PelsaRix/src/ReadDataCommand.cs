@@ -300,11 +300,11 @@ namespace PelsaRix
         {
             // Inverse of DecodeEvent. EventId is assumed to fit in 4 bits and DataLength in 3;
             // larger values would bleed into the neighbouring fields.
-            var isCritcalMask = (byte)(Convert.ToByte(evt.IsCritical) << 7);
+            var isCriticalMask = (byte)(Convert.ToByte(evt.IsCritical) << 7);
             var idMask = (byte)((byte)evt.EventId << 3);
             var dataMask = Convert.ToByte(((MeasurementUnit)Activator.CreateInstance(evt.DataType)).DataLength);
 
-            return (byte)(isCritcalMask | idMask | dataMask);
+            return (byte)(isCriticalMask | idMask | dataMask);
         }
 
         /// <summary>
@@ -326,7 +326,7 @@ namespace PelsaRix
 
             // The offset is from the previous event's time, as DecodeReading chains them, in the
             // two unsigned bytes it reads, so Convert.ToUInt16 throws on gaps above 65535 seconds.
-            var timestamp = BitConverter.GetBytes(Convert.ToUInt16((reading.Timestamp - startTimestamp).TotalSeconds));
+            var secondsBytes = BitConverter.GetBytes(Convert.ToUInt16((reading.Timestamp - startTimestamp).TotalSeconds));
 
             var valueBytes = new byte[reading.Data.DataLength];
             var dataType = reading.Data.DataType;
@@ -360,7 +360,7 @@ namespace PelsaRix
             }
 
             data[EventDecode.EventMetaOffset] = evtByte;
-            Array.Copy(timestamp, 0, data, EventDecode.SecondsSinceLastEventOffset, EventDecode.SecondsSinceLastEventSize);
+            Array.Copy(secondsBytes, 0, data, EventDecode.SecondsSinceLastEventOffset, EventDecode.SecondsSinceLastEventSize);
             Array.Copy(valueBytes, 0, data, EventDecode.EventDataOffset, reading.Data.DataLength);
 
             return data;
