@@ -6,7 +6,7 @@ namespace PelsaRix
 {
     public class EraseEventLogCommand : ConfigurationCommand
     {
-        protected override byte CommandId { get; set; } = 0xD;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.EraseEventLog;
         protected override int ResponseLength { get; } = 1;
         /// <summary>
         /// Erasing flash is slow, so this command allows 120 instead of the default 10.

@@ -6,13 +6,13 @@ namespace PelsaRix
     public class GetFluidTempCalibrationCommand : GetCalibrationCommand
     {
         public override int DataLength { get; } = 1;
-        protected override byte CommandId { get; set; } = 0x1;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.GetFluidTempCalibration;
     }
 
     public class GetAmbientTempCalibrationCommand : GetCalibrationCommand
     {
         public override int DataLength { get; } = 1;
-        protected override byte CommandId { get; set; } = 0x3;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.GetAmbientTempCalibration;
     }
     
     /// <summary>
@@ -21,12 +21,12 @@ namespace PelsaRix
     public class GetBatteryVoltageCalibrationCommand : GetCalibrationCommand
     {
         public override int DataLength { get; } = 2;
-        protected override byte CommandId { get; set; } = 0x5;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.GetBatteryVoltageCalibration;
     }
     
     public class GetHalfBatteryVoltageCalibrationCommand : GetCalibrationCommand
     {
         public override int DataLength { get; } = 2;
-        protected override byte CommandId { get; set; } = 0x7;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.GetHalfBatteryVoltageCalibration;
     }
 }
