@@ -41,10 +41,10 @@ namespace PelsaRix
 
                 // The decision is taken while scanning is still active, and scanning is stopped
                 // before any work so connections never overlap a scan.
-                bool myShouldStartWork = await workConditions.ShouldStartWork();
+                bool shouldStartWork = await workConditions.ShouldStartWork();
                 await scanningActions.StopScanning();
 
-                if (myShouldStartWork)
+                if (shouldStartWork)
                 {
                     await connectionWorker.DoAllRequestedWork();
                 }

@@ -39,14 +39,14 @@ namespace PelsaRix
             var fleetSize = battSize + chargerSize;
             var overdueTaskCount = await taskRepo.GetOverdueTaskCount();
             var overdueEquipmentCount = await taskRepo.GetOverdueEquipmentCount();
-            var exceptions = await exceptionRepo.GetVisibleCount();
+            var exceptionCount = await exceptionRepo.GetVisibleCount();
 
             return new HomeScreenData()
             {
                 FleetSize = fleetSize,
                 OverdueTaskCount = overdueTaskCount,
                 OverdueEquipmentCount = overdueEquipmentCount,
-                ExceptionCount = exceptions
+                ExceptionCount = exceptionCount
             };
         }
     }

@@ -144,9 +144,9 @@ namespace PelsaRix
       // Any other type is stored whole as a JSON blob keyed by its "id" token. Each value must
       // carry an "id", because the missing token is converted to a string without a check.
       default:
-        var blobs = values.Select((blob) => new JsonBlob() {
-          Id = blob.SelectToken("id").ToString(),
-          Json = JsonConvert.SerializeObject(blob)
+        var blobs = values.Select((value) => new JsonBlob() {
+          Id = value.SelectToken("id").ToString(),
+          Json = JsonConvert.SerializeObject(value)
         });
         // Blobs are queued under one JsonBlob type whatever the web-side type name was.
         await currentSyncRepo.QueueSaveModels<JsonBlob>(blobs);

@@ -235,7 +235,7 @@ namespace PelsaRix
                                                     .Where(p => !Parameters.ContainsKey(p.Key))
                                                     .ToDictionary(p => (int)(Byte) p.Key, p => (object) p.Value.DefaultValue);
             var desiredParamResults = await Task.Run(() => WriteParameters(TrackerSerial, desiredParams));
-            var otherParamResulsts = await Task.Run(() => WriteParameters(TrackerSerial, otherParams));
+            var otherParamResults = await Task.Run(() => WriteParameters(TrackerSerial, otherParams));
             bool testModeResolved = await Task.Run(() => BatteryTrackerService.TESTMODE_EnterTestMode(TrackerSerial));
             // Thresholds for all 11 pads are sent at the same time, not one pad after another.
             bool[] fluidPadResp = await Task.WhenAll(Enumerable.Range(0, NumFluidPads)
@@ -250,7 +250,7 @@ namespace PelsaRix
             // included in the returned value; the result of entering is.
             await Task.Run(() => BatteryTrackerService.TESTMODE_ExitTestMode(TrackerSerial));
             
-            return desiredParamResults.All(r => r.WasSuccessful) && otherParamResulsts.All(r => r.WasSuccessful) 
+            return desiredParamResults.All(r => r.WasSuccessful) && otherParamResults.All(r => r.WasSuccessful) 
                     && testModeResolved && fluidPadResp.All(f => f) && calibrationsResp;
 
         }
