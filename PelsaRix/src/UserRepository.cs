@@ -368,8 +368,7 @@ namespace PelsaRix
         await this.CurrentOrgSyncRepository.QueueDeleteDependentModel<Organization>(org.Id, org.MembershipId.ToString());
         // Returns whatever the reset reports, so a true result here depends on the reset as well
         // as the delete.
-        var caches = await this.Container.GetInstance<ResetService>().ResetDataForOrganization(orgId);
-        return caches;
+        return await this.Container.GetInstance<ResetService>().ResetDataForOrganization(orgId);
       }
       else
       {
@@ -402,10 +401,10 @@ namespace PelsaRix
     {
       get
       {
-        // Null when there is no current user handle. The cast through object only compiles the
+        // Null when there is no current user handle. The cast is a downcast, not a compile-time
         // conversion; if ModelRepositories is a different type at runtime, it throws
         // InvalidCastException.
-        return ((UserModelRepositories)(object)this.userHandles.FindCurrent()?.ModelRepositories)?.OrganizationRepository;
+        return ((UserModelRepositories)this.userHandles.FindCurrent()?.ModelRepositories)?.OrganizationRepository;
       }
     }
     protected override OrgSyncRepository CurrentOrgSyncRepository
@@ -596,17 +595,15 @@ namespace PelsaRix
 
     public override object WrapRecordForWriting(Invite o, object lastWrapper)
     {
-      var i = (Invite)o;
-
       if (lastWrapper == null)
       {
-        return new InviteRecord.WriteWrapper { Content = i };
+        return new InviteRecord.WriteWrapper { Content = o };
       }
       else
       {
-        var lastOrg = (InviteRecord.WriteWrapper)lastWrapper;
-        lastOrg.Content = i;
-        return lastOrg;
+        var lastWr = (InviteRecord.WriteWrapper)lastWrapper;
+        lastWr.Content = o;
+        return lastWr;
       }
     }
   }
