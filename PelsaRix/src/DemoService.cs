@@ -212,7 +212,7 @@ namespace PelsaRix
 
             syncRepo.Initialize(demoOrgId, asyncDb);
 
-            var orgHandles = new DemoUserHandles
+            var demoUserHandles = new DemoUserHandles
             {
                 AsyncDb = asyncDb,
                 SyncEngine = syncEngine,
@@ -222,10 +222,10 @@ namespace PelsaRix
 
             if (forceReset)
             {
-                ResetDemoUserHandles(orgHandles);
+                ResetDemoUserHandles(demoUserHandles);
             }
 
-            return orgHandles;
+            return demoUserHandles;
         }
 
         /// <summary>
@@ -252,30 +252,30 @@ namespace PelsaRix
                 try
                 {
                     var events = await db.GetTable<MaintenanceEventRecord>();
-                    foreach (var obj in events)
+                    foreach (var maintenanceEvent in events)
                     {
-                        obj.MaintenanceTime = obj.MaintenanceTime.AddSeconds(secs);
+                        maintenanceEvent.MaintenanceTime = maintenanceEvent.MaintenanceTime.AddSeconds(secs);
 
-                        await db.InsertOrReplace(obj);
+                        await db.InsertOrReplace(maintenanceEvent);
                     }
 
                     var tasks = await db.GetTable<MaintenanceTaskRecord>();
-                    foreach (var obj in tasks)
+                    foreach (var maintenanceTask in tasks)
                     {
-                        obj.DueDate = obj.DueDate.AddSeconds(secs);
+                        maintenanceTask.DueDate = maintenanceTask.DueDate.AddSeconds(secs);
 
-                        await db.InsertOrReplace(obj);
+                        await db.InsertOrReplace(maintenanceTask);
                     }
 
                     var schedTasks = await db.GetTable<ScheduledMaintenanceTaskRecord>();
-                    foreach (var obj in schedTasks)
+                    foreach (var schedTask in schedTasks)
                     {
                         // Records without a start date are left as they are and are not rewritten.
-                        if(obj.StartDate.HasValue)
+                        if(schedTask.StartDate.HasValue)
                         {
-                            obj.StartDate = obj.StartDate.Value.AddSeconds(secs);
+                            schedTask.StartDate = schedTask.StartDate.Value.AddSeconds(secs);
 
-                            await db.InsertOrReplace(obj);
+                            await db.InsertOrReplace(schedTask);
                         }
                     }
                 }

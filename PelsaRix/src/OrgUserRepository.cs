@@ -57,19 +57,19 @@ namespace PelsaRix
                 {
                     // Upserts and deletes share one transaction, so a failure leaves the previous
                     // user set intact.
-                    await db.RunInTransactionAsync((SQLiteConnection _conn) =>
+                    await db.RunInTransactionAsync((SQLiteConnection conn) =>
                     {
-                        object obj = null;
+                        object wrapper = null;
                         foreach (var o in serverUsers)
                         {
                             // The previous wrapper is passed in, allowing it to be reused across
                             // iterations.
-                            obj = ModelRepository.WrapRecordForWriting(o, obj);
-                            _conn.InsertOrReplace(obj);
+                            wrapper = ModelRepository.WrapRecordForWriting(o, wrapper);
+                            conn.InsertOrReplace(wrapper);
                         }
                         foreach (var o in deletedUserIds)
                         {
-                            _conn.Delete<User>(o);
+                            conn.Delete<User>(o);
                         }
                     });
                     // Listeners are notified only after the transaction commits.

@@ -92,13 +92,13 @@ namespace PelsaRix
           // Takes the current session value once; a null session or token makes this return false
           // without touching any data.
           var session = await appStateHolder.UserSession.FirstAsync();
-          var user = session?.Token;
-          if (user != null) {
+          var token = session?.Token;
+          if (token != null) {
               // The organization reset uses the latest organization id, not the one in the
               // session.
               await appStateHolder.ResetOrganization(appStateHolder.LatestOrganizationId);
               await userHandlesRepo.DestroyCurrentHandle();
-              sqliteConnectionFactory.DeleteForUser(user);
+              sqliteConnectionFactory.DeleteForUser(token);
               return true;
           } else {
               return false;
