@@ -25,8 +25,8 @@ namespace PelsaRix
         {
             // Filters the base FindAllQuery as a subquery, so any scoping that query applies still
             // holds.
-            const string Qb = "SELECT * FROM ({0}) WHERE BatteryTrackerId IS NOT NULL";
-            var query = string.Format(Qb, FindAllQuery);
+            const string queryFormat = "SELECT * FROM ({0}) WHERE BatteryTrackerId IS NOT NULL";
+            var query = string.Format(queryFormat, FindAllQuery);
             return await AsyncDb.Query<Battery>(query);
         }
 
@@ -50,8 +50,8 @@ namespace PelsaRix
         {
             // "{{0}}" stays as "{0}" after this Format call and is filled by AsyncDb.Query with
             // the tracker ids.
-            const string Qb = "SELECT * from ({0}) WHERE BatteryTrackerId IN {{0}}";
-            var query = string.Format(Qb, FindAllQuery);
+            const string queryFormat = "SELECT * from ({0}) WHERE BatteryTrackerId IN {{0}}";
+            var query = string.Format(queryFormat, FindAllQuery);
 
             return await AsyncDb.Query<Battery>(query, trackerIds);
         }

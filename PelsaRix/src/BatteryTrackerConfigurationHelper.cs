@@ -19,9 +19,9 @@ namespace PelsaRix
 			if (batteryTrackerConfigurationId == null)
 			{
 				
-				var diffsFromDefault = await batteryTrackerConfigurationRepo.FindLatestOrDefaultConfiguration ();
+				var latestOrDefaultConfig = await batteryTrackerConfigurationRepo.FindLatestOrDefaultConfiguration ();
 				var cmdsFromDefaults = batteryTrackerConfigurationRepo
-					.FindConfigurationDiffs (null, diffsFromDefault)
+					.FindConfigurationDiffs (null, latestOrDefaultConfig)
 					.Select (c =>
 				{
 					return commandFactory.WriteParameter ((byte) c.Key, c.Value); 

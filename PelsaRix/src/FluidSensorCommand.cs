@@ -13,11 +13,11 @@ namespace PelsaRix
         /// </summary>
         static public FluidPadInfo FluidPadInfoForId(int id)
         {
-            FluidPadInfo data = null;
+            FluidPadInfo padInfo = null;
 
-            SetFluidPadNumberMap.TryGetValue(id, out data);
+            SetFluidPadNumberMap.TryGetValue(id, out padInfo);
 
-            return data;
+            return padInfo;
         }
 
         protected override SubSystemId SubSystemId { get; } = SubSystemId.FluidSensor;

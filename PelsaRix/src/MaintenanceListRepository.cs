@@ -149,8 +149,8 @@ namespace PelsaRix
     [WebCallback]
     public async Task<IEnumerable<MaintenanceListItem>> FindByMaintenanceTypeFiltered(string maintenanceType, IEnumerable<string> ids)
     {
-      var repo = orgHandlesRepo.FindCurrent();
-      var orgAsyncDb = repo.AsyncDb;
+      var handles = orgHandlesRepo.FindCurrent();
+      var orgAsyncDb = handles.AsyncDb;
 
       // Only "clean_charger" reads the Charger table; every other type, including unknown ones,
       // reads Battery.
@@ -173,8 +173,8 @@ namespace PelsaRix
         result = await AsyncDb.Query<MaintenanceListItem>(queryWithIds, maintenanceType, maintenanceType, maintenanceType, maintenanceType, filterQuery.Args, ids);
       }
       else {
-        string FilterQuery = GetFilterQuery(table, filterQuery);
-        result = await AsyncDb.Query<MaintenanceListItem>(FilterQuery, maintenanceType, maintenanceType, maintenanceType, maintenanceType, filterQuery.Args);
+        string filteredQuery = GetFilterQuery(table, filterQuery);
+        result = await AsyncDb.Query<MaintenanceListItem>(filteredQuery, maintenanceType, maintenanceType, maintenanceType, maintenanceType, filterQuery.Args);
       }
 
       return result;
@@ -183,8 +183,8 @@ namespace PelsaRix
     [WebCallback]
     public async Task<IEnumerable<MaintenanceListItem>> FindByMaintenanceType(string maintenanceType, IEnumerable<string> ids)
     {
-      var repo = orgHandlesRepo.FindCurrent();
-      var orgAsyncDb = repo.AsyncDb;
+      var handles = orgHandlesRepo.FindCurrent();
+      var orgAsyncDb = handles.AsyncDb;
 
       var table = (maintenanceType == "clean_charger" ? "Charger" : "Battery");
       string queryWithIds;
