@@ -13,7 +13,7 @@ namespace PelsaRix
 {
     public class App : Application
     {
-        bool StateSystemInitialized = false;
+        bool stateSystemInitialized = false;
         public SimpleInjector.Container Container { get; }
         public Uri Uri { get; set; }
         public ILogPrinter LogPrinter { get; set; }
@@ -142,10 +142,10 @@ namespace PelsaRix
         async System.Threading.Tasks.Task SetUpStateSystem()
         {
             System.Console.WriteLine($"Starting to SetUpStateSystem on thread {System.Threading.Thread.CurrentThread.ManagedThreadId}");
-            if (!StateSystemInitialized)
+            if (!stateSystemInitialized)
             {
 
-                StateSystemInitialized = true;
+                stateSystemInitialized = true;
 
                 // Extract default firmware from resources
                 var bundledFirmwareVersion = Container.GetInstance<BatteryTrackerFirmwareRepository>().ExtractDefaultVersion();
@@ -185,15 +185,15 @@ namespace PelsaRix
             var callbackRepo = Container.GetInstance<WebCallbackRepository>();
             callbackRepo.Autodiscover();
 
-            NavigationPage navigation_page_ = new NavigationPage(Container.GetInstance<MainPage>())
+            NavigationPage navigationPage = new NavigationPage(Container.GetInstance<MainPage>())
             {
                 BarTextColor = Color.White,
             };
-            MainPage = navigation_page_;
-            navigation_page_.Popped += (sender, e) => pageSwitchSignal.OnNext(e.Page.GetType().Name);
+            MainPage = navigationPage;
+            navigationPage.Popped += (sender, e) => pageSwitchSignal.OnNext(e.Page.GetType().Name);
 
-            NavigationPage.SetHasNavigationBar(navigation_page_, false);
-            NavigationPage.SetHasBackButton(navigation_page_, false);
+            NavigationPage.SetHasNavigationBar(navigationPage, false);
+            NavigationPage.SetHasBackButton(navigationPage, false);
 
         }
 
