@@ -36,11 +36,11 @@ namespace PelsaRix
 	{
 		public int Compare(BatteryExceptionState x, BatteryExceptionState y)
 		{
-			bool flag = x == BatteryExceptionState.Ongoing || x == BatteryExceptionState.Pending;
-			bool flag2 = y == BatteryExceptionState.Ongoing || y == BatteryExceptionState.Pending;
-			if (flag ^ flag2)
+			bool xIsOpen = x == BatteryExceptionState.Ongoing || x == BatteryExceptionState.Pending;
+			bool yIsOpen = y == BatteryExceptionState.Ongoing || y == BatteryExceptionState.Pending;
+			if (xIsOpen ^ yIsOpen)
 			{
-				if (!flag)
+				if (!xIsOpen)
 				{
 					return -1;
 				}

@@ -101,8 +101,8 @@ namespace PelsaRix
 
             // The dynamic conversion fails at run time if the property is not an
             // OrgModelRepository<T>.
-            dynamic obj = info?.GetValue(this);
-            return obj;
+            dynamic repository = info?.GetValue(this);
+            return repository;
         }
     }
 }

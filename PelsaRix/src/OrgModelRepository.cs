@@ -285,7 +285,7 @@ namespace PelsaRix
 			JToken token )
 		{
 			var start = DateTime.UtcNow;
-			var mt1 = DateTime.Now;
+			var localStart = DateTime.Now;
 
 			var db = await AsyncDb.TryGetDb();
 			if (db == null || token == null)
@@ -363,7 +363,7 @@ namespace PelsaRix
 					ModelRepository.DidUpsertModels(upserted.Select(u => u.Id), Id);
 					ModelRepository.DidDeleteModels(removed.Select(c => c.Id), Id);
 
-					var mt2 = (DateTime.Now - mt1).TotalMilliseconds;
+					var elapsedMs = (DateTime.Now - localStart).TotalMilliseconds;
 
 				});
 

@@ -14,9 +14,9 @@ namespace PelsaRix
 
 		protected AppStateHolder AppStateHolder { get; }
 
-		protected OrgModelRepositories OrgModelRepositories => (OrgModelRepositories)(object)OrganizationHandlesRepository.FindCurrent()?.ModelRepositories;
+		protected OrgModelRepositories OrgModelRepositories => (OrgModelRepositories)OrganizationHandlesRepository.FindCurrent()?.ModelRepositories;
 
-		protected UserModelRepositories UserModelRepositories => (UserModelRepositories)(object)UserHandlesRepository.FindCurrent()?.ModelRepositories;
+		protected UserModelRepositories UserModelRepositories => (UserModelRepositories)UserHandlesRepository.FindCurrent()?.ModelRepositories;
 
 		protected OrgSyncRepository OrgSyncRepository => OrganizationHandlesRepository.FindCurrent()?.SyncRepository;
 
