@@ -69,10 +69,10 @@ namespace PelsaRix {
             string visibleQueryLocalException = FindExceptionsQuery("LocalException");
             // The doubled braces produce a literal "{0}" placeholder in the SQL text, which the
             // query call fills from the argument array with batteryId.
-            string whereClause = string.Format("SELECT * FROM ({0}) WHERE BatteryId = {{{1}}}", visibleQueryRemoteException, 0);
-            IEnumerable<BatteryException> remotelyGeneratedExceptions = await AsyncDb.Query<BatteryException>(whereClause, new object[] { batteryId });
-            string whereClause2 = string.Format("SELECT * FROM ({0}) WHERE BatteryId = {{{1}}}", visibleQueryLocalException, 0);
-            IEnumerable<LocalException> locallyGeneratedExceptions = await AsyncDb.Query<LocalException>(whereClause2, new object[] { batteryId });
+            string remoteQuery = string.Format("SELECT * FROM ({0}) WHERE BatteryId = {{{1}}}", visibleQueryRemoteException, 0);
+            IEnumerable<BatteryException> remotelyGeneratedExceptions = await AsyncDb.Query<BatteryException>(remoteQuery, new object[] { batteryId });
+            string localQuery = string.Format("SELECT * FROM ({0}) WHERE BatteryId = {{{1}}}", visibleQueryLocalException, 0);
+            IEnumerable<LocalException> locallyGeneratedExceptions = await AsyncDb.Query<LocalException>(localQuery, new object[] { batteryId });
             IEnumerable<BatteryException> merged = MergeExceptions(remotelyGeneratedExceptions, locallyGeneratedExceptions);
             // Ongoing alarms are ranked by the custom comparer before recency, and at most 50 are
             // returned.

@@ -56,21 +56,21 @@ namespace PelsaRix
             foreach(var schedule in schedules)
             {
                 var scheduleId = schedule.Value<string>("id");
-                var batteryIds = schedule.Value<JArray>("battery_ids");
+                var equipmentIds = schedule.Value<JArray>("battery_ids");
                 // A schedule links either batteries or chargers; charger_ids is read only when
                 // battery_ids is absent or empty. If both are missing (a deleted record, say), the
                 // schedule's joins are left as they are.
-                if (batteryIds == null || batteryIds.Count == 0)
+                if (equipmentIds == null || equipmentIds.Count == 0)
                 {
-                    batteryIds = schedule.Value<JArray>("charger_ids");
+                    equipmentIds = schedule.Value<JArray>("charger_ids");
                 }
-                if (batteryIds == null)
+                if (equipmentIds == null)
                 {
                     continue;
                 }
                 // A repeated schedule id in the payload overwrites the earlier entry, so the last
                 // one wins.
-                joinMap[scheduleId] = batteryIds.Values<string>();
+                joinMap[scheduleId] = equipmentIds.Values<string>();
             }
             await UpdateHasManyAttributes(joinMap);
         }
@@ -81,7 +81,7 @@ namespace PelsaRix
         /// </summary>
         public async Task UpdateHasManyAttributes(Dictionary<string, IEnumerable<string>> scheduleEquipmentMapping)
         {
-            var batteryJoins = scheduleEquipmentMapping.Keys.SelectMany(
+            var equipmentJoins = scheduleEquipmentMapping.Keys.SelectMany(
                 scheduleId =>
                     scheduleEquipmentMapping[scheduleId].Select(
                         equipmentId =>
@@ -95,7 +95,7 @@ namespace PelsaRix
             // Clearing by the mapping keys covers schedules whose new equipment list is empty; the
             // join-based delete in UpdateJoinTable cannot reach them.
             await AsyncDb.Execute(removeSql, scheduleEquipmentMapping.Keys);
-            await UpdateJoinTable(batteryJoins);
+            await UpdateJoinTable(equipmentJoins);
         }
 
         /// <summary>
@@ -191,9 +191,9 @@ namespace PelsaRix
             var scheduleIds = joins.Select((j) => j.ScheduledMaintenanceTaskId);
             foreach (string scheduleId in scheduleIds)
             {
-                var batteryIds = joins.Where((j) => j.ScheduledMaintenanceTaskId == scheduleId).Select((j) => j.EquipmentId);
+                var equipmentIds = joins.Where((j) => j.ScheduledMaintenanceTaskId == scheduleId).Select((j) => j.EquipmentId);
                 string qry = "DELETE FROM EquipmentScheduledMaintenanceTask WHERE ScheduledMaintenanceTaskId = {0} AND EquipmentId IN {1}";
-                await AsyncDb.Execute(qry, scheduleId, batteryIds);
+                await AsyncDb.Execute(qry, scheduleId, equipmentIds);
             }
         }
 

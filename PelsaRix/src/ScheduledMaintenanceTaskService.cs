@@ -440,10 +440,10 @@ namespace PelsaRix {
         /// Returns the count reported by DeleteAllById.
         /// </summary>
         async Task<int> DestroyIncompleteTasks(ScheduledMaintenanceTask schedule) {
-            var taskIdsToRemove = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.EquipmentIds, schedule.Id);
-            var tasksIdsToRemove = taskIdsToRemove.Select(t => t.Id);
-            var result = await MaintenanceTaskRepository.DeleteAllById(tasksIdsToRemove);
-            await SyncRepository.QueueDeleteModels<MaintenanceTask>(tasksIdsToRemove);
+            var tasksToRemove = await MaintenanceTaskRepository.FindIncompleteTasks(schedule.EquipmentIds, schedule.Id);
+            var taskIdsToRemove = tasksToRemove.Select(t => t.Id);
+            var result = await MaintenanceTaskRepository.DeleteAllById(taskIdsToRemove);
+            await SyncRepository.QueueDeleteModels<MaintenanceTask>(taskIdsToRemove);
 
             return result;
         }
