@@ -64,14 +64,14 @@ namespace PelsaRix {
             appStateHolder.UserSession.Subscribe(SessionChanged);
         }
 
-        private IDisposable newSyncsSubsciption;
+        private IDisposable newSyncsSubscription;
         private void SessionChanged(ApplicationState.UserSession session) {
 
             // A session missing either email or token counts as signed out: the token is forgotten
             // and change tracking stops.
             if (session?.Email == null || session?.Token == null) {
                 currentUserToken = null;
-                newSyncsSubsciption?.Dispose();
+                newSyncsSubscription?.Dispose();
                 return;
             }
 
@@ -80,11 +80,11 @@ namespace PelsaRix {
             if (session.Token != currentUserToken) {
                 currentUserToken = session.Token;
 
-                newSyncsSubsciption?.Dispose();
+                newSyncsSubscription?.Dispose();
                 // Tests run with no throttle; otherwise bursts of record changes collapse into one
                 // sync after 2000 ms of quiet.
                 var throttle = (this.config.Environment == "test") ? 0 : 2000;
-                newSyncsSubsciption = syncRepo.ModelUpdatesSignal
+                newSyncsSubscription = syncRepo.ModelUpdatesSignal
                     .Select(list => list.ToList().Count())
                     .Throttle((TimeSpan.FromMilliseconds(throttle)))
                     .DistinctUntilChanged()
@@ -191,10 +191,10 @@ namespace PelsaRix {
             // over without being awaited here.
             backgroundable.Start(async () => {
                 foreach(var id in orgIds){
-                    await appStateHolder.UpdateState(currenState =>
+                    await appStateHolder.UpdateState(currentState =>
                     {
-                        currenState.LastUpdatedTimes = currenState.LastUpdatedTimes.SetItem(id, new System.DateTime());
-                        return currenState;
+                        currentState.LastUpdatedTimes = currentState.LastUpdatedTimes.SetItem(id, new System.DateTime());
+                        return currentState;
                     });
                 }
             });
@@ -234,16 +234,16 @@ namespace PelsaRix {
 
                 // Only versions now present locally are published to app state, so a failed fetch
                 // leaves that org's latest firmware unchanged.
-                var wheresTheFirmware = FirmwareVersionsPerOrg.Where(orgKvp => batteryTrackerFirmwareRepo.FirmwareVersionExists(orgKvp.Value));
+                var orgsWithLocalFirmware = FirmwareVersionsPerOrg.Where(orgKvp => batteryTrackerFirmwareRepo.FirmwareVersionExists(orgKvp.Value));
 
-                foreach(var orgKvp in wheresTheFirmware) {
+                foreach(var orgKvp in orgsWithLocalFirmware) {
                     string orgId = orgKvp.Key;
                     string firmwareVersion = orgKvp.Value;
 
-                    await appStateHolder.UpdateState(currenState =>
+                    await appStateHolder.UpdateState(currentState =>
                     {
-                        currenState.LatestAvailableFirmwareForOrg = currenState.LatestAvailableFirmwareForOrg.SetItem(orgId, firmwareVersion);
-                        return currenState;
+                        currentState.LatestAvailableFirmwareForOrg = currentState.LatestAvailableFirmwareForOrg.SetItem(orgId, firmwareVersion);
+                        return currentState;
                     }).Unwrap();
                 }
 
