@@ -20,9 +20,9 @@ namespace PelsaRix
             {
                 // The asset subfolder is chosen from the resource name, so a name containing "demo"
                 // is read from the assets root and every other name from "firmware/".
-                var extension = resourceName.Contains("demo") ? "" : "firmware/";
+                var assetFolder = resourceName.Contains("demo") ? "" : "firmware/";
 
-                using (var br = new BinaryReader(Android.App.Application.Context.Assets.Open(extension + resourceName)))
+                using (var br = new BinaryReader(Android.App.Application.Context.Assets.Open(assetFolder + resourceName)))
                 using (var bw = new BinaryWriter(new FileStream(filename, FileMode.Create)))
                 {
                     byte[] buffer = new byte[2048];

@@ -12,17 +12,17 @@ namespace PelsaRix
         /// </summary>
         protected override UartResponse ParseResult(IEnumerable<byte> message)
 		{
-            var Major = message.ElementAt(0);
-        	var Minor = message.ElementAt(1);
-            var Patch = message.ElementAt(2);
+            var major = message.ElementAt(0);
+        	var minor = message.ElementAt(1);
+            var patch = message.ElementAt(2);
 
 			return new GetSoftwareVersionResponse()
 			{
-                Version = string.Format("{0}.{1}.{2}", Major, Minor, Patch),
+                Version = string.Format("{0}.{1}.{2}", major, minor, patch),
 				WasSuccessful = true
 			};
 		}
 
-		protected override byte CommandId { get; set; } = 0xA;
+		protected override byte CommandId { get; set; } = (byte)UartCommandId.GetSoftwareVersion;
     }
 }

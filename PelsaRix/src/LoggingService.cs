@@ -24,11 +24,11 @@ namespace PelsaRix
         {
             // TrackingEvents properties are read as static strings; GetValue(null) throws if any
             // property is not static.
-            var trackableEvents = typeof(TrackingEvents).GetProperties();
+            var eventProperties = typeof(TrackingEvents).GetProperties();
             var trackableEventList = new List<string>();
-            foreach (var trackableEvent in trackableEvents)
+            foreach (var eventProperty in eventProperties)
             {
-                var evtValue = (string)trackableEvent.GetValue(null);
+                var evtValue = (string)eventProperty.GetValue(null);
                 trackableEventList.Add(evtValue);
             }
             return trackableEventList;
@@ -36,11 +36,11 @@ namespace PelsaRix
 
         private ICollection<string> extractTrackableEventNames()
         {
-            var trackableEvents = typeof(TrackingEvents).GetProperties();
+            var eventProperties = typeof(TrackingEvents).GetProperties();
             var trackableEventList = new List<string>();
-            foreach (var trackableEvent in trackableEvents)
+            foreach (var eventProperty in eventProperties)
             {
-                var evtName = trackableEvent.Name;
+                var evtName = eventProperty.Name;
                 trackableEventList.Add(evtName);
             }
             return trackableEventList;
