@@ -13,6 +13,6 @@ namespace PelsaRix
             }
         }
 
-        protected override byte CommandId { get; set; } = 0xB;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.ExitTestMode2;
     }
 }

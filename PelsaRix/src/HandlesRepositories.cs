@@ -70,9 +70,9 @@ namespace PelsaRix
 			: base(appStateHolder, factory)
 		{
 			_disposables = new CompositeDisposable();
-			_disposables.Add(appStateHolder.UserSession.Do(delegate(ApplicationState.UserSession a)
+			_disposables.Add(appStateHolder.UserSession.Do(delegate(ApplicationState.UserSession session)
 			{
-				Console.WriteLine($"HandlesRepository. Got a new user session {a}");
+				Console.WriteLine($"HandlesRepository. Got a new user session {session}");
 			}).Subscribe(SessionChanged));
 		}
 

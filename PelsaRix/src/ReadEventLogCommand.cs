@@ -98,7 +98,7 @@ namespace PelsaRix
             else
             {
                 // Creates a boxed default only so its type can be tested.
-                var eventDataCraziness = Activator.CreateInstance(eventValue.DataType);
+                var typedEventData = Activator.CreateInstance(eventValue.DataType);
 
                 var uintEventData = BitConverter.ToUInt32(
                 message.Skip(EventDataOffset)
@@ -108,29 +108,29 @@ namespace PelsaRix
                 // The unsigned conversions throw OverflowException when the stored value does not
                 // fit the target type, for example 300 into a Byte. Signed types take the low bytes
                 // as they are, so a negative value keeps its sign.
-                if(eventDataCraziness is Byte)
+                if(typedEventData is Byte)
                 {
-                    eventDataCraziness = Convert.ToByte(uintEventData);
+                    typedEventData = Convert.ToByte(uintEventData);
                 }
-                else if(eventDataCraziness is SByte)
+                else if(typedEventData is SByte)
                 {
-                    eventDataCraziness = (sbyte)uintEventData;
+                    typedEventData = (sbyte)uintEventData;
                 }
-                else if(eventDataCraziness is UInt16)
+                else if(typedEventData is UInt16)
                 {
-                    eventDataCraziness = Convert.ToUInt16(uintEventData);
+                    typedEventData = Convert.ToUInt16(uintEventData);
                 }
-                else if(eventDataCraziness is UInt32)
+                else if(typedEventData is UInt32)
                 {
-                    eventDataCraziness = uintEventData;
+                    typedEventData = uintEventData;
                 }
-                else if(eventDataCraziness is Int16)
+                else if(typedEventData is Int16)
                 {
-                    eventDataCraziness = (short)uintEventData;
+                    typedEventData = (short)uintEventData;
                 }
-                else if(eventDataCraziness is Int32)
+                else if(typedEventData is Int32)
                 {
-                    eventDataCraziness = (int)uintEventData;
+                    typedEventData = (int)uintEventData;
                 }
                 else
                 {
@@ -138,7 +138,7 @@ namespace PelsaRix
                     throw new Exception(string.Format("Type {0} not handled!", eventValue.DataType));
                 }
 
-                eventValue.SetValue(eventDataCraziness);
+                eventValue.SetValue(typedEventData);
             }
             
 			return new ReadEventLogResponse()

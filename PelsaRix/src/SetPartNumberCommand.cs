@@ -47,12 +47,12 @@ namespace PelsaRix
 			this.BytesToSend = setPacketBytes.ToArray();
 		}
 
-		protected override byte CommandId { get; set; } = 0x4;
+		protected override byte CommandId { get; set; } = (byte)UartCommandId.SetPartNumber;
     }
 
 	public class GetPartNumberCommand : ConfigurationCommand
     {
-		protected override byte CommandId { get; set; } = 0x5;
+		protected override byte CommandId { get; set; } = (byte)UartCommandId.GetPartNumber;
 		/// <summary>
 		/// The reply must be exactly 15 bytes.
 		/// </summary>

@@ -8,7 +8,7 @@ namespace PelsaRix
 		/// Left at 0, so this packet is never resent.
 		/// </summary>
 		public override int MaxRetries { get; }
-        protected override byte CommandId { get; set; } = 0x7;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.TestMode2Data;
 
 		public void Setup(TestMode2Fixture fixture)
 		{
