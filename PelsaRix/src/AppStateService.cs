@@ -207,10 +207,10 @@ namespace PelsaRix
             // Parse throws on a malformed version string from either source, so the task faults
             // instead of returning false.
             var av = SemanticVersion.Parse(appVersion.SemanticVersion);
-            var recomended = SemanticVersion.Parse(appStateHolder.LatestRecommendedAppVersion);
+            var recommended = SemanticVersion.Parse(appStateHolder.LatestRecommendedAppVersion);
             // Compares by semantic version precedence, so 1.10.0 ranks above 1.9.0 although it
             // sorts lower as text.
-            return Task.FromResult(recomended > av);
+            return Task.FromResult(recommended > av);
         }
     }
 }

@@ -241,9 +241,9 @@ namespace PelsaRix
             // The button shows when any tracker is installed or any exception is visible; either
             // alone is enough.
             var hasTrackers = await batteryTrackerRepo.HasInstalledTrackers();
-            var missingTrackers = await batteryExceptionRepo.HasVisibleExceptions();
+            var hasVisibleExceptions = await batteryExceptionRepo.HasVisibleExceptions();
 
-            return (hasTrackers || missingTrackers);
+            return (hasTrackers || hasVisibleExceptions);
         }
 
         public class TrackerInstallResult

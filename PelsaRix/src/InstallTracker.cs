@@ -63,12 +63,11 @@ namespace PelsaRix
             if (currentState == null)
             {
                 var state = new InstallTrackerState();
-                Queue<BatteryTrackerCommand> commands = await BatteryTrackerConfigurationHelper.GetConfigurationCommands(
+                state.ConfigCommandsToSend = await BatteryTrackerConfigurationHelper.GetConfigurationCommands(
                     this.CommandFactory,
                     this.batteryTrackerConfigurationRepo,
                     null // No prior tracker
                     );
-                state.ConfigCommandsToSend = commands;
                 return state;
             }
             else
@@ -79,9 +78,9 @@ namespace PelsaRix
 
         public async Task ProcessWork(InstallTrackerState state, BatteryTrackerBLE trackerBle, CancellationToken cancellationToken, Func<BatteryTrackerCommand, CancellationToken, Task<Response>> transact)
         {
-            var ThrowIfNotSuccessful = new Action<Response>(Response =>
+            var throwIfNotSuccessful = new Action<Response>(response =>
             {
-                if (!Response.WasSuccessful)
+                if (!response.WasSuccessful)
                     throw new System.ApplicationException("Install Failed");
             });
 
@@ -110,7 +109,7 @@ namespace PelsaRix
                 // so that step is repeated.
                 state.RTCUpdateRequired = false;
                 var rtcResponse = await transact(rtcCommand, cancellationToken);
-                ThrowIfNotSuccessful(rtcResponse);
+                throwIfNotSuccessful(rtcResponse);
             }
 
             // Zero Accelerometer Angle
@@ -118,21 +117,21 @@ namespace PelsaRix
             {
                 var accelZeroCommand = this.CommandFactory.ZeroAccelerometerAngle();
                 var accelZeroResponse = await transact(accelZeroCommand, cancellationToken);
-                ThrowIfNotSuccessful(accelZeroResponse);
+                throwIfNotSuccessful(accelZeroResponse);
                 state.AccelerometerZeroRequired = false;
             }
 
             // Read-only parameters are read on every attempt and copied onto the tracker model by
             // property name; each name must match a BatteryTrackerRecord property.
-            foreach (var readCmdId in BatteryTrackerConfigurationRepository.ReadOnlyConfigParams)
+            foreach (var parameterId in BatteryTrackerConfigurationRepository.ReadOnlyConfigParams)
             {
-                var rCommand = this.CommandFactory.ReadParameter((byte)readCmdId);
-                var rResponse = await transact(rCommand, cancellationToken) as ReadParameterResponse;
+                var readCommand = this.CommandFactory.ReadParameter((byte)parameterId);
+                var readResponse = await transact(readCommand, cancellationToken) as ReadParameterResponse;
 
-                var data = BatteryTrackerConfigurationRepository.ParameterInfoForId((byte)readCmdId);
-                typeof(BatteryTrackerRecord).GetProperty(data.ParameterName).SetValue(
+                var parameterInfo = BatteryTrackerConfigurationRepository.ParameterInfoForId((byte)parameterId);
+                typeof(BatteryTrackerRecord).GetProperty(parameterInfo.ParameterName).SetValue(
                     tracker,
-                    rResponse.Value);
+                    readResponse.Value);
             }
 
             // Peek, then Dequeue after the transaction, so a command interrupted by cancellation
