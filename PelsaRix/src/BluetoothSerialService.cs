@@ -37,8 +37,7 @@ namespace PelsaRix
     [WebCallback]
     public async Task<IEnumerable<Object>> ListDevices()
     {
-      IEnumerable<Object> devices = await bluetoothSerial.ListDevices();
-      return devices;
+      return await bluetoothSerial.ListDevices();
     }
 
     /// <summary>

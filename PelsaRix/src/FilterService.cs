@@ -190,7 +190,7 @@ namespace PelsaRix
         public async Task<FilterQuery> BuildFilterQuery(string filterGroup)
         {
             var queryArgs = new List<object>();
-            var queryString = new List<string>();
+            var queryChunks = new List<string>();
             var filterQuery = "";
 
             var activeFilters = await GetActiveFiltersForGroup(filterGroup);
@@ -200,31 +200,31 @@ namespace PelsaRix
             {
                 foreach (var filter in activeFilters)
                 {
-                    var filterOptions = FilterRepository[filter.FilterName];
+                    var filterInfo = FilterRepository[filter.FilterName];
                     var selectedOptions = filter.Options;
                     string queryChunk;
 
-                    if (filterOptions.Comparator != null)
+                    if (filterInfo.Comparator != null)
                     {
                         // A custom comparator builds literal SQL and adds no arguments, so its
                         // chunk must carry no placeholders.
-                        queryChunk = filterOptions.Comparator(filter);
+                        queryChunk = filterInfo.Comparator(filter);
                     } else {
                         // Builds one placeholder list matching the option count, e.g. three
                         // options give an IN list of three parameters whose values are added to
                         // Args in the same order.
                         var queryArg = AsyncDb.RetrieveArgumentString(selectedOptions.ToArray()).First();
                         var args = AsyncDb.FlattenArguments(selectedOptions.ToArray());
-                        queryChunk = $"{filterOptions.ProxyKey ?? filterOptions.Key} IN {queryArg}";
+                        queryChunk = $"{filterInfo.ProxyKey ?? filterInfo.Key} IN {queryArg}";
                         queryArgs.AddRange(args);
                     }
 
-                    queryString.Add(queryChunk);
+                    queryChunks.Add(queryChunk);
                 }
 
                 // Chunks are joined with AND, each in brackets: each filter narrows the result, while options within
                 // one filter are alternatives through IN.
-                filterQuery = "WHERE " + string.Join(" AND ", queryString.Select(q => $"({q})"));
+                filterQuery = "WHERE " + string.Join(" AND ", queryChunks.Select(q => $"({q})"));
             }
 
             return new FilterQuery() {

@@ -52,12 +52,12 @@ namespace PelsaRix
                     throw new ArgumentOutOfRangeException();
             }
 
-            var text = $"{taskCount} {type}";
+            var alert = $"{taskCount} {type}";
 
             // A single organization is not mentioned in the text.
             if (orgCount > 1)
-                text += $" for {orgCount} organizations";
-            return text;
+                alert += $" for {orgCount} organizations";
+            return alert;
         }
 
         public DateTime GetDate(RefDate refDate)

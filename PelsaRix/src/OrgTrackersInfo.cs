@@ -34,7 +34,7 @@ namespace PelsaRix
                         // streams see no installed trackers.
                         if (orgId == null)
                             return Observable.Return(new List<BatteryTracker>());
-                        return Observable.FromAsync<List<BatteryTracker>>(async unit => (await batteryTrackerRepo.FindInstalledTrackers()).ToList());
+                        return Observable.FromAsync<List<BatteryTracker>>(async cancellationToken => (await batteryTrackerRepo.FindInstalledTrackers()).ToList());
                     })
                     // A query still running when the organisation or the trackers change again is
                     // dropped, so an earlier organisation's list never follows a newer one.
@@ -78,7 +78,7 @@ namespace PelsaRix
             {
                 // With no installed trackers the configuration repository is not queried and an
                 // empty list is emitted.
-                return installedTrackers.Any() ? Observable.FromAsync<List<BatteryTracker>>(async unit => {
+                return installedTrackers.Any() ? Observable.FromAsync<List<BatteryTracker>>(async cancellationToken => {
 
                     // With no stored configuration the trackers keep the defaults they were
                     // installed with: the default built on each call has a new id every time.

@@ -109,7 +109,6 @@ namespace PelsaRix
                 var dict = storage[group];
                 if (dict.ContainsKey(key))
                 {
-                    var str = dict[key];
                     return this.DeserializeObject<T> (dict [key]);
                 }
             }

@@ -9,11 +9,11 @@ namespace PelsaRix
     /// </summary>
     public class WorkRegistrar<T>:IWorkRegistrar<T>
     {
-        ConcurrentDictionary<T, WorkRegistration<T>> registredWorkers;
+        ConcurrentDictionary<T, WorkRegistration<T>> registeredWorkers;
 
         public WorkRegistrar()
         {
-            registredWorkers = new ConcurrentDictionary<T, WorkRegistration<T>>();
+            registeredWorkers = new ConcurrentDictionary<T, WorkRegistration<T>>();
         }
 
         public WorkRegistration<T> RegisterWorker(T workIdentifier)
@@ -22,7 +22,7 @@ namespace PelsaRix
 
             // TryAdd fails on a duplicate, and the caller gets an exception instead of a second
             // worker.
-            if (!registredWorkers.TryAdd(workIdentifier, registration))
+            if (!registeredWorkers.TryAdd(workIdentifier, registration))
             {
                 registration.CancellationTokenSource.Dispose();
                 throw new ApplicationException("Work already registered for this identifier");
@@ -37,7 +37,7 @@ namespace PelsaRix
 
             // Removing an identifier that is not registered, for example after a second Dispose,
             // throws.
-            if (!registredWorkers.TryRemove(workIdentifier, out ignored))
+            if (!registeredWorkers.TryRemove(workIdentifier, out ignored))
             {
                 throw new ApplicationException("Work already unregistered for this identifier");
             }
@@ -46,7 +46,7 @@ namespace PelsaRix
 
         public bool WorkerIsRegistered(T identifier)
         {
-            return registredWorkers.ContainsKey(identifier);
+            return registeredWorkers.ContainsKey(identifier);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace PelsaRix
         /// </summary>
         public void CancelFirst(Func<T, bool> predicate)
         {
-            foreach (var workRegistrationLookup in registredWorkers)
+            foreach (var workRegistrationLookup in registeredWorkers)
             {
                 if (predicate(workRegistrationLookup.Key))
                 {
@@ -70,7 +70,7 @@ namespace PelsaRix
 
         public IEnumerable<T> RegisteredIdentifiers()
         {
-            return registredWorkers.Keys;
+            return registeredWorkers.Keys;
         }
     }
 }
