@@ -5,6 +5,6 @@ namespace PelsaRix
         /// <summary>
         /// Command byte 8.
         /// </summary>
-        protected override byte CommandId { get; set; } = 0x8;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.ExecuteTestMode2;
     }
 }

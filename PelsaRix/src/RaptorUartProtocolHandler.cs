@@ -114,17 +114,17 @@ namespace PelsaRix
         private byte[] WrapPayload(byte[] payload, byte subSystem, byte command)
         {
             int middleLength = payload.Count();
-            byte[] wrapped = new byte[middleLength + 5];
+            byte[] wrapped = new byte[middleLength + PacketOverhead];
             wrapped[0] = StartByte;
-            wrapped[1] = Convert.ToByte(middleLength);
-            wrapped[2] = subSystem;
-            wrapped[3] = command;
-            Array.Copy(payload, 0, wrapped, 4, middleLength);
+            wrapped[PayloadLengthOffset] = Convert.ToByte(middleLength);
+            wrapped[SubSystemObjectOffset] = subSystem;
+            wrapped[CommandOffset] = command;
+            Array.Copy(payload, 0, wrapped, DataOffset, middleLength);
 
             // The checksum covers bytes 1 through 3 + N, that is length, subsystem, command and
             // data.
             byte crc = ComputeChecksum(wrapped.Skip(1).Take(4 + middleLength - 1));
-            wrapped[4 + middleLength] = crc;
+            wrapped[DataOffset + middleLength] = crc;
 
             return wrapped;
         }

@@ -103,8 +103,7 @@ namespace PelsaRix
 				currentState = new ReadEventLogState ();
 			}
 			tracker = await orgModelRepos.BatteryTrackerRepository.FindById (tracker.Id) ?? tracker;
-			var trackerConfig = await batteryTrackerConfigurationRepo.FindLatest ();
-			currentState.TrackerConfig = trackerConfig;
+			currentState.TrackerConfig = await batteryTrackerConfigurationRepo.FindLatest ();
 
 			return currentState;
 		}
@@ -121,13 +120,13 @@ namespace PelsaRix
 
 			// The latest sensor values supply CurrentEventIndex, which bounds how far the log can
 			// be read.
-			var cmd = (await transact (CommandFactory.ReadLatest (trackerBle.LastFirmwareVersion), cancellationToken)) as ReadLatestResponse;
-			if (!cmd.WasSuccessful)
+			var latestResponse = (await transact (CommandFactory.ReadLatest (trackerBle.LastFirmwareVersion), cancellationToken)) as ReadLatestResponse;
+			if (!latestResponse.WasSuccessful)
 			{
 				throw new WorkCannotContinueException ("Failed to read LatestSensorValues. Cannot continue to sync");
 			}
 
-			var currentLogIndex = cmd.CurrentEventIndex;
+			var currentLogIndex = latestResponse.CurrentEventIndex;
 
 			var eventLogInfo = ReadEventLogHelper.GetReadEventLogInfo (currentLogIndex, tracker.LastSeenExceptionIndex);
 			var startIdx = eventLogInfo.StartIndex;
@@ -181,8 +180,8 @@ namespace PelsaRix
 					Console.WriteLine ($"{tracker.Serial} Reading from EventLog Index {nextReadIdx}");
 					resultsSubject.OnNext (new ReadEventLogStatus (false, state.CompletedUnits));
 
-					var cmd2 = CommandFactory.ReadData (nextReadIdx);
-					var response = (await transact (cmd2, cancellationToken)) as ReadDataResponse;
+					var readDataCmd = CommandFactory.ReadData (nextReadIdx);
+					var response = (await transact (readDataCmd, cancellationToken)) as ReadDataResponse;
 					if (response.WasSuccessful && response.Readings.Any ())
 					{
 						// Expected LastIndex is start plus count minus one, e.g. start 10 with 5

@@ -9,7 +9,7 @@ namespace PelsaRix
     /// </summary>
     public class GetBluetoothAddressCommand : ConfigurationCommand
     {
-	    protected override byte CommandId { get; set; } = 0x3;
+	    protected override byte CommandId { get; set; } = (byte)UartCommandId.GetBluetoothAddress;
         protected override int ResponseLength { get; } = 6;
         protected override UartResponse ParseResult(IEnumerable<byte> message)
         {
@@ -40,6 +40,6 @@ namespace PelsaRix
             Array.Copy(address, 0, this.BytesToSend, 2, 6);
         }
 
-        protected override byte CommandId { get; set; } = 0x2;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.SetBluetoothAddress;
     }
 }

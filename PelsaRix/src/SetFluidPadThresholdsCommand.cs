@@ -18,15 +18,15 @@ namespace PelsaRix
 			{
 				this.CommandId = (byte)padInfo.CommandId;
 
-				var setFluidPad0ThresholdBytes = new List<byte>()
+				var setFluidPadThresholdBytes = new List<byte>()
 				{
 					(byte)this.SubSystemId,
 					this.CommandId
 				};
 
-				setFluidPad0ThresholdBytes.AddRange(thresholds.SelectMany(threshold => BitConverter.GetBytes(Convert.ToUInt16(threshold))));
+				setFluidPadThresholdBytes.AddRange(thresholds.SelectMany(threshold => BitConverter.GetBytes(Convert.ToUInt16(threshold))));
 
-				this.BytesToSend = setFluidPad0ThresholdBytes.ToArray();
+				this.BytesToSend = setFluidPadThresholdBytes.ToArray();
 			}
 			else 
 			{

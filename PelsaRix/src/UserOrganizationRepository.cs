@@ -35,7 +35,7 @@ namespace PelsaRix
 			JToken token )
 		{
 			var start = DateTime.UtcNow;
-			var mt1 = DateTime.Now;
+			var localStart = DateTime.Now;
 
 			var db = await AsyncDb.TryGetDb();
 			if (db == null || token == null)
@@ -77,7 +77,7 @@ namespace PelsaRix
 					ModelRepository.DidUpsertModels(serverOrgs.Select(o => o.Id), Id);
 					ModelRepository.DidDeleteModels(deletedOrgIds, Id);
 
-					var mt2 = (DateTime.Now - mt1).TotalMilliseconds;
+					var elapsedMs = (DateTime.Now - localStart).TotalMilliseconds;
 
 				});
 				return true;
