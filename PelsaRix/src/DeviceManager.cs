@@ -124,8 +124,8 @@ namespace PelsaRix
 
             Advertisements.Connect();
 
-            appStateHolder.AvailableTrackersSerialNumbers.Subscribe((list) => {
-                Console.WriteLine("Available Trackers: " + string.Join("-", list));
+            appStateHolder.AvailableTrackersSerialNumbers.Subscribe((serialNumbers) => {
+                Console.WriteLine("Available Trackers: " + string.Join("-", serialNumbers));
             });
 
             Observable
@@ -200,7 +200,7 @@ namespace PelsaRix
                         {
                             return new { Key = pair.Key, Value = pair.Value };
                         })
-                        .Where(s => s.Value.BroadcastSerialNumber == serial)
+                        .Where(pair => pair.Value.BroadcastSerialNumber == serial)
                         ?.FirstOrDefault()?
                         .Value;
             if (trackerEntry == null)
@@ -305,15 +305,14 @@ namespace PelsaRix
                         {
                             return pair.Value;
                         })
-                        .Where(e => e.BroadcastSerialNumber == serial)
+                        .Where(tracker => tracker.BroadcastSerialNumber == serial)
                         ?.FirstOrDefault();
 
             if (trackerEntry != null)
             {
                 await appStateHolder.UpdateState(state =>
                 {
-                    ImmutableList<string> updatedAvailable = state.AvailableTrackersSerialNumbers.Remove(serial);
-                    state.AvailableTrackersSerialNumbers = updatedAvailable;
+                    state.AvailableTrackersSerialNumbers = state.AvailableTrackersSerialNumbers.Remove(serial);
                     return state;
                 }).Unwrap();
                 Console.WriteLine("Finished setting tracker " + serial + " unavailable");

@@ -211,8 +211,8 @@ namespace PelsaRix {
                 // is requeued rather than resolved.
                 responses = await Task.WhenAll(records.Select((record) => {
                     return Task.Run(() => {
-                        return Api.Post(syncInfo.RecordType, record).ContinueWith((resp) => {
-                            var parsedResponse = ParseResponse(record.Id, resp.Result);
+                        return Api.Post(syncInfo.RecordType, record).ContinueWith((task) => {
+                            var parsedResponse = ParseResponse(record.Id, task.Result);
                             // no response from the server: mark the record as failed
                             if (parsedResponse == null) {
                                 return new ApiResponse { HasError = true, ServerResponded = false, RecordId = record.Id };
@@ -272,8 +272,8 @@ namespace PelsaRix {
             // RecordId. SyncDirtyRecords matches successes on that same expression.
             return await Task.WhenAll(recordIds.Select((string recordId) => {
                 return Task.Run(() => {
-                    return Api.Delete(typeToDelete, recordId).ContinueWith((resp) => {
-                        var response = ParseResponse(recordId, resp.Result);
+                    return Api.Delete(typeToDelete, recordId).ContinueWith((task) => {
+                        var response = ParseResponse(recordId, task.Result);
                         // no response from the server: mark the record as failed
                         if (response == null) {
                             return new ApiResponse { HasError = true, ServerResponded = false, RecordId = recordId };
@@ -303,10 +303,10 @@ namespace PelsaRix {
                     // are ignored.
                     foreach (JProperty error in responsesToken["errors"].Children()) {
                         // connect errors with their respective syncs
-                        ApiResponse record = responses.FirstOrDefault((r) => r.RecordId == error.Name);
-                        if (record != null) {
-                            record.HasError = true;
-                            record.Errors = error.Value;
+                        ApiResponse response = responses.FirstOrDefault((r) => r.RecordId == error.Name);
+                        if (response != null) {
+                            response.HasError = true;
+                            response.Errors = error.Value;
                         }
                     }
                 }
@@ -474,18 +474,18 @@ namespace PelsaRix {
                             // Server property names are converted to PascalCase to match C#
                             // property names. Properties that are missing or read-only are logged
                             // and skipped.
-                            var camelName = property.Name.ToPascalCase();
-                            var properInfo = type.GetProperty(camelName);
-                            if (properInfo == null) {
-                                Console.WriteLine($"ERROR: Could not find property {camelName} on type {type}");
+                            var pascalName = property.Name.ToPascalCase();
+                            var propertyInfo = type.GetProperty(pascalName);
+                            if (propertyInfo == null) {
+                                Console.WriteLine($"ERROR: Could not find property {pascalName} on type {type}");
                                 continue;
                             }
-                            var value = property.Value.ToObject(properInfo.PropertyType);
-                            if (!properInfo.CanWrite) {
-                                Console.WriteLine($"ERROR: Cannot write to property {properInfo.Name} of type {type}");
+                            var value = property.Value.ToObject(propertyInfo.PropertyType);
+                            if (!propertyInfo.CanWrite) {
+                                Console.WriteLine($"ERROR: Cannot write to property {propertyInfo.Name} of type {type}");
                                 continue;
                             }
-                            properInfo.SetValue(associatedRecord, value);
+                            propertyInfo.SetValue(associatedRecord, value);
                             // The record is saved after each property, so a later failure still
                             // leaves the earlier properties stored.
                             await ModelRepositories.Insert(associatedSyncRecord.RecordType, associatedRecord);
