@@ -13,7 +13,7 @@ namespace PelsaRix {
         /// <summary>
         /// Batteries are looked up in the current organisation's repositories.
         /// </summary>
-        OrgBatteryRepository batteryRepo { get { return ((OrgModelRepositories)(object)OrganizationHandlesRepository.FindCurrent().ModelRepositories).BatteryRepository; } }
+        OrgBatteryRepository batteryRepo { get { return ((OrgModelRepositories)OrganizationHandlesRepository.FindCurrent().ModelRepositories).BatteryRepository; } }
 
         public BatteryReadingRepository(ILogPrinter printer, AppStateHolder appStateHolder, SimpleInjector.Container container, OrganizationHandlesRepository orgHandles) : base(printer, appStateHolder, orgHandles, container) { }
 
@@ -63,9 +63,9 @@ namespace PelsaRix {
             // One entry per battery. Example: readings at 09:00, 11:00 and 10:00 give Count 3 and
             // LastObservedAt 11:00.
             return readings.GroupBy(r => r.BatteryId).Select(group => {
-                var sortedTakenAts = from e in @group
-                                     orderby e.TakenAt ascending
-                                         select e;
+                var sortedTakenAts = from reading in @group
+                                     orderby reading.TakenAt ascending
+                                         select reading;
                 var latestTakenAt = sortedTakenAts.Last();
                 return new BatteryExceptionCount {
                     BatteryIdentifier = batteries.FirstOrDefault(b => b.Id == group.Key)?.Identifier ?? "Unknown Battery",

@@ -42,8 +42,7 @@ namespace PelsaRix
     protected virtual OrgSyncRepository CurrentOrgSyncRepository
     {
       get {
-        var handles = OrganizationHandlesRepository.CurrentSyncRepository;
-        return handles;
+        return OrganizationHandlesRepository.CurrentSyncRepository;
       }
     }
 

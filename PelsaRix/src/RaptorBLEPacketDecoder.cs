@@ -38,8 +38,7 @@ namespace PelsaRix
 
         public override IEnumerable<PacketResponse> ParseAll(byte[] rawBytes)
         {
-            var ret = new List<BLEPacketResponse>();
-            return ret;
+            return new List<BLEPacketResponse>();
         }
 
         public static byte[] GenerateHeader(byte[] packet, int packetIndex, int length)
@@ -71,25 +70,25 @@ namespace PelsaRix
                 return null;
             }
 
-            var Splits = new List<byte[]>();
+            var splits = new List<byte[]>();
             // Each packet carries at most 18 payload bytes after its 2-byte header. A 40-byte
             // message gives packets of 18, 18 and 4 bytes.
-            var Chunks = Chunk(bytesToSplit.ToArray(), PacketPayloadSize);
+            var chunks = Chunk(bytesToSplit.ToArray(), PacketPayloadSize);
             var totalMessageLength = bytesToSplit.Count();
 
-            for (int i = 0; i < Chunks.Count(); i++)
+            for (int i = 0; i < chunks.Count(); i++)
             {
-                var curChunk = Chunks.ElementAt(i);
+                var curChunk = chunks.ElementAt(i);
                 var packetToSend = new byte[curChunk.Count() + HeaderSize];
 
                 // Every packet carries the total message length, not the length of its own chunk.
                 var header = GenerateHeader(curChunk, i, totalMessageLength);
                 Array.Copy(header, 0, packetToSend, 0, 2); // set header
                 Array.Copy(curChunk.ToArray(), 0, packetToSend, HeaderSize, curChunk.Count()); // set payload
-                Splits.Add(packetToSend);
+                splits.Add(packetToSend);
             }
 
-            return Splits;
+            return splits;
         }
     }
 }
