@@ -22,11 +22,10 @@ namespace PelsaRix
         ///<summary>Return # of sucessfull enqueues</summary>
         public async Task<int> QueueSaveModels<T>(JToken values) where T : IRecordType, new ()
         {
-            var models_ = new List<T>();
             // Elements that fail to deserialize come back as default and are filtered out, so the
             // count excludes them.
-            models_ = values.Select((c) => DeserialzeModelAttrs<T>(c)).Where((v) => !Equals(v, default(T))).ToList();
-            return await QueueSaveModels<T>(models_);
+            var models = values.Select((c) => DeserializeModelAttrs<T>(c)).Where((v) => !Equals(v, default(T))).ToList();
+            return await QueueSaveModels<T>(models);
         }
 
         public async Task<int> QueueDeleteModels<T>(IEnumerable<String> ids) where T : IRecordType, new ()
@@ -115,7 +114,7 @@ namespace PelsaRix
             var tn = AsyncDb.GetTableName<T>();
             return await AsyncDb.Query<Sync>(@"SELECT * FROM Sync WHERE RecordType = {0}", tn);
         }
-        private T DeserialzeModelAttrs<T>(JToken c) where T : IRecordType, new()
+        private T DeserializeModelAttrs<T>(JToken c) where T : IRecordType, new()
         {
             try
             {

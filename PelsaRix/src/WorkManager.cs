@@ -105,10 +105,8 @@ namespace PelsaRix
                     {
                         await appStateHolder.UpdateState((currentState) =>
                         {
-                            var dict =
+                            currentState.TrackerWorkStatuses =
                                currentState.TrackerWorkStatuses.SetItem(tracker.BroadcastSerialNumber, status);
-
-                            currentState.TrackerWorkStatuses = dict;
 
                             return currentState;
                         });
