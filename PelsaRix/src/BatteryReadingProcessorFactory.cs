@@ -17,11 +17,11 @@ namespace PelsaRix
         /// </summary>
         public BatteryReadingProcessor GetReadingProcessor(BatteryTracker tracker, string requestingOrgId)
         {
-            var repos = container.GetInstance<OrganizationHandlesRepository>();
+            var orgHandles = container.GetInstance<OrganizationHandlesRepository>();
             // FindCurrent is called twice, so the two repositories could come from different
             // organisations if the selection changes in between.
-            var curOrgRepo = (OrgModelRepositories)repos.FindCurrent()?.ModelRepositories;
-            var curSyncRepo = repos.FindCurrent()?.SyncRepository;
+            var curOrgRepo = (OrgModelRepositories)orgHandles.FindCurrent()?.ModelRepositories;
+            var curSyncRepo = orgHandles.FindCurrent()?.SyncRepository;
             return new BatteryReadingProcessor(tracker, requestingOrgId, container.GetInstance<AppStateHolder>(),
                 curSyncRepo, curOrgRepo, container.GetInstance<PerformTaskService>(),
                 container.GetInstance<LocalExceptionRepository>(),

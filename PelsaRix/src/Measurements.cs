@@ -403,7 +403,7 @@ namespace PelsaRix
 
         public override int? GetIntValue()
         {
-            return (int)_millivolts;
+            return _millivolts;
         }
 
         public int InMillivolts
