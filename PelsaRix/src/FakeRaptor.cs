@@ -103,7 +103,7 @@ namespace PelsaRix
 			trackerExpectedResponses = new Dictionary<string, Dictionary<CommandId, IEnumerable<BLEResponse>>>();
 			globalResponses = new Dictionary<CommandId, IEnumerable<BLEResponse>>();
 			receivedCommandStream = new Subject<CommandLogEntry>();
-			raptorByteStream = ((FakeAdapter)(object)adapter).ReceivedPackets;
+			raptorByteStream = ((FakeAdapter)adapter).ReceivedPackets;
 		}
 
 		public void StartLogging()
@@ -151,9 +151,9 @@ namespace PelsaRix
 					select m;
 			}
 			rxSubscription?.Dispose();
-			rxSubscription = source.Subscribe(delegate(ReceivedPacket bytes)
+			rxSubscription = source.Subscribe(delegate(ReceivedPacket packet)
 			{
-				ProcessBytes(bytes);
+				ProcessBytes(packet);
 			});
 		}
 
@@ -203,9 +203,9 @@ namespace PelsaRix
 		public void SetupGlobalResponses(CommandId id, IEnumerable<BLEResponse> responses)
 		{
 			globalResponses[id] = responses;
-			foreach (Dictionary<CommandId, IEnumerable<BLEResponse>> value in trackerExpectedResponses.Values)
+			foreach (Dictionary<CommandId, IEnumerable<BLEResponse>> trackerResponses in trackerExpectedResponses.Values)
 			{
-				value[id] = responses;
+				trackerResponses[id] = responses;
 			}
 		}
 
@@ -240,12 +240,12 @@ namespace PelsaRix
 		{
 			if (trackerExpectedResponses.ContainsKey(serial))
 			{
-				trackerExpectedResponses[serial][id] = responses.Cast<BLEResponse>();
+				trackerExpectedResponses[serial][id] = responses;
 				return;
 			}
-			Dictionary<CommandId, IEnumerable<BLEResponse>> dictionary = new Dictionary<CommandId, IEnumerable<BLEResponse>>();
-			dictionary.Add(id, responses);
-			trackerExpectedResponses.Add(serial, dictionary);
+			Dictionary<CommandId, IEnumerable<BLEResponse>> trackerResponses = new Dictionary<CommandId, IEnumerable<BLEResponse>>();
+			trackerResponses.Add(id, responses);
+			trackerExpectedResponses.Add(serial, trackerResponses);
 		}
 
 		/// <summary>
@@ -261,11 +261,11 @@ namespace PelsaRix
 				return;
 			}
 			byte[] messagePayload = protocolHandler.MessagePayload;
-			CommandId aCommand = (CommandId)messagePayload[0];
-			BatteryTrackerCommand batteryTrackerCommand = commandFactory.GenerateCommandForId(aCommand, raptor.LastFirmwareVersion)?.SetupCommand(messagePayload);
+			CommandId commandId = (CommandId)messagePayload[0];
+			BatteryTrackerCommand batteryTrackerCommand = commandFactory.GenerateCommandForId(commandId, raptor.LastFirmwareVersion)?.SetupCommand(messagePayload);
 			if (batteryTrackerCommand == null)
 			{
-				Console.WriteLine($"ERROR: Unknown command {aCommand}");
+				Console.WriteLine($"ERROR: Unknown command {commandId}");
 				return;
 			}
 			// The command is logged before the response is looked up, so FindResponse's count
@@ -281,19 +281,19 @@ namespace PelsaRix
 				protocolHandler.Cleanup();
 				return;
 			}
-			BLEResponse bLEResponse = FindResponse(raptor.BroadcastSerialNumber, batteryTrackerCommand);
+			BLEResponse response = FindResponse(raptor.BroadcastSerialNumber, batteryTrackerCommand);
 			if (isPaused)
 			{
 				deferredResponses.Add(new DeferredResponse
 				{
 					ReceivedCommand = batteryTrackerCommand,
 					Tracker = raptor,
-					ExpectedResponse = bLEResponse
+					ExpectedResponse = response
 				});
 			}
 			else
 			{
-				ProcessExpectedResponse(raptor, bLEResponse, batteryTrackerCommand);
+				ProcessExpectedResponse(raptor, response, batteryTrackerCommand);
 			}
 		}
 
@@ -361,86 +361,85 @@ namespace PelsaRix
 		public void Advertise(string serial, BatteryTrackerAdvertisement newAdvertisement = null)
 		{
 			BatteryTrackerBLE batteryTrackerBLE = null;
-			BatteryTrackerAdvertisement batteryTrackerAdvertisement;
+			BatteryTrackerAdvertisement baseAdvertisement;
 			if (batteryTrackerBLE == null)
 			{
-				batteryTrackerAdvertisement = GetAdvertisementForTracker(serial);
+				baseAdvertisement = GetAdvertisementForTracker(serial);
 			}
 			else
 			{
-				batteryTrackerAdvertisement = batteryTrackerBLE.LastAdvertisement;
+				baseAdvertisement = batteryTrackerBLE.LastAdvertisement;
 			}
-			BatteryTrackerAdvertisement batteryTrackerAdvertisement2 = new BatteryTrackerAdvertisement
+			BatteryTrackerAdvertisement mergedAdvertisement = new BatteryTrackerAdvertisement
 			{
 				SerialNumber = serial,
 				CurrentTime = DateTime.UtcNow
 			};
-			BatteryTrackerAdvertisement obj = newAdvertisement ?? new BatteryTrackerAdvertisement
+			newAdvertisement ??= new BatteryTrackerAdvertisement
 			{
 				SerialNumber = serial
 			};
-			newAdvertisement = obj;
 			PropertyInfo[] properties = typeof(BatteryTrackerAdvertisement).GetProperties();
 			foreach (PropertyInfo propertyInfo in properties)
 			{
 				Type returnType = propertyInfo.GetMethod.ReturnType;
-				object value = propertyInfo.GetValue(newAdvertisement);
-				object value2 = propertyInfo.GetValue(batteryTrackerAdvertisement);
-				if (value == null)
+				object newValue = propertyInfo.GetValue(newAdvertisement);
+				object baseValue = propertyInfo.GetValue(baseAdvertisement);
+				if (newValue == null)
 				{
-					propertyInfo.SetValue(batteryTrackerAdvertisement2, value2);
+					propertyInfo.SetValue(mergedAdvertisement, baseValue);
 				}
 				else if (returnType.IsArray)
 				{
-					propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
+					propertyInfo.SetValue(mergedAdvertisement, newValue);
 				}
-				else if (!value2.Equals(value))
+				else if (!baseValue.Equals(newValue))
 				{
 					if (returnType.IsValueType)
 					{
-						if (Activator.CreateInstance(returnType).Equals(value))
+						if (Activator.CreateInstance(returnType).Equals(newValue))
 						{
-							propertyInfo.SetValue(batteryTrackerAdvertisement2, value2);
+							propertyInfo.SetValue(mergedAdvertisement, baseValue);
 						}
 						else
 						{
-							propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
+							propertyInfo.SetValue(mergedAdvertisement, newValue);
 						}
 					}
 					else if (returnType == typeof(string))
 					{
-						propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
+						propertyInfo.SetValue(mergedAdvertisement, newValue);
 					}
 					else if (returnType.IsSubclassOf(typeof(MeasurementUnit)))
 					{
-						propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
+						propertyInfo.SetValue(mergedAdvertisement, newValue);
 					}
 				}
 				else
 				{
-					propertyInfo.SetValue(batteryTrackerAdvertisement2, value);
+					propertyInfo.SetValue(mergedAdvertisement, newValue);
 				}
 			}
 			if (firmwareVersions.TryGetValue(serial, out Dalrador.SemVer.SemanticVersion firmwareVersion))
 			{
-				batteryTrackerAdvertisement2.FirmwareVersionMajor = (byte)firmwareVersion.Major;
-				batteryTrackerAdvertisement2.FirmwareVersionMinor = (byte)firmwareVersion.Minor;
-				batteryTrackerAdvertisement2.FirmwareVersionSubMinor = (byte)firmwareVersion.Patch;
+				mergedAdvertisement.FirmwareVersionMajor = (byte)firmwareVersion.Major;
+				mergedAdvertisement.FirmwareVersionMinor = (byte)firmwareVersion.Minor;
+				mergedAdvertisement.FirmwareVersionSubMinor = (byte)firmwareVersion.Patch;
 			}
-			Console.WriteLine("RAPTOR: Sending Advertisment: " + BitConverter.ToString(RaptorProtocolHandler.AdvertisementToBytes(batteryTrackerAdvertisement2)));
+			Console.WriteLine("RAPTOR: Sending Advertisment: " + BitConverter.ToString(RaptorProtocolHandler.AdvertisementToBytes(mergedAdvertisement)));
 			if (batteryTrackerBLE == null)
 			{
-				((FakeAdapter)(object)adapter).CreateDevice(batteryTrackerAdvertisement2.Rssi, batteryTrackerAdvertisement2);
+				((FakeAdapter)adapter).CreateDevice(mergedAdvertisement.Rssi, mergedAdvertisement);
 			}
 			else
 			{
-				((FakeAdapter)(object)adapter).TriggerDeviceAdvertisement(batteryTrackerBLE.Device, batteryTrackerAdvertisement2, batteryTrackerAdvertisement2.Rssi);
+				((FakeAdapter)adapter).TriggerDeviceAdvertisement(batteryTrackerBLE.Device, mergedAdvertisement, mergedAdvertisement.Rssi);
 			}
 		}
 
 		public void SendBytes(string serial, byte[] bytes)
 		{
-			((FakeAdapter)(object)adapter).FindDevice(serial)?.Notify(bytes);
+			((FakeAdapter)adapter).FindDevice(serial)?.Notify(bytes);
 		}
 
 		public void SendPayload(BatteryTrackerBLE tracker, byte[] payload)
@@ -498,17 +497,17 @@ namespace PelsaRix
 
 		public BatteryTrackerAdvertisement GetAdvertisementForTracker(string serial)
 		{
-			BatteryTrackerAdvertisement batteryTrackerAdvertisement2;
+			BatteryTrackerAdvertisement advertisement;
 			if (globalAdvertisement != null)
 			{
-				batteryTrackerAdvertisement2 = defaultAdvertisement;
+				advertisement = defaultAdvertisement;
 			}
 			else
 			{
-				batteryTrackerAdvertisement2 = defaultAdvertisement;
+				advertisement = defaultAdvertisement;
 			}
-			batteryTrackerAdvertisement2.SerialNumber = serial;
-			return batteryTrackerAdvertisement2;
+			advertisement.SerialNumber = serial;
+			return advertisement;
 		}
 
 		/// <summary>
@@ -519,16 +518,16 @@ namespace PelsaRix
 		private BLEResponse FindResponse(string serial, BatteryTrackerCommand command)
 		{
 			BLEResponse result = null;
-			int num = commandLog.Count((CommandLogEntry c) => c.Tracker.BroadcastSerialNumber == serial && c.Command.CommandId == command.CommandId);
+			int count = commandLog.Count((CommandLogEntry c) => c.Tracker.BroadcastSerialNumber == serial && c.Command.CommandId == command.CommandId);
 			if (trackerExpectedResponses.ContainsKey(serial) && trackerExpectedResponses[serial].ContainsKey(command.CommandId))
 			{
-				IEnumerable<BLEResponse> source = trackerExpectedResponses[serial][command.CommandId];
-				result = ((num > source.Count()) ? source.Last() : source.ElementAt(num - 1));
+				IEnumerable<BLEResponse> responses = trackerExpectedResponses[serial][command.CommandId];
+				result = ((count > responses.Count()) ? responses.Last() : responses.ElementAt(count - 1));
 			}
 			else if (globalResponses.ContainsKey(command.CommandId))
 			{
-				IEnumerable<BLEResponse> source2 = globalResponses[command.CommandId];
-				result = ((num > source2.Count()) ? source2.Last() : source2.ElementAt(num - 1));
+				IEnumerable<BLEResponse> responses = globalResponses[command.CommandId];
+				result = ((count > responses.Count()) ? responses.Last() : responses.ElementAt(count - 1));
 			}
 			else
 			{
