@@ -52,9 +52,9 @@ namespace PelsaRix
                 this.SerialNumber = serialNumber;
             }
         }
-        private class RemoveAllTranscaction : Transaction<Object>
+        private class RemoveAllTransaction : Transaction<Object>
         {
-            public RemoveAllTranscaction() { }
+            public RemoveAllTransaction() { }
         }
         private class UpdateStateTransaction : Transaction<Object>
         {
@@ -182,7 +182,7 @@ namespace PelsaRix
                 this.pendingWorkChangedSubject.OnNext(getAllSerials());
                 removeTransaction.Complete(new Object());
             }
-            else if (transaction is RemoveAllTranscaction removeAllTransaction)
+            else if (transaction is RemoveAllTransaction removeAllTransaction)
             {
                 // The emptied list is published, so subscribers no longer see the removed serials
                 // as having pending work.
@@ -272,7 +272,7 @@ namespace PelsaRix
 
         public async Task TerminateAndRemoveAll()
         {
-            var transaction = new RemoveAllTranscaction();
+            var transaction = new RemoveAllTransaction();
             await this.transactionBuffer.SendAsync(transaction);
             await transaction.Completion();
         }
