@@ -62,15 +62,15 @@ namespace PelsaRix
 
             // FirmwareVersionMajor
             ScanFields.Add(PropInfo("FirmwareVersionMajor"), new Tuple<int, Func<byte[], object>>(1,
-                bytes => (byte)bytes.First()));
+                bytes => bytes.First()));
 
             // FirmwareVersionMinor
             ScanFields.Add(PropInfo("FirmwareVersionMinor"), new Tuple<int, Func<byte[], object>>(1,
-                bytes => (byte)bytes.First()));
+                bytes => bytes.First()));
 
             // FirmwareVersionSubMinor
             ScanFields.Add(PropInfo("FirmwareVersionSubMinor"), new Tuple<int, Func<byte[], object>>(1,
-                bytes => (byte)bytes.First()));
+                bytes => bytes.First()));
 
             // TimestampReconstructionBusy
             ScanFields.Add(PropInfo("TimestampReconstructionBusy"), new Tuple<int, Func<byte[], object>>(1,

@@ -29,7 +29,7 @@ namespace PelsaRix
         {
             // The first byte must be the ReadLatest response ID; it is also counted by the leading
             // placeholder entry.
-            var responseId = (byte)rawData.Take(1).First();
+            var responseId = rawData.Take(1).First();
             if (responseId != (byte)CommandId.ReadLatestResponse)
             {
                 Console.WriteLine("ERROR: Invalid ResponseId: {0}. Expected {1}", responseId, (byte)CommandId.ReadLatestResponse);
