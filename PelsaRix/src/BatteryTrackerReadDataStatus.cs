@@ -35,12 +35,12 @@ namespace PelsaRix
             const int minChunkCompletionToLog = 5;
 
             // Elapsed time since construction, not just the last chunk.
-            double lastChunkTime = durationTimer.Elapsed.TotalSeconds;
+            double elapsedSeconds = durationTimer.Elapsed.TotalSeconds;
             // Estimates only every 50 readings and after 5 seconds, e.g. 20 s for 100 of 500 gives
             // 20*400/100 = 80 s; zero readings give no estimate.
-            if (lastChunkTime > minChunkCompletionToLog && ReadingsProcessed > 0 && ReadingsProcessed % 50 == 0)
+            if (elapsedSeconds > minChunkCompletionToLog && ReadingsProcessed > 0 && ReadingsProcessed % 50 == 0)
             {
-                EstimatedSecondsRemaining = (int) (lastChunkTime * ((double) TotalReadings - ReadingsProcessed) / (double) ReadingsProcessed);
+                EstimatedSecondsRemaining = (int) (elapsedSeconds * ((double) TotalReadings - ReadingsProcessed) / (double) ReadingsProcessed);
             }
         }
     }

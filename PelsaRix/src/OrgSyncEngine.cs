@@ -105,9 +105,9 @@ namespace PelsaRix
             repoTasks.Add(OrgModelRepositories.MaintenanceEventDataRepository.SyncTable(batteryInspectionMaintenanceEventDataData));
 
             // Handle maintenance task
-            var maData = data["maintenance_tasks"];
+            var mtData = data["maintenance_tasks"];
             data["maintenance_tasks"] = null;
-            repoTasks.Add(OrgModelRepositories.MaintenanceTaskRepository.SyncTable(maData));
+            repoTasks.Add(OrgModelRepositories.MaintenanceTaskRepository.SyncTable(mtData));
 
             // Handle scheduled maintenance task
             var smtData = data["scheduled_maintenance_tasks"];

@@ -71,11 +71,11 @@ namespace PelsaRix
             return await this.scanningConditions.ShouldBeScanning()
                 .CombineLatest(anyWorkReady, (shouldContinueScanning, shouldStartWork) => {
                     return new { shouldContinueScanning, shouldStartWork };
-                }).Where(obj => {
-                    return obj.shouldContinueScanning == false || obj.shouldStartWork == true;
+                }).Where(conditions => {
+                    return conditions.shouldContinueScanning == false || conditions.shouldStartWork == true;
                 })
-                .Select(obj => {
-                    if (obj.shouldContinueScanning == false)
+                .Select(conditions => {
+                    if (conditions.shouldContinueScanning == false)
                         return false;
                     return true;
                 })
