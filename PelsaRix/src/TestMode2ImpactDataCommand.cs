@@ -8,7 +8,7 @@ namespace PelsaRix
 		/// Left at 0, so this packet is never resent.
 		/// </summary>
 		public override int MaxRetries { get; }
-        protected override byte CommandId { get; set; } = 0x9;
+        protected override byte CommandId { get; set; } = (byte)UartCommandId.ImpactTest2;
 
 		/// <summary>
 		/// Payload is the fixture's impact bytes for the given time.
