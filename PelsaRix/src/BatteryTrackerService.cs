@@ -187,7 +187,7 @@ namespace PelsaRix
             // Disconnect events arrive as serial numbers and are mapped back to the tracker ids
             // the caller asked about; serials not requested are dropped, and for a duplicated
             // serial the first matching id is sent.
-            return connectionOverseer.DeviceDisconnctedStream()
+            return connectionOverseer.DeviceDisconnectedStream()
                 .Where(serial => requestedSerialNumbers.Any(pair => pair.Serial == serial))
                 .Select(serial => requestedSerialNumbers.First(pair => pair.Serial == serial).Id)
                 .Do(s => {

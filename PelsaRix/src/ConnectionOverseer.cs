@@ -91,7 +91,7 @@ namespace PelsaRix
         /// Yields broadcast serial numbers of trackers that disconnected, lost connection or hit a
         /// connection error.
         /// </summary>
-        public IObservable<string> DeviceDisconnctedStream()
+        public IObservable<string> DeviceDisconnectedStream()
         {
             return deviceManager.DeviceDisconnectedStream;
         }

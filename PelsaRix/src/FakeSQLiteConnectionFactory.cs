@@ -15,7 +15,7 @@ namespace PelsaRix
         {
         }
 
-        public void DeleteForOrganization(string demoOrganizationId)
+        public void DeleteForOrganization(string organizationId)
         {
         }
 

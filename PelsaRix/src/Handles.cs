@@ -37,9 +37,9 @@ namespace PelsaRix
             set;
         }
 
-        public Handles(string userToken, IAsyncDb db, ModelRepositories modelRepositories, OrgSyncRepository syncRepository, SyncWorker syncEngine)
+        public Handles(string id, IAsyncDb db, ModelRepositories modelRepositories, OrgSyncRepository syncRepository, SyncWorker syncEngine)
         {
-            Id = userToken;
+            Id = id;
             AsyncDb = db;
             ModelRepositories = modelRepositories;
             SyncRepository = syncRepository;
@@ -63,6 +63,6 @@ namespace PelsaRix
 
     public class OrganizationHandles : Handles
     {
-        public OrganizationHandles(string userToken, IAsyncDb db, OrgModelRepositories modelRepositories, OrgSyncRepository syncRepository, SyncWorker syncEngine) : base(userToken, db, modelRepositories, syncRepository, syncEngine) { }
+        public OrganizationHandles(string organizationId, IAsyncDb db, OrgModelRepositories modelRepositories, OrgSyncRepository syncRepository, SyncWorker syncEngine) : base(organizationId, db, modelRepositories, syncRepository, syncEngine) { }
     }
 }

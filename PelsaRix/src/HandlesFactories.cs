@@ -28,12 +28,12 @@ namespace PelsaRix
 
     public class UserHandlesFactory : HandlesFactory
     {
-        public UserHandlesFactory(ISQLiteConnectionFactory sqliteConn,
+        public UserHandlesFactory(ISQLiteConnectionFactory sqliteConnectionFactory,
             UserModelRepositoryFactory modelFactory,
             UserApiFactory apiFactory,
             UserSyncEngineFactory syncEngineFactory,
             Container container) :
-            base(sqliteConn, modelFactory, syncEngineFactory, apiFactory, container)
+            base(sqliteConnectionFactory, modelFactory, syncEngineFactory, apiFactory, container)
         { }
 
         public override IHandles Create(string id)
@@ -62,12 +62,12 @@ namespace PelsaRix
 
     public class OrganizationHandlesFactory : HandlesFactory
     {
-        public OrganizationHandlesFactory(ISQLiteConnectionFactory sqliteConn,
+        public OrganizationHandlesFactory(ISQLiteConnectionFactory sqliteConnectionFactory,
             OrganizationApiFactory apiFactory,
             OrgModelRepositoryFactory modelFactory,
             OrgSyncEngineFactory syncEngineFactory,
             Container container) :
-            base(sqliteConn, modelFactory, syncEngineFactory, apiFactory, container) { }
+            base(sqliteConnectionFactory, modelFactory, syncEngineFactory, apiFactory, container) { }
 
         public override IHandles Create(string id)
         {

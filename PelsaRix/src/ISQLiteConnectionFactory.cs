@@ -19,7 +19,7 @@ namespace PelsaRix {
         /// DeleteAll removes every database; the other deletes target one organisation or user.
         /// </summary>
         void DeleteAll();
-        void DeleteForOrganization(string demoOrganizationId);
+        void DeleteForOrganization(string organizationId);
         void DeleteForUser(string token);
     }
 }

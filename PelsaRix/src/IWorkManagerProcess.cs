@@ -18,7 +18,7 @@ namespace PelsaRix {
 		/// <summary>
 		/// The supplied function picks one serial from the candidates.
 		/// </summary>
-		Task<string> GetNextTrackerWithPendingWork(Func<IEnumerable<string>, string> p);
+		Task<string> GetNextTrackerWithPendingWork(Func<IEnumerable<string>, string> selectorFunc);
         Task TerminateAndRemoveAllWork();
     }
 }

@@ -120,24 +120,24 @@ namespace PelsaRix
     /// Signals only for the current organisation id or the current user token, and only when the
     /// list is non-empty. Changes written for another organisation are dropped silently.
     /// </summary>
-    public void DidUpsertModels(IEnumerable<string> models, string id)
+    public void DidUpsertModels(IEnumerable<string> modelIds, string id)
     {
-      if (models.Any())
+      if (modelIds.Any())
       {
         if (id == CurrentOrganizationId || id == CurrentUserToken)
         {
-          modelUpdates.OnNext(models);
+          modelUpdates.OnNext(modelIds);
         }
       }
     }
 
-    public void DidDeleteModels(IEnumerable<string> models, string id)
+    public void DidDeleteModels(IEnumerable<string> modelIds, string id)
     {
-      if (models.Any())
+      if (modelIds.Any())
       {
         if (id == CurrentOrganizationId || id == CurrentUserToken)
         {
-          modelDeletions.OnNext(models);
+          modelDeletions.OnNext(modelIds);
         }
       }
     }

@@ -8,7 +8,7 @@ namespace PelsaRix
         public OrgBatteryStatusRepository(
             OrganizationHandlesRepository orgHandles,
             ILogPrinter logger,
-            BatteryStatusRepository exceptionRepo
-        ) : base(orgHandles, logger, exceptionRepo) { }
+            BatteryStatusRepository batteryStatusRepo
+        ) : base(orgHandles, logger, batteryStatusRepo) { }
     }
 }
